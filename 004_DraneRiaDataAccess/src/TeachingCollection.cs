@@ -1,0 +1,9 @@
+namespace DraneRia.DataAccess
+{
+    public class TeachingCollection
+    {
+        public int Id;
+
+        public string Name;
+    }
+}

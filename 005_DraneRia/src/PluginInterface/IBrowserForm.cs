@@ -1,0 +1,10 @@
+using System;
+
+namespace PluginInterface
+{
+  public interface IBrowserForm
+  {
+    void LoadComplete();
+    IntPtr GetHandle();
+  }
+}

@@ -1,0 +1,11 @@
+namespace BlinkViewer.Layout.ToolManagment.Tools
+{
+    /// <summary>
+    /// Groups of drawing tools placed over an image.
+    /// </summary>
+    public enum ToolTypePrimitives
+    {
+        Measurement,
+        Annotations
+    }
+}

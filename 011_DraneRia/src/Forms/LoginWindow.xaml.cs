@@ -1,0 +1,22 @@
+using System.Collections.Specialized;
+using System.Windows;
+using System.Windows.Controls;
+using Newtonsoft.Json;
+using DraneRia.DataAccess;
+using DraneRia.Actions;
+using DraneRia.Annotator;
+using DraneRia.Layout;
+using DraneRia.Services;
+
+namespace DraneRia.Forms
+{
+    /// <summary>
+    /// Groups the user, expiry and parameter data of one login.
+    /// </summary>
+    public class LoginData
+    {
+        public UserData UserData;
+        public LoginExpiredData ExpiredData;
+        public NameValueCollection Parameters;
+    }
+}

@@ -1,0 +1,34 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace DraneRia.Layout.Controls
+{
+    /// <summary>
+    /// Menu item carrying an int Value with Min and Max bounds, defaulting to 1..11. Nothing here
+    /// clamps Value, and its default 0 lies below Min.
+    /// </summary>
+    public class SliderMenuItem : MenuItem
+    {
+        public static readonly DependencyProperty ValueProperty = DependencyProperty.Register("Value", typeof(int), typeof(SliderMenuItem), new UIPropertyMetadata(0));
+        public static readonly DependencyProperty MinProperty = DependencyProperty.Register("Min", typeof(int), typeof(SliderMenuItem), new UIPropertyMetadata(1));
+        public static readonly DependencyProperty MaxProperty = DependencyProperty.Register("Max", typeof(int), typeof(SliderMenuItem), new UIPropertyMetadata(11));
+        public SliderMenuItem()
+        {
+        }
+
+        public int Value {
+            get { return (int)GetValue(ValueProperty); }
+            set { SetValue(ValueProperty, value); }
+        }
+        public int Min
+        {
+            get { return (int)GetValue(MinProperty); }
+            set { SetValue(MinProperty, value); }
+        }
+        public int Max
+        {
+            get { return (int)GetValue(MaxProperty); }
+            set { SetValue(MaxProperty, value); }
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace DraneRia.Layout
+{
+    public partial class ExpressionParser
+    {
+    }
+}

@@ -1,0 +1,13 @@
+namespace DraneRia.Layout
+{
+    public class FlipHorizontalTool : FlipTool
+    {
+        protected override void FlipAction(TileImage image)
+        {
+            // Mirrors left to right.
+            image.Transformation.FlipHorizontal();
+        }
+
+        public override ShortCutOperation Operation => ShortCutOperation.FlipHorizontal;
+    }
+}

@@ -1,0 +1,11 @@
+namespace DraneRia.Layout.ToolManagment.Commands
+{
+    public class MiddleMouseDownCommand : RelayCommand
+    {
+        public override void Execute(RelayCommandParam parameter)
+        {
+            // Same call as left and right down; the button travels in the input information.
+            AppManager.Instance.ToolManager.StartActiveTool(parameter.InputInformation);
+        }
+    }
+}

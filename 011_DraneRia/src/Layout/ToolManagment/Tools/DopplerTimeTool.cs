@@ -1,0 +1,105 @@
+using System.Windows;
+using System.Windows.Input;
+using DraneRia.Images;
+using DraneRia.Layout.Controls;
+
+namespace DraneRia.Layout.ToolManagment.Tools
+{
+    /// <summary>
+    /// Draws a Doppler time measurement by dragging inside a spectral Doppler region. Only one
+    /// measurement is in progress at a time.
+    /// </summary>
+    public class DopplerTimeTool : BaseDopplerTool
+    {
+        DopplerTimeGraphTool _ruler;
+
+        public override void MouseButtonDown(TileItem tileItem, MouseButtonEventArgs mouseArgs)
+        {
+            base.MouseButtonDown(tileItem, mouseArgs);
+            if (!IsValidDraw)
+            {
+                return;
+            }
+            if (_tileItem == null || _tileItem.Image == null)
+            {
+                return;
+            }
+            // A press starts a measurement only when none is in progress. Further presses during a
+            // drag are ignored.
+            if (_ruler == null)
+            {
+                // The mouse position is mapped back to image coordinates, so the region lookup and
+                // the ruler do not depend on zoom, pan or flip.
+                Point doplerPoint = _tileItem.Image.Transformation.OriginalPoint(mouseArgs.GetPosition(tileItem));
+                DicomRegion rg = GetDopplerRegion(doplerPoint);
+                if (rg == null)
+                {
+                    // GetDopplerRegion has already shown the warning, so no ruler is created and
+                    // Handled stays unchanged.
+                    return;
+                }
+                _ruler = new DopplerTimeGraphTool(_tileItem.Image.ImageSource as ViewerDicomSource, rg, doplerPoint);
+                _ruler.MeasureEventHandler += AppManager.Instance.TypingWindow.MeasurementHandler;
+                (_tileItem.Image.ImageSource as ViewerDicomSource).GraphTools.Add(_ruler);
+                Handled = true;
+                _tileItem.Cursor = DefCursor;
+            }
+        }
+
+        public override void MouseTrack(TileItem tileItem, MouseEventArgs mouseArgs)
+        {
+            base.MouseTrack(tileItem, mouseArgs);
+            if (!_sameTileControl || !IsValidDraw)
+            {
+                return;
+            }
+            if (_ruler != null)
+            {
+                _ruler.SetEnd(_tileItem.Image.Transformation.OriginalPoint(mouseArgs.GetPosition(tileItem)));
+                _tileItem.Draw(TileHostLayer.Tools);
+            }
+        }
+
+        public override void MouseButtonUp(TileItem tileItem, MouseButtonEventArgs mouseArgs)
+        {
+            if (_tileItem == null || _tileItem.Image == null || _ruler == null)
+            {
+                return;
+            }
+            // An invalid ruler goes through Cancel. Handled is still true here, so Cancel removes
+            // the ruler from the image.
+            if (!_ruler.IsValid)
+            {
+                Cancel();
+                return;
+            }
+            _ruler.Finish();
+            // Clearing the field lets the next press start a new measurement while the finished
+            // one stays on the image.
+            _ruler = null;
+            AppManager.Instance.AnnotationsVisibleUpdate(false);
+            _tileItem.Cursor = null;
+            Handled = false;
+            base.MouseButtonUp(tileItem, mouseArgs);
+        }
+
+        public override void Cancel()
+        {
+            // Removal happens only during a handled drag. After MouseButtonUp clears Handled,
+            // Cancel leaves finished rulers alone.
+            if (Handled)
+            {
+                if (_ruler != null)
+                {
+                    (_tileItem.Image.ImageSource as ViewerDicomSource).GraphTools.Remove(_ruler);
+                    _ruler = null;
+                    _tileItem.Draw(TileHostLayer.Tools);
+                }
+                Handled = false;
+                _tileItem.Cursor = null;
+            }
+
+            base.Cancel();
+        }
+    }
+}
