@@ -14,14 +14,27 @@ namespace ObnoRa.Client.Classes
         Downloading = 2,
         Failed = 3,
         Ready = 4,
-        ReadyHistory = 5
+        ReadyHistory = 5,
+        // The provider's (006) names for the same states.
+        DontDownload = None,
+        Queued = Waiting,
+        Processing = Downloading,
+        ProcessDownload = Ready,
+        Completed = ReadyHistory
     }
 
     public enum DownloadStatus
     {
         Failed = -1,
         Undefined = 0,
-        Succeed = 1
+        Succeed = 1,
+        // The provider's (006) names: a file not yet downloaded is queued, a failed one is an error.
+        None = Undefined,
+        DontDownload = Undefined,
+        Queued = Undefined,
+        Error = Failed,
+        Ready = Succeed,
+        Downloaded = Succeed
     }
 
     public enum FileType
@@ -37,6 +50,11 @@ namespace ObnoRa.Client.Classes
         Audio = 'A',
         Report = 'F',
         HistoryReport = 'H',
+        // The provider's (006) kinds: its DICOM images are the studies.
+        Dicom = Study,
+        Original = 'O',
+        Video = 'V',
+        Image = 'I',
     }
 
     /// <summary>
@@ -48,6 +66,7 @@ namespace ObnoRa.Client.Classes
         Draft = 1,
         WillNotSign = 2,
         Signed = 3,
+        Saved = 4,
         Locked = 10,
     }
 

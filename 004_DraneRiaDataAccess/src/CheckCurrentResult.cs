@@ -1,4 +1,3 @@
-using DraneRia.DataAccess.Contracts;
 
 namespace DraneRia.DataAccess
 {

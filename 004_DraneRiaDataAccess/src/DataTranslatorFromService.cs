@@ -18,7 +18,7 @@ namespace DraneRia.DataAccess
         /// Returns null when the result or its user is absent, and in that case leaves
         /// CurrentStaffId holding the previous login's value.
         /// </summary>
-        public static UserData ServiceToBusiness(AuthenticateResult from)
+        public static UserData ServiceToBusiness(ObnoRa.Client.Classes.AuthenticateResult from)
         {
             if (from == null || from.User==null)
             {
@@ -410,12 +410,12 @@ namespace DraneRia.DataAccess
         {
             switch (from)
             {
-                case ObnoRa.Client.Classes.FileType.A: return FileType.Audio;
-                case ObnoRa.Client.Classes.FileType.F: return FileType.Report;
-                case ObnoRa.Client.Classes.FileType.R: return FileType.Reqsheet;
-                case ObnoRa.Client.Classes.FileType.S: return FileType.Study;
-                case ObnoRa.Client.Classes.FileType.W: return FileType.Worksheet;
-                case ObnoRa.Client.Classes.FileType.H: return FileType.HistoryReport;
+                case ObnoRa.Client.Classes.FileType.Audio: return FileType.Audio;
+                case ObnoRa.Client.Classes.FileType.Report: return FileType.Report;
+                case ObnoRa.Client.Classes.FileType.Reqsheet: return FileType.Reqsheet;
+                case ObnoRa.Client.Classes.FileType.Study: return FileType.Study;
+                case ObnoRa.Client.Classes.FileType.Worksheet: return FileType.Worksheet;
+                case ObnoRa.Client.Classes.FileType.HistoryReport: return FileType.HistoryReport;
                 default: return FileType.Unknown;
             }
         }
@@ -445,7 +445,7 @@ namespace DraneRia.DataAccess
                 FilesFail = from.FilesFail,
                 FilesReady = from.FilesReady,
                 FilesTotal = from.FilesTotal,
-                State = from.State
+                State = (DownloadState)from.State
             };
         }
     }

@@ -23,7 +23,7 @@ namespace DraneRia.DataAccess
             switch (from)
             {
                 case ProcedureStatusEnum.CheckedIn: return ProcedureStatus.CheckedIn;
-                case ProcedureStatusEnum.RadiologistRejected: return ProcedureStatus.RadiologistRejected;
+                case ProcedureStatusEnum.RadiologistRejected: return ProcedureStatus.DiagnostRejected;
                 case ProcedureStatusEnum.Dictated: return ProcedureStatus.Dictated;
                 case ProcedureStatusEnum.Finalized: return ProcedureStatus.Finalized;
                 case ProcedureStatusEnum.ImagesAttached: return ProcedureStatus.ImagesAttached;

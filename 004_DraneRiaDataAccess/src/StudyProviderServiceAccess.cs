@@ -224,20 +224,19 @@ namespace DraneRia.DataAccess
 				{
 					EncounterId = encounterId,
 					ProcedureIds = procedureIds,
-					ToSignProcedureIds = toSignIds,
-					Status = (Classes.FinishState)status,
+					SignedDocumentIds = toSignIds,
+					Status = DataTranslator.BusinessToService(status),
 					Document = new Classes.DocumentData()
 					{
 						DocumentId = document.DocumentId,
 						FormId = document.FormId,
 						TextData = document.TextData,
-						DrawData = document.DrawData
+						DrawData = document.DrawData,
+						Status = (Classes.DocumentStatus)docStatus
 					},
 					Note = note,
-					DocStatus = (Classes.DocumentStatus)docStatus,
-					AudioFilePath = filePath,
-					AudioDuration = audioDuration,
-					QualityReview = review == null ? null : new Classes.QualityReviewData()
+					AudioData = new Classes.AudioData() { FilePath = filePath, Duration = audioDuration },
+					Review = review == null ? null : new Classes.QualityReviewData()
 					{
 						Score = (int)review.Score,
 						TechnicianId = review.TechnicianId,
@@ -270,8 +269,8 @@ namespace DraneRia.DataAccess
 					client.PingProvider(ContractSerialization.SerializeObject(new PingProviderRequest()
 						{
 							UpdateFlag = lastFlag,
-							AutoFetch = fetchType,
-							WorklistUpdateMinutes = worklistUpdateMinutes
+							AutoFetch = (Classes.AutoFetchType)fetchType,
+							WorklistUpdateMinutes = (Classes.UpdateIntervalEnum)worklistUpdateMinutes
 						})), true));
 			if (res == null)
 			{
@@ -291,8 +290,8 @@ namespace DraneRia.DataAccess
 						Clinics,
 						TeachingCollection,
 						ReadingTeams).ToArray() :null,
-				AutoFetch = res.AutoFetch,
-				WorklistUpdateMinutes = res.WorklistUpdateMinutes,
+				AutoFetch = (AutoFetchType)res.AutoFetch,
+				WorklistUpdateMinutes = (UpdateIntervalEnum)res.WorklistUpdateMinutes,
 				ConnectError = res.Error
 			};
 		}
@@ -452,11 +451,8 @@ namespace DraneRia.DataAccess
 							RecordIndex = recordIndex,
 							RecordCount = recordCount
 						},
-						PeerSearch = new PeerSearch()
-						{
-							FilterType = (int)peerFilter,
-							Scores = peerScores == null ? null : peerScores.Select(t => (int)t).ToArray()
-						}
+						PeerFilter = (int)peerFilter,
+						PeerScores = peerScores == null ? null : peerScores.Select(t => (int)t).ToArray()
 					})), false));
 			// A null response gives null rather than an empty list.
 			if (res == null)
@@ -662,7 +658,7 @@ namespace DraneRia.DataAccess
 				ContractSerialization.SerializeObject(new SetDocumentStatusRequest()
 			{
 				DocumentIds = documentIds,
-				Status = status
+				Status = DataTranslator.BusinessToService(status)
 			})), false));
 
 			if (res == null)

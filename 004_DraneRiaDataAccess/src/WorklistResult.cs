@@ -1,5 +1,4 @@
 using System;
-using DraneRia.DataAccess.Contracts;
 
 namespace DraneRia.DataAccess {
 	public class WorklistResult {

@@ -15,8 +15,10 @@ namespace DraneRia.PluginInterface
     CloseEncounter,
     SaveReport,
     KeyPress,
-    SpeechMikeButton,
-    Exit
+    SpeechMikeButtonPressed,
+    EXIT_MESSAGE,
+    FinishProcedures,
+    ChangeProcedureStatus
   }
 
   public delegate void PluginEventHandler(PluginAction action, KeyValuePair<string, object>[] parameters, ref bool handled);
@@ -56,7 +58,7 @@ namespace DraneRia.PluginInterface
       return result;
     }
 
-    public static bool Action(PluginAction kind, object parameters)
+    public static bool Action(PluginAction kind, object parameters = null)
     {
       var result = false;
       if (kind != _activeAction)
