@@ -40,6 +40,22 @@ namespace pdfium
 
             GC.KeepAlive(this);
         }
+
+        /// <summary>
+        /// Paints the page white into the rectangle (x, y, w, h) of the bitmap and renders it
+        /// there with the given FPDF_* flags; returns the bitmap's buffer, valid until Dispose.
+        /// </summary>
+        unsafe public IntPtr Render(PdfPage page, int x, int y, int w, int h, int flags)
+        {
+            NativeMethods.FPDFBitmap_FillRect(_bitmap, x, y, w, h, 0xFFFFFFFF);
+            NativeMethods.FPDF_RenderPageBitmap(_bitmap, page.Handle, x, y, w, h, 0, flags);
+            IntPtr ret = (IntPtr)NativeMethods.FPDFBitmap_GetBuffer(_bitmap);
+
+            GC.KeepAlive(page);
+            GC.KeepAlive(this);
+
+            return ret;
+        }
         #endregion
 
         #region IDisposable Members

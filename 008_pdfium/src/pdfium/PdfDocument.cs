@@ -27,6 +27,34 @@ namespace pdfium
         {
         }
 
+        /// <summary>
+        /// Opens a PDF held in memory. PDFium reads from data for as long as the document is open,
+        /// so the memory must stay valid and unmoved until Dispose. False on failure; GetLastError
+        /// tells why.
+        /// </summary>
+        unsafe public bool LoadMemory(IntPtr data, int size)
+        {
+            free();
+            _document = NativeMethods.FPDF_LoadMemDocument((void*)data, size, null);
+
+            GC.KeepAlive(this);
+
+            return _document != null;
+        }
+
+        /// <summary>
+        /// Opens a PDF file. False on failure; GetLastError tells why.
+        /// </summary>
+        unsafe public bool LoadFile(string fileName)
+        {
+            free();
+            _document = NativeMethods.FPDF_LoadDocument(fileName, null);
+
+            GC.KeepAlive(this);
+
+            return _document != null;
+        }
+
         public uint GetLastError()
         {
             uint ret = NativeMethods.FPDF_GetLastError();

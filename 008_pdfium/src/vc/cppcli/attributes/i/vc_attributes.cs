@@ -65,21 +65,6 @@ namespace vc.cppcli.attributes.d {
     }
 }
 
-namespace pdfium
-{
-    public struct PdfLib
-    {
-        /// <summary>
-        /// Tears down the native library for the whole process. Documents, pages and bitmaps
-        /// created earlier must be disposed first.
-        /// </summary>
-        public static void FreeLibrary()
-        {
-            NativeMethods.FPDF_DestroyLibrary();
-        }
-    }
-}
-
 namespace vc.cppcli.attributes.k {
     using System;
 
