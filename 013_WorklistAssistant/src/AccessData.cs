@@ -281,7 +281,7 @@ namespace WorklistAssistant
                     {
                         //Deserialize the data to validate user
                         var status = await response.Content.ReadAsAsync<bool>();
-                        postAction.Invoke(true, null);
+                        postAction.Invoke(status, null);
                         return status;
                     }
                     else
