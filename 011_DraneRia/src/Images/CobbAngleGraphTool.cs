@@ -5,9 +5,7 @@ namespace DraneRia.Images
   using System.Linq;
   using System.Windows;
   using System.Windows.Media;
-  using DataAccess.Dicom;
   using Layout;
-  using Image = DataAccess.Dicom.Image;
 
   /// <summary>
   /// The graph tool to measure an angle as it is defined in some medical methods

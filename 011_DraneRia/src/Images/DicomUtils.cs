@@ -28,5 +28,18 @@ namespace DraneRia.Images
                 ? null
                 : strData.Split(TagValueSeparator).Select(t => { float o; return float.TryParse(t, out o) ? o : defaultValue; }).ToArray();
         }
+
+        /// <summary>
+        /// Reads a two-valued number tag such as Pixel Spacing ("0.5\0.25"). False unless both
+        /// values parse.
+        /// </summary>
+        public static bool GetDoublePair(string data, out double first, out double second)
+        {
+            first = second = 0;
+            string[] values = GetStrValues(data);
+            return values != null && values.Length > 1
+                && double.TryParse(values[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out first)
+                && double.TryParse(values[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out second);
+        }
     }
 }

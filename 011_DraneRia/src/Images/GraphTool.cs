@@ -7,7 +7,6 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
-using DraneRia.Helpers;
 using DraneRia.Layout;
 
 namespace DraneRia.Images

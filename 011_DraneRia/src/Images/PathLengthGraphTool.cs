@@ -6,10 +6,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
-using DraneRia.Helpers;
 using DraneRia.Layout;
 using System.Windows.Documents;
-using Zalvovel.DAL;
 using System.Windows.Media.Media3D;
 
 namespace DraneRia.Images

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
-using DraneRia.Helpers;
 using DraneRia.Layout;
 
 namespace DraneRia.Images

@@ -53,7 +53,7 @@ namespace DraneRia.Images
 
                                 // Volume, SUV and region info are built only for single images;
                                 // for other types they stay null.
-                                if (file.Info.Type == DicomType.SingleImage)
+                                if (file.Info.Type == DicomType.Image)
                                 {
                                     file.Dicom3DInfo = new Dicom3DInfo(dataset);
                                     file.SUVInfo = new SUVInfo(dataset);
@@ -78,7 +78,7 @@ namespace DraneRia.Images
         /// </summary>
         public void CreateSources(Action<ViewerImageSource> action)
         {
-            if (Info.Type == DicomType.SingleImage)
+            if (Info.Type == DicomType.Image)
             {
                 action(new ViewerDicomImage(this));
                 return;

@@ -1,8 +1,5 @@
-using Konturbett;
 using DraneRia.DataAccess;
-using DraneRia.DataAccess.Interface;
-using DraneRia.DataAccess.Services;
-using DCMTK;
+using DCMTK.NET;
 using System;
 using System.Drawing;
 using System.IO;
@@ -94,14 +91,14 @@ namespace DraneRia.Images
                                                 .Where(t => t.Key != 0x00201041u) // NB: верна для аксиальных срезов, но не обязательно для произвольной проекции
                                                 .ToDictionary(k => k.Key, v => v.Value),
             };
-            CheckTagValue(Tags.Columns                             .ValueI, _info.Columns.ToString());
-            CheckTagValue(Tags.Rows                                .ValueI, _info.Rows   .ToString());
-            CheckTagValue(Tags.PixelSpacing                        .ValueI, _data.PixelSpacing + @"\" + _data.PixelSpacing);
+            CheckTagValue(DicomTags.Columns                             , _info.Columns.ToString());
+            CheckTagValue(DicomTags.Rows                                , _info.Rows   .ToString());
+            CheckTagValue(DicomTags.PixelSpacing                        , _data.PixelSpacing + @"\" + _data.PixelSpacing);
             CheckTagValue(0x00200013u /* Instance Number */,               "1");
-            CheckTagValue(Tags.ImageOrientationPatient             .ValueI,
+            CheckTagValue(DicomTags.ImageOrientationPatient             ,
                           _dicom3DInfo.RowIOP.X + @"\" + _dicom3DInfo.RowIOP.Y + @"\" + _dicom3DInfo.RowIOP.Z + @"\" + 
                           _dicom3DInfo.ColIOP.X + @"\" + _dicom3DInfo.ColIOP.Y + @"\" + _dicom3DInfo.ColIOP.Z);
-            CheckTagValue(Tags.ImagePatientPosition                .ValueI,
+            CheckTagValue(DicomTags.ImagePositionPatient                ,
                           _dicom3DInfo.IPP.X    + @"\" + _dicom3DInfo.IPP.Y    + @"\" + _dicom3DInfo.IPP.Z);
             DefaultWindowLevel = new WindowLevelInfo(_info.WindowLevelList[0].WindowCenter, _info.WindowLevelList[0].WindowWidth, _info.IsClampedMode);
             CurrentWindowLevel = new WindowLevelInfo(DefaultWindowLevel.Center, DefaultWindowLevel.Width, _info.IsClampedMode);

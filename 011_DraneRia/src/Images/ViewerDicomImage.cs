@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using DraneRia.Layout;
-using DraneRia.Utils.Win32;
+using static DraneRia.Utils.Win32;
 
 namespace DraneRia.Images
 {

@@ -1,5 +1,4 @@
 using DCMTK.NET;
-using ZalvovelDICOM.DataAccess.Files;
 using DraneRia.Layout;
 using DraneRia.Utils;
 using System;
@@ -11,7 +10,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using DraneRia.Services;
 using System.Threading.Tasks;
 using DraneRia.DataAccess;
 

@@ -12,7 +12,6 @@ using DraneRia.Layout;
 using DraneRia.Utils;
 using pdfium;
 using System.Windows.Forms;
-using ZalvovelDICOM.DataAccess.Files;
 
 namespace DraneRia.Images
 {

@@ -6,10 +6,6 @@ using System.Numerics;
 using System.Runtime.InteropServices;
 using DraneRia.ViewModels;
 using System.Windows;
-using DraneRia.Structures;
-using DraneRia.Helpers;
-using DraneRia.Properties;
-using DraneRia.UserControls;
 
 namespace DraneRia.Images
 {

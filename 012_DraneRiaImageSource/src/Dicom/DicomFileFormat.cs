@@ -5,12 +5,12 @@ using System.IO;
 using System.Linq;
 using System.Text;
 
-namespace DraneRia.ImageSource.Dicom
+namespace DraneRia.Images
 {
     /// <summary>
     /// DICOM file information
     /// </summary>
-    public class DicomFileInfo
+    public partial class DicomFileInfo
     {
         /// <summary>
         /// Presentation flag
@@ -73,7 +73,7 @@ namespace DraneRia.ImageSource.Dicom
     /// <summary>
     /// DICOM file format helper class
     /// </summary>
-    public static class DicomFileFormat
+    public static partial class DicomFileFormat
     {
         /// <summary>
         /// "DICM" pattern

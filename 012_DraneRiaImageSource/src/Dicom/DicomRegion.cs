@@ -1,7 +1,7 @@
 using DCMTK.NET;
 using System.Drawing;
 
-namespace DraneRia.ImageSource.Dicom
+namespace DraneRia.Images
 {
     /// <summary>
     /// Image region data in DICOM file

@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Linq;
 using DCMTK.NET;
 
-namespace DraneRia.ImageSource.Dicom
+namespace DraneRia.Images
 {
     /// <summary>
     /// Класс, представляющий список полей снимка.
@@ -11,9 +11,9 @@ namespace DraneRia.ImageSource.Dicom
     public class DicomRegionList : List<DicomRegion>
     {
         /// <summary>
-        /// Capacity is a hint only. The list is built solely through CreateDicomRegionList.
+        /// Capacity is a hint only. The viewer's MPR and projection images build a one-region list.
         /// </summary>
-        private DicomRegionList(int capasity) : base(capasity)
+        public DicomRegionList(int capasity) : base(capasity)
         {
         }
 
@@ -27,6 +27,14 @@ namespace DraneRia.ImageSource.Dicom
             // Regions may overlap. The first matching region in list order wins, and null is
             // returned when no region contains the point.
             return this.FirstOrDefault(dicomRegion => dicomRegion.Rect.Contains(point));
+        }
+
+        /// <summary>
+        /// Возвращает поле, в котором находится указанная точка (координаты изображения).
+        /// </summary>
+        public DicomRegion GetPointRegion(double x, double y)
+        {
+            return GetPointRegion(new Point((int)System.Math.Floor(x), (int)System.Math.Floor(y)));
         }
 
         /// <summary>
@@ -145,11 +153,11 @@ namespace DraneRia.ImageSource.Dicom
                     sequenceItem.findAndGetUint16(new DcmTagKey(0x186024), ref physicalUnitX);
                     sequenceItem.findAndGetUint16(new DcmTagKey(0x186026), ref physicalUnitY);
 
-                    // The max bounds are passed where Rectangle expects width and height. The
-                    // deltas are made positive with Abs, and the region's own unit is "cm".
-                    dicomList.Add(new DicomRegion(new Rectangle(
+                    // The max bounds are the last pixel inside the region. The deltas are made
+                    // positive with Abs, and the region's own unit is "cm".
+                    dicomList.Add(new DicomRegion(Rectangle.FromLTRB(
                             regionLocationMinXValue, regionLocationMinYValue,
-                            regionLocationMaxXValue, regionLocationMaxYValue),
+                            regionLocationMaxXValue + 1, regionLocationMaxYValue + 1),
                                 refPixelX0Value, refPixelY0Value, refPixelX1Value, refPixelY1Value,
                                 hasCalibrationData, System.Math.Abs(physicalDeltaX/pixelAspectRatio), System.Math.Abs(physicalDeltaY/pixelAspectRatio),
                                 GetMeasureUnit(physicalUnitX), GetMeasureUnit(physicalUnitY),

@@ -1,4 +1,4 @@
-namespace DraneRia.ImageSource.Dicom
+namespace DraneRia.Images
 {
     /// <summary>
     /// Класс, представляющий тэг DICOM.
