@@ -17,7 +17,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.Win32;
 
-using DraneRia.Images;
 using System.IO.MemoryMappedFiles;
 using System.Diagnostics;
 
@@ -57,7 +56,7 @@ namespace DecryptFiles
             else
             {
                 MessageBox.Show(this, "Can't find file ObnoRa.exe.config", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                Close();
+                Dispatcher.BeginInvoke(new Action(Close));
             }
 
             _list = new ObservableCollection<FileItem>();
@@ -353,8 +352,8 @@ namespace DecryptFiles
                 if (!Crypto.Instance.CheckFile(src))
                     throw new Exception("Wrong file or key");
 
-                using (var fs = new FileStream(dst, FileMode.Create))
                 using (var rs = new FileStream(src, FileMode.Open))
+                using (var fs = new FileStream(dst, FileMode.Create))
                 using (var cs = new CryptStream(rs, CryptoStreamMode.Read))
                 {
                     var buf = new byte[128 * 1024];
