@@ -704,16 +704,13 @@ namespace CyveRia
             });
         }
 
-        /// <summary>
-        /// DoDeleteSelection is called with false.
-        /// </summary>
         public void DeleteSelection(bool adjustText)
         {
             ExecuteMethod(() =>
             {
                 lock (_syncOps)
                 {
-                    DoDeleteSelection(false);
+                    DoDeleteSelection(adjustText);
                 }
             });
         }

@@ -48,9 +48,8 @@ namespace CyveRia
 
         /// <summary>
         /// Mobile availability is worked out from the lists, never stored. A blacklist with no
-        /// mobile entries allows mobile, and an empty blacklist also passes this test because All
-        /// on an empty list is true. For example, Applications = [desktop app] with an empty
-        /// blacklist gives true.
+        /// mobile entries allows mobile; an empty blacklist allows nothing by itself, so
+        /// Applications = [desktop app] with an empty blacklist gives false.
         /// </summary>
         public bool AvailableOnMobile
         {
@@ -59,7 +58,7 @@ namespace CyveRia
                 if (IsAlwaysEnabled)
                     return true;
 
-                if (ApplicationsBlacklist != null && ApplicationsBlacklist.All(t => !(t.IsMobile)))
+                if (ApplicationsBlacklist != null && ApplicationsBlacklist.Any() && ApplicationsBlacklist.All(t => !(t.IsMobile)))
                     return true;
 
                 if (Applications != null && Applications.Any(t => t.IsMobile))
