@@ -96,7 +96,7 @@ namespace DraneRia.Tests
     /// </summary>
     public class WorklistAssistantTests : IClassFixture<CloudServerProcess>
     {
-        private readonly DataAccess _access = new DataAccess();
+        private readonly WorklistAssistant.DataAccess _access = new WorklistAssistant.DataAccess();
 
         public WorklistAssistantTests(CloudServerProcess server)
         {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 using System.Xml.Serialization;
+using DraneRia.DataAccess.Model;
 
 namespace WelreVan
 {

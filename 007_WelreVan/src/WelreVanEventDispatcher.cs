@@ -331,28 +331,30 @@ namespace WelreVan
             _parent.LogMessage("Enter " + args.ChangeType.ToString() + " (" + args.FullPath + ")" + Environment.NewLine);
             if (args.ChangeType == WatcherChangeTypes.Created)
             {
-                var retry = 0;
                 System.Threading.Thread.Sleep(500); // it seems file needs some time to write all
 
-                while (retry < 3)
+                // Read and parse are retried on the pool thread: an error there is logged, and after
+                // three tries the file is left as it is.
+                System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback((e) =>
                 {
-                    retry++;
-                    try
+                    var retry = 0;
+                    while (retry < 3)
                     {
-                        System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback((e) =>
-                            {
-                                ParseEvent(File.ReadAllText(args.FullPath));
-                            })
-                        );
+                        retry++;
+                        try
+                        {
+                            ParseEvent(File.ReadAllText(args.FullPath));
+                            File.Delete(args.FullPath);
+                        }
+                        catch (Exception ex)
+                        {
+                            _parent.LogMessage("WatchHandler Error:" + Environment.NewLine + ex.ToString());
+                            System.Threading.Thread.Sleep((retry + 1) * 1000);
+                            continue;
+                        }
+                        break;
                     }
-                    catch (Exception ex)
-                    {
-                        _parent.LogMessage("WatchHandler Error:" + Environment.NewLine + ex.ToString());
-                        System.Threading.Thread.Sleep((retry + 1) * 1000);
-                        continue;
-                    }
-                    break;
-                }
+                }));
             }
             _parent.LogMessage("Exit " + args.ChangeType.ToString() + Environment.NewLine);
         }
@@ -373,7 +375,7 @@ namespace WelreVan
 
         public void Dispose()
         {
-            _watcher.Dispose();
+            _watcher?.Dispose();
             _watcher = null;
         }
     }

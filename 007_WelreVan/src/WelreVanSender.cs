@@ -250,7 +250,7 @@ namespace WelreVan
         {
             _threadWorking = false;
             _eventMessage.Set();
-            if (!_thread.Join(1000)) _thread.Abort();
+            if (_thread != null && !_thread.Join(1000)) _thread.Abort();
             _thread = null;
         }
     }
