@@ -3,10 +3,12 @@ using NLog;
 using Zalvovel.Theme.Controls;
 using DraneRia.DataAccess;
 using DraneRia.PluginInterface;
+using PluginInterface;
 using DraneRia.Forms;
 using DraneRia.Images;
 using DraneRia.Utils;
 using DraneRia.ViewModels;
+using DraneRia.Layout.Elements;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -679,7 +681,7 @@ namespace DraneRia.Layout {
             if (ToolManager.QuadrantZoomTool.Check(control)) {
                 ToolManager.QuadrantZoomTool.ScrollPreview(delta > 0);
             } else {
-                Scroller.Scroll(control, delta > 0 ? ScrollDirection.Next : ScrollDirection.Back);
+                Scroller.Scroll(control, delta > 0 ? ScrollDirection.Next : ScrollDirection.Prev);
             }
         }
 
@@ -1360,7 +1362,7 @@ namespace DraneRia.Layout {
             }
         }
 
-        public BrowserWrapper CreateBrowser(ZalvovelWindow window, Decorator parent, PluginInterface.IBrowserForm form) {
+        public BrowserWrapper CreateBrowser(ZalvovelWindow window, Decorator parent, global::PluginInterface.IBrowserForm form) {
             BrowserWrapper browser;
             if (ToolbarViewModel.UseIEBrowser) {
                 browser = new BrowserWrapperExplorer(parent, form, ((App)Application.Current).User.GetAuthHeader());

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Input;
 
-using Zalvovel.Forms;
 
 using DraneRia.Forms;
 using DraneRia.Images;

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using DraneRia.DataAccess;
-using DraneRia.Properties;
 using DraneRia.ViewModels;
 
 

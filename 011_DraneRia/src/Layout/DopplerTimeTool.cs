@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Input;
 
-using Zalvovel.Forms;
 
 using DraneRia.Forms;
 using DraneRia.Images;

@@ -59,5 +59,58 @@ namespace DraneRia.Layout
       var s = (string)(r != null ? r.ToString() : string.Empty);
       return string.IsNullOrEmpty(s) ? null : s.ToUpperInvariant();
     }
+
+    private object _Lower(ExpressionRecord record)
+    {
+      var r = record.Arguments[0].Operation(record.Arguments[0]);
+      var s = (string)(r != null ? r.ToString() : string.Empty);
+      return string.IsNullOrEmpty(s) ? null : s.ToLowerInvariant();
+    }
+
+    private object _Join(ExpressionRecord record)
+    {
+      // The first argument is the separator; the empty values of the others are skipped.
+      var r = record.Arguments[0].Operation(record.Arguments[0]);
+      var separator = r != null ? r.ToString() : string.Empty;
+      var parts = record.Arguments.Skip(1)
+        .Select(a => a.Operation(a))
+        .Select(v => v != null ? v.ToString() : null)
+        .Where(v => !string.IsNullOrEmpty(v));
+      return string.Join(separator, parts);
+    }
+
+    private object _Date(ExpressionRecord record)
+    {
+      // DICOM DA text (yyyyMMdd) or any date the current culture reads; else null.
+      var r = record.Arguments[0].Operation(record.Arguments[0]);
+      if (r is DateTime)
+        return ((DateTime)r).Date;
+      var s = r != null ? r.ToString().Trim() : null;
+      if (string.IsNullOrEmpty(s))
+        return null;
+      DateTime date;
+      if (DateTime.TryParseExact(s, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out date)
+        || DateTime.TryParse(s, out date))
+        return date;
+      return null;
+    }
+
+    private object _Time(ExpressionRecord record)
+    {
+      // DICOM TM text (HHmm, HHmmss, HHmmss.ffffff) or HH:mm[:ss]; else null.
+      var r = record.Arguments[0].Operation(record.Arguments[0]);
+      if (r is TimeSpan)
+        return r;
+      if (r is DateTime)
+        return ((DateTime)r).TimeOfDay;
+      var s = r != null ? r.ToString().Trim() : null;
+      if (string.IsNullOrEmpty(s))
+        return null;
+      TimeSpan time;
+      var formats = new[] { "hhmm", "hhmmss", "hhmmss\\.FFFFFF", "hh\\:mm", "hh\\:mm\\:ss" };
+      if (TimeSpan.TryParseExact(s, formats, System.Globalization.CultureInfo.InvariantCulture, out time))
+        return time;
+      return null;
+    }
   }
 }

@@ -7,27 +7,15 @@ using DraneRia.Images;
 using System.Windows.Threading;
 using System.Security.Cryptography;
 using System.Collections.Concurrent;
-using DraneRia.Interop;
-using DraneRia.DialogComponent;
 using System.Windows.Media.Media3D;
 using System.Security.Permissions;
-using DraneRia.ToolLibrary;
 using System.Runtime.CompilerServices;
-using Zalvovel.Theme;
-using Zalvovel.Theme.Wpf;
-using DraneRia.Settings;
-using DraneRia.Task;
 using System.Windows.Controls.Primitives;
-using DraneRia.DBManager;
 
 namespace DraneRia.Layout
 {
-    public class ExpressionParser
+    public partial class ExpressionParser
     {
-       
-        private TileImage _image;
-        private ViewerDatasetSource _source;
-        private ViewerDicomFile _file;
 
         /// <summary>
         /// Parses the text form of v as unsigned hex, reading from the last character so d is the

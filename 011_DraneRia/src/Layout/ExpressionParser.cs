@@ -7,7 +7,7 @@ namespace DraneRia.Layout
     /// <summary>
     /// Syntax parser for Layout expressions.
     /// </summary>
-    public class ExpressionParser
+    public partial class ExpressionParser
     {
         /// <summary>
         /// Function arguments separator.
@@ -42,17 +42,17 @@ namespace DraneRia.Layout
         /// <summary>
         /// Left bracket format.
         /// </summary>
-        private ExpressionWord _leftBracket = new ExpressionWord("(", ExpressionWordType.LeftBracket);
+        private ExpressionWord _leftBracket = new ExpressionWord("(", WordKind.LeftBracket);
 
         /// <summary>
         /// Right bracket format.
         /// </summary>
-        private ExpressionWord _rightBracket = new ExpressionWord(")", ExpressionWordType.RightBracket);
+        private ExpressionWord _rightBracket = new ExpressionWord(")", WordKind.RightBracket);
 
         /// <summary>
         /// Arguments separator word.
         /// </summary>
-        private ExpressionWord _paramSeparator = new ExpressionWord(",", ExpressionWordType.ParamSeparator);
+        private ExpressionWord _paramSeparator = new ExpressionWord(",", WordKind.ParamSeparator);
 
         /// <summary>
         /// Multiplication function.

@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using DraneRia.Images;
-using DraneRia.Properties;
 
 namespace DraneRia.Layout
 {

@@ -8,6 +8,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using DraneRia.Images;
 using DraneRia.ViewModels;
+using DraneRia.Layout.Elements;
 
 namespace DraneRia.Layout
 {

@@ -6,6 +6,7 @@ using System.Xml.Serialization;
 using DraneRia.Images;
 using DraneRia.Utils;
 using DraneRia.ViewModels;
+using DraneRia.Layout.Elements;
 
 namespace DraneRia.Layout
 {

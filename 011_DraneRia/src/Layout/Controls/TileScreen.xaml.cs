@@ -1,4 +1,4 @@
-namespace DraneRia.Layout.Controls
+namespace DraneRia.Layout
 {
     using System;
     using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using DraneRia.Layout.Controls;
 
 namespace DraneRia.Layout.Elements
 {
