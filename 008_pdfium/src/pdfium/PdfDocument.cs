@@ -34,7 +34,6 @@ namespace pdfium
         /// </summary>
         unsafe public bool LoadMemory(IntPtr data, int size)
         {
-            free();
             _document = NativeMethods.FPDF_LoadMemDocument((void*)data, size, null);
 
             GC.KeepAlive(this);
@@ -47,7 +46,6 @@ namespace pdfium
         /// </summary>
         unsafe public bool LoadFile(string fileName)
         {
-            free();
             _document = NativeMethods.FPDF_LoadDocument(fileName, null);
 
             GC.KeepAlive(this);
