@@ -6,7 +6,6 @@ using System.Threading;
 using Microsoft.Win32;
 using DraneRia.Layout;
 using DraneRia.Utils;
-using DraneRia.Utils.HighDPI;
 
 namespace DraneRia
 {
@@ -55,7 +54,7 @@ namespace DraneRia
                     // Arguments are joined with tabs, so an argument that contains a tab is split
                     // on the other side.
                     data.Message = String.Join("\t", args);
-                    var cds = new Win32.COPYDATASTRUCT();
+                    var cds = new COPYDATASTRUCT();
                     cds.cbData = Marshal.SizeOf(data);
                     cds.lpData = Marshal.AllocHGlobal(cds.cbData);
 

@@ -3,10 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Newtonsoft.Json;
 using DraneRia.DataAccess;
-using DraneRia.Actions;
-using DraneRia.Annotator;
 using DraneRia.Layout;
-using DraneRia.Services;
 
 namespace DraneRia.Forms
 {

@@ -9,7 +9,6 @@ using DraneRia.DataAccess;
 using DraneRia.Layout;
 using DraneRia.Utils;
 using DraneRia.ViewModels;
-using DraneRia.ViewModels.Interfaces;
 
 namespace DraneRia.Forms
 {
