@@ -131,7 +131,13 @@ namespace DCMTK.NET
                 if (parser.Remaining >= 8 && src.U16(parser._pos) == 0x0002)
                 {
                     bool metaExplicit = LooksExplicit(src, parser._pos);
+                    long metaStart = parser._pos;
                     parser.ReadItemContent(meta, src.Length, metaExplicit, false, true, true);
+                    // The group length tells where the meta header ends: a buffer ending before is cut short.
+                    DcmElement groupLength;
+                    if (meta.Elements.TryGetValue(0x00020000, out groupLength) && groupLength.Value != null && groupLength.Value.Length == 4
+                        && parser._pos < metaStart + 12 + BitConverter.ToUInt32(groupLength.Value, 0))
+                        return OFCondition.EC_StreamNotifyClient;
                 }
                 else if (start == 132)
                 {
@@ -142,7 +148,10 @@ namespace DCMTK.NET
                 if (meta.Elements.TryGetValue(0x00020010, out ts))
                     uid = ts.GetText();
                 E_TransferSyntax dataXfer = !string.IsNullOrEmpty(uid) ? Xfers.FromUid(uid) : xfer;
-                return parser.ReadDatasetAt(dataset, dataXfer, uid);
+                var result = parser.ReadDatasetAt(dataset, dataXfer, uid);
+                if (result.good() && meta.Elements.Count == 0 && dataset.Elements.Count == 0)
+                    return OFCondition.EC_StreamNotifyClient;
+                return result;
             }
             catch (DcmParseException e)
             {
@@ -155,6 +164,10 @@ namespace DCMTK.NET
             catch (IndexOutOfRangeException)
             {
                 return OFCondition.EC_StreamNotifyClient;
+            }
+            catch (InvalidDataException)
+            {
+                return OFCondition.EC_CorruptedData;
             }
         }
 
@@ -173,6 +186,14 @@ namespace DCMTK.NET
             catch (ArgumentOutOfRangeException)
             {
                 return OFCondition.EC_StreamNotifyClient;
+            }
+            catch (IndexOutOfRangeException)
+            {
+                return OFCondition.EC_StreamNotifyClient;
+            }
+            catch (InvalidDataException)
+            {
+                return OFCondition.EC_CorruptedData;
             }
         }
 
@@ -230,13 +251,17 @@ namespace DCMTK.NET
             {
                 if (end - _pos < 8 && !undefinedLength)
                 {
-                    // Trailing padding shorter than an element header.
-                    if (topLevel)
+                    // Zero padding shorter than an element header ends the dataset; anything else is a
+                    // buffer cut short.
+                    bool zeros = true;
+                    for (long i = _pos; i < end; i++)
+                        zeros &= _src[i] == 0;
+                    if (topLevel && zeros)
                     {
                         _pos = end;
                         return;
                     }
-                    throw new DcmParseException(OFCondition.EC_CorruptedData);
+                    throw new DcmParseException(OFCondition.EC_StreamNotifyClient);
                 }
                 Need(8);
                 ushort group = _src.U16(_pos);
@@ -251,7 +276,7 @@ namespace DCMTK.NET
                         return;
                     continue;
                 }
-                if (tag == SequenceDelimiter || tag == ItemTag)
+                if (tag == SequenceDelimiter || tag == ItemTag || group == 0x0000)
                     throw new DcmParseException(OFCondition.Error(6, "Corrupted data: unexpected delimiter " + new DcmTagKey(tag)));
                 if (group == 0xFFFC && elem == 0xFFFC && topLevel)
                 {

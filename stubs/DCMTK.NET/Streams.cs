@@ -102,7 +102,12 @@ namespace DCMTK.NET
 
         public byte this[long pos]
         {
-            get { return _array != null ? _array[pos] : Marshal.ReadByte(_p, (int)pos); }
+            get
+            {
+                if (pos < 0 || pos >= Length)
+                    throw new IndexOutOfRangeException();
+                return _array != null ? _array[pos] : Marshal.ReadByte(_p, (int)pos);
+            }
         }
 
         public ushort U16(long pos)
@@ -117,6 +122,8 @@ namespace DCMTK.NET
 
         public byte[] Copy(long pos, long count)
         {
+            if (pos < 0 || count < 0 || pos + count > Length)
+                throw new IndexOutOfRangeException();
             var result = new byte[count];
             if (count == 0)
                 return result;
