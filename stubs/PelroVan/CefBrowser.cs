@@ -22,6 +22,10 @@ namespace PelroVan
         {
             return _mainFrame;
         }
+
+        public void StopLoad()
+        {
+        }
     }
 
     public sealed class CefBrowserHost : IDisposable
@@ -54,6 +58,10 @@ namespace PelroVan
         }
 
         public void LoadUrl(string url)
+        {
+        }
+
+        public void ExecuteJavaScript(string code, string url, int line)
         {
         }
 

@@ -215,4 +215,103 @@ namespace DraneRia.Utils
 			get { return _value; }
 		}
 	}
+	/// <summary>
+	/// A page or frame finished loading, with the HTTP status of its main resource.
+	/// </summary>
+	public class LoadEndEventArgs : EventArgs
+	{
+		public CefFrame Frame { get; private set; }
+		public int HttpStatusCode { get; private set; }
+
+		public LoadEndEventArgs(CefFrame frame, int httpStatusCode)
+		{
+			Frame = frame;
+			HttpStatusCode = httpStatusCode;
+		}
+	}
+
+	/// <summary>
+	/// The outcome of a script evaluated in the page: Result holds the returned text when Success is true.
+	/// </summary>
+	public sealed class JavaScriptResult
+	{
+		public bool Success { get; private set; }
+		public string Result { get; private set; }
+
+		public JavaScriptResult(bool success, string result)
+		{
+			Success = success;
+			Result = result;
+		}
+	}
+
+	/// <summary>
+	/// WinForms host control of a CEF browser. Requests carry the user's authorization header; page
+	/// queries go to OnQuery and keys to OnKey. CEF creates the browser for the control's window only
+	/// once CefRuntime is initialized; until then Browser is null and the control shows nothing.
+	/// </summary>
+	public class CefWebBrowser : Control
+	{
+		private readonly string _authHeader;
+
+		public event EventHandler<LoadEndEventArgs> LoadEnd;
+		public event BrowserQueryHandler OnQuery;
+		public event BrowserKeyHandler OnKey;
+
+		public CefWebBrowser(string authHeader)
+		{
+			_authHeader = authHeader;
+			SetStyle(ControlStyles.ContainerControl | ControlStyles.ResizeRedraw | ControlStyles.FixedWidth | ControlStyles.FixedHeight | ControlStyles.StandardClick
+				| ControlStyles.UserMouse | ControlStyles.SupportsTransparentBackColor | ControlStyles.StandardDoubleClick | ControlStyles.OptimizedDoubleBuffer
+				| ControlStyles.CacheText | ControlStyles.EnableNotifyMessage | ControlStyles.DoubleBuffer | ControlStyles.OptimizedDoubleBuffer
+				| ControlStyles.UseTextForAccessibility | ControlStyles.Opaque, false);
+			SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.Selectable, true);
+		}
+
+		/// <summary>
+		/// The browser CEF created for this control; null while there is none.
+		/// </summary>
+		public CefBrowser Browser { get; private set; }
+
+		public string AuthHeader
+		{
+			get { return _authHeader; }
+		}
+
+		public void ExecuteJavaScript(string code)
+		{
+			if (Browser == null)
+				return;
+			using (var frame = Browser.GetMainFrame())
+			{
+				frame.ExecuteJavaScript(code, string.Empty, 0);
+			}
+		}
+
+		/// <summary>
+		/// Runs code in the page for its value; null when there is no browser. CEF hands values back
+		/// only through the render process (WebApp), which the stand-in binding lacks, so with a
+		/// browser the code runs and the evaluation reports no result.
+		/// </summary>
+		public JavaScriptResult EvaluateJavaScript(string code)
+		{
+			if (Browser == null)
+				return null;
+			ExecuteJavaScript(code);
+			return new JavaScriptResult(false, null);
+		}
+
+		public void StopLoad()
+		{
+			if (Browser != null)
+				Browser.StopLoad();
+		}
+
+		protected override void OnPaint(PaintEventArgs e)
+		{
+			if (Browser == null)
+				e.Graphics.Clear(BackColor);
+		}
+	}
 }
+

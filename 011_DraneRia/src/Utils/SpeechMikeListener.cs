@@ -36,6 +36,26 @@ namespace DraneRia.Utils
         public bool IsAvaliable { get; private set; }
 
         #endregion
+
+        /// <summary>
+        /// Creates the device control and listens to its buttons. IsAvaliable is set only when the
+        /// control initializes and activates; a failure is logged.
+        /// </summary>
+        public SpeechMikeListener()
+        {
+            try
+            {
+                _control = new SpeechMikeControlClass();
+                _control.SPMEventButton += SPMEventButton;
+                _control.Initialize();
+                _control.Activate();
+                IsAvaliable = true;
+            }
+            catch (Exception ex)
+            {
+                AppManager.LogError("SpeechMike init", ex);
+            }
+        }
     #region METHODS
 
         /// <summary>
@@ -189,7 +209,7 @@ namespace DraneRia.Utils
                                 // MoveField takes 1 for forward and 2 for back.
                                 int type = (eventid == spmControlDeviceEvent.spmDevEvtAdvanceForward ? 1 : 2);
 
-                                m.TypingWindow.BrowserWrapper.InvokeVoid("MoveField", type, false, false);
+                                m.TypingWindow.BrowserWrapper.InvokeVoid("MoveField", new object[] { type, false, false });
                             }
                             break;
                         case spmControlDeviceEvent.spmDevEvtAdvanceBackReleased:
