@@ -48,6 +48,13 @@ namespace DCMTK
             "00100010 PN PatientName;00100020 LO PatientID;00100030 DA PatientBirthDate;00100040 CS PatientSex;00101010 AS PatientAge;" +
             "00101020 DS PatientSize;00101030 DS PatientWeight;00102299 LO ResponsibleOrganization;" +
             "00180010 LO ContrastBolusAgent;00180015 CS BodyPartExamined;00180040 IS CineRate;00180050 DS SliceThickness;00180060 DS KVP;" +
+            "00180020 CS ScanningSequence;00180022 CS ScanOptions;00180023 CS MRAcquisitionType;00180024 SH SequenceName;" +
+            "00180080 DS RepetitionTime;00180081 DS EchoTime;00180087 DS MagneticFieldStrength;00180090 DS DataCollectionDiameter;" +
+            "00181100 DS ReconstructionDiameter;00181110 DS DistanceSourceToDetector;00181111 DS DistanceSourceToPatient;" +
+            "00181120 DS GantryDetectorTilt;00181150 IS ExposureTime;00181151 IS XRayTubeCurrent;00181152 IS Exposure;" +
+            "00181160 SH FilterType;00181210 SH ConvolutionKernel;00181314 DS FlipAngle;00082144 IS RecommendedDisplayFrameRate;" +
+            "00080081 ST InstitutionAddress;00081040 LO InstitutionalDepartmentName;00081048 PN PhysiciansOfRecord;00102180 SH Occupation;" +
+            "001021B0 LT AdditionalPatientHistory;00100021 LO IssuerOfPatientID;00101000 LO OtherPatientIDs;00101040 LO PatientAddress;" +
             "00180088 DS SpacingBetweenSlices;00181000 LO DeviceSerialNumber;00181020 LO SoftwareVersions;00181030 LO ProtocolName;" +
             "00181063 DS FrameTime;00181065 DS FrameTimeVector;00181066 DS FrameDelay;00181072 TM RadiopharmaceuticalStartTime;" +
             "00181074 DS RadionuclideTotalDose;00181075 DS RadionuclideHalfLife;00181114 DS EstimatedRadiographicMagnificationFactor;" +
