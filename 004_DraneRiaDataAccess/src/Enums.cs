@@ -12,7 +12,14 @@ namespace DraneRia.DataAccess
     WorklistHistory,
     WorklistRelevantHistory,
     WorklistOnly,
-    Manual
+    Manual,
+    /// <summary>
+    /// The viewer's download menus (not sent to the provider): the selected studies, the STAT
+    /// ones, or all of the list.
+    /// </summary>
+    Selected,
+    Stat,
+    All
   }
 
 
@@ -52,7 +59,11 @@ namespace DraneRia.DataAccess
     /// <summary>Worksheet</summary>
     Worksheet,
     /// <summary>Previous report</summary>
-    HistoryReport
+    HistoryReport,
+    /// <summary>Presentation state (annotations) of a study, kept by the viewer</summary>
+    DicomPresentation,
+    /// <summary>DICOM structured report</summary>
+    StructReport
   }
 
 
@@ -70,7 +81,17 @@ namespace DraneRia.DataAccess
     Study = 3,
     [Description("History Report")]
     HistoryReport = 4 ,
-    Unknown = 5
+    Unknown = 5,
+    // The viewer's own series kinds (no counterpart in the provider's data).
+    [Description("Annotations")]
+    DicomPresentation = 6,
+    [Description("Structured Report")]
+    StructReport = 7,
+    [Description("PDF")]
+    Pdf = 8,
+    [Description("External DICOM")]
+    ExternalDicom = 9,
+    Xrd = 10
   }
 
   
@@ -135,7 +156,15 @@ namespace DraneRia.DataAccess
     WillNotSign = 2,
     Signed = 3,
     /// <summary>
-    /// Locked stands apart at 10; the gap leaves 4 to 9 free.
+    /// The provider's Saved (a worksheet draft still being edited).
+    /// </summary>
+    InProgress = 4,
+    /// <summary>
+    /// No status yet (a series that is not a document).
+    /// </summary>
+    Unknown = -1,
+    /// <summary>
+    /// Locked stands apart at 10; the gap leaves 5 to 9 free.
     /// </summary>
     Locked = 10
   }
@@ -201,6 +230,10 @@ namespace DraneRia.DataAccess
     [Description("Not Scheduled")]
     NotScheduled = 0,
     Pending = 10,
+    /// <summary>
+    /// The service's value for a review with a reviewer set.
+    /// </summary>
+    Assigned = 20,
     [Description("New Review")]
     NewReview = 30,
     Archived = 100

@@ -1,5 +1,6 @@
 using DraneRia.Forms;
 using DraneRia.Layout;
+using DraneRia.Layout.Elements;
 using System;
 using System.Collections.Generic;
 using System.Windows.Controls;

@@ -90,12 +90,12 @@ namespace DraneRia.ViewModels
 
         public bool IsImported
         {
-            get { return  Data.CreationType == EncounterCreationType.Imported; }
+            get { return  Data.CreationType == EncounterCreationType.Import; }
         }
 
         public bool IsRepository
         {
-            get { return Data.CreationType == EncounterCreationType.DiRadology; }
+            get { return Data.CreationType == EncounterCreationType.Repository; }
         }
 
 
@@ -105,9 +105,9 @@ namespace DraneRia.ViewModels
             {
                 switch (Data.CreationType)
                 {
-                    case EncounterCreationType.DiRadology:
+                    case EncounterCreationType.Repository:
                         return "DI-R Encounter";
-                    case EncounterCreationType.Imported:
+                    case EncounterCreationType.Import:
                         return "Imported Encounter";
                     default:
                         return null;
@@ -146,7 +146,6 @@ namespace DraneRia.ViewModels
         private ImageGroupingRule _rule;
         public Action<EncounterItemModel> ReadyAction;
         public List<HangingProtocolParam> HangingProtocolParams;
-        public ModalityPreferences ModalityPreferences;
         /// <summary>
         /// Static, so series building for all encounters is serialised on this one lock.
         /// </summary>
@@ -160,18 +159,18 @@ namespace DraneRia.ViewModels
         {
             switch (from)
             {
-                case FileType.Dicom:
-                    return ImageSeriesType.Dicom;
+                case FileType.Study:
+                    return ImageSeriesType.Study;
                 case FileType.DicomPresentation:
                     return ImageSeriesType.DicomPresentation;
                 case FileType.Worksheet:
-                    return separateSheets && isDocument ? ImageSeriesType.Worksheet : ImageSeriesType.Report;
+                    return separateSheets && isDocument ? ImageSeriesType.ElectronicWorksheet : ImageSeriesType.FinalReport;
                 case FileType.Report:
-                    return ImageSeriesType.Report;
+                    return ImageSeriesType.FinalReport;
                 case FileType.StructReport:
                     return ImageSeriesType.StructReport;
                 default:
-                    return ImageSeriesType.Report;
+                    return ImageSeriesType.FinalReport;
             }
         }
 
@@ -276,8 +275,8 @@ namespace DraneRia.ViewModels
                 ViewerDicomFile df = null;
                 switch (seriesType)
                 {
-                    case ImageSeriesType.Dicom:
-                    case ImageSeriesType.Worksheet:
+                    case ImageSeriesType.Study:
+                    case ImageSeriesType.ElectronicWorksheet:
                         seriesUid += file.FileId;
                         break;
                     case ImageSeriesType.DicomPresentation:
@@ -413,7 +412,7 @@ namespace DraneRia.ViewModels
                             {
                                 series2.IsLocked = false;
                             }
-                            if (file.DocType == FileType.Dicom)
+                            if (file.DocType == FileType.Study)
                             {
                                 series2.DocumentStatus = file.DocumentStatus;
                             }
@@ -432,7 +431,7 @@ namespace DraneRia.ViewModels
                         }
                         else
                         {
-                            if (file.DocType == FileType.Dicom)
+                            if (file.DocType == FileType.Study)
                             {
                                 series2.StatusTime = file.StatusTime;
                                 series2.DocumentStatus = file.DocumentStatus;
@@ -672,7 +671,7 @@ namespace DraneRia.ViewModels
                 _documents = new ObservableCollection<ImageSeriesModel>(fileList);
                 OnPropertyChanged("Documents");
             }
-            if (DownloadInfo.State >= DownloadState.Completed)
+            if (DownloadInfo.State >= DownloadState.Ready)
             {
                 // ReadyAction fires at most once, on the first update whose state is at least
                 // Completed.

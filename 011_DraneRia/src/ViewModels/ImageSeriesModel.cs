@@ -151,7 +151,7 @@ namespace DraneRia.ViewModels
                         // Draft shows as "To Sign" and InProgress shows as "Draft". Signed times
                         // use a 12-hour clock with AM/PM.
                         return "To Sign" + (Radiologist != null ? " for " + Radiologist.FirstName + " " + Radiologist.LastName : "");
-                    case DocumentStatus.WontBeSigned:
+                    case DocumentStatus.WillNotSign:
                         return "Will not Sign";
                     case DocumentStatus.Signed:
                         return "Signed" + (Radiologist != null ? " by " + Radiologist.FirstName + " " + Radiologist.LastName : "") + (StatusTime != null ? " on " + ((DateTime)StatusTime).ToString("d-MMM yyyy") + " at " + ((DateTime)StatusTime).ToString("hh:mmtt") : "");
@@ -201,7 +201,7 @@ namespace DraneRia.ViewModels
                         case DocumentStatus.Draft:
                             result += "To Sign";
                             break;
-                        case DocumentStatus.WontBeSigned:
+                        case DocumentStatus.WillNotSign:
                             result += "Will not Sign";
                             break;
                         default:

@@ -45,7 +45,7 @@ namespace DraneRia.ViewModels
                     }
                     foreach (var item in list.Take(RequestedRecordCount))
                     {
-                        ListSource.Add(new RadiologyArchiveItemModel(item, RadiologyItemKind.RadHistory, DownloadState.Finished));
+                        ListSource.Add(new RadiologyArchiveItemModel(item, RadiologyItemKind.RadHistory, DownloadState.Ready));
                     }
                     FillDisplayList(null);
                 }

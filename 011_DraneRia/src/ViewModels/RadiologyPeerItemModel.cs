@@ -93,7 +93,7 @@ namespace DraneRia.ViewModels
             {
                 // Editable only while the status is Created. In full-access mode it is also
                 // editable only when no reviewer is set or the current user is the reviewer.
-                return PeerData.Status != PeerStatus.Created || (AppManager.Instance.MainViewerModel.PeerList.IsFullAccess && PeerData.ReviewerId.HasValue && PeerData.ReviewerId.Value != (Application.Current as App).User.StaffId);
+                return PeerData.Status != PeerStatus.NewReview || (AppManager.Instance.MainViewerModel.PeerList.IsFullAccess && PeerData.ReviewerId.HasValue && PeerData.ReviewerId.Value != (Application.Current as App).User.StaffId);
             }
         }
 

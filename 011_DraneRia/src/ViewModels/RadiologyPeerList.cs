@@ -6,7 +6,6 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
-using DraneRia.Classes;
 using DraneRia.Forms;
 using DraneRia.Utils;
 using DraneRia.DataAccess;
@@ -33,17 +32,17 @@ namespace DraneRia.ViewModels
       // Selected sites, modalities and statuses all become tags of one kind, with the source item
       // kept so that removing a tag can find it again.
       foreach (var model in _selectedClinics.Where(t => t.IsSelected).Concat(_selectedModalities.Where(t => t.IsSelected)).Concat(_selectedStatuses.Where(t => t.IsSelected)))
-        _searchParameters.Add(new FilterElement {Kind = FilterElementKind.DateEnum, Name = model.Name, Item = model});
+        _searchParameters.Add(new FilterElement {Kind = (int)FilterElementKind.DateEnum, Name = model.Name, Item = model});
       if (_isEmergency)
-        _searchParameters.Add(new FilterElement { Kind = FilterElementKind.Emergency, Name = "Emergency"});
+        _searchParameters.Add(new FilterElement { Kind = (int)FilterElementKind.Emergency, Name = "Emergency"});
       // A value of -1 means no teaching-collection filter. Any value of 0 or above, including 0
       // for "In all collections", adds a tag and is sent to the search.
       if (_selectedTeachCollectId >= 0)
-        _searchParameters.Add(new FilterElement { Kind = FilterElementKind.TeachingCollect, Name = "Teaching \"" + _teachingCollectionList.FirstOrDefault(t => t.Id == _selectedTeachCollectId).Name + "\""} );
+        _searchParameters.Add(new FilterElement { Kind = (int)FilterElementKind.TeachingCollect, Name = "Teaching \"" + _teachingCollectionList.FirstOrDefault(t => t.Id == _selectedTeachCollectId).Name + "\""} );
       // A value of -1 ("Any") means no shared-list filter. A value of 0 ("Individual worklist") is
       // still sent as a filter.
       if (_selectedTeamId >= 0)
-        _searchParameters.Add(new FilterElement { Kind = FilterElementKind.SharedList, Name = "Shared list \"" + _sharedList.FirstOrDefault(t => t.Id == _selectedTeamId).Name + "\"" });
+        _searchParameters.Add(new FilterElement { Kind = (int)FilterElementKind.SharedList, Name = "Shared list \"" + _sharedList.FirstOrDefault(t => t.Id == _selectedTeamId).Name + "\"" });
       for (var i = 0; i < 4; i++)
       {
         // A null entry also produces a tag, because only the empty string is skipped.
@@ -51,17 +50,17 @@ namespace DraneRia.ViewModels
         {
           // The four name strings map to consecutive filter kinds starting at 10, so their order
           // must match both SearchStringType and the enum values from 10 to 13.
-          _searchParameters.Add(new FilterElement { Kind = (FilterElementKind)10 + i, Name = StringTitles[i] + " " + _searchStrings[i] });
+          _searchParameters.Add(new FilterElement { Kind = (int)FilterElementKind.Patient + i, Name = StringTitles[i] + " " + _searchStrings[i] });
         }
       }
 
       if (!String.IsNullOrEmpty(_accessionNumber))
       {
-        _searchParameters.Add(new FilterElement { Kind = FilterElementKind.AccessionNumber, Name = "Accession Number " + _accessionNumber });
+        _searchParameters.Add(new FilterElement { Kind = (int)FilterElementKind.AccessionNumber, Name = "Accession Number " + _accessionNumber });
       }
 
       if ((_serviceDateTimeFrom != null) || (_serviceDateTimeUntil != null))
-        _searchParameters.Add(new FilterElement { Kind = FilterElementKind.DateTime, Name = "S/D " + InternalUtils.GetDatePeriod(_serviceDateTimeFrom, _serviceDateTimeUntil) });
+        _searchParameters.Add(new FilterElement { Kind = (int)FilterElementKind.DateTime, Name = "S/D " + InternalUtils.GetDatePeriod(_serviceDateTimeFrom, _serviceDateTimeUntil) });
       OnPropertyChanged("SearchParameters");
     }
 
@@ -280,8 +279,8 @@ namespace DraneRia.ViewModels
     {
       _defaultDirection = ListSortDirection.Descending;
       // The role is picked by precedence: QUALITYASSURANCE wins over PRWORKFLOWMANAGER, and anyone
-      // with neither gets Staff.
-      AccessKind = (App.Current as App).User.AllowPermission("QUALITYASSURANCE") ? PeerAccess.Dean : (App.Current as App).User.AllowPermission("PRWORKFLOWMANAGER") ? PeerAccess.Administrator : PeerAccess.Staff;
+      // with neither gets None.
+      AccessKind = (App.Current as App).User.AllowPermission("QUALITYASSURANCE") ? PeerAccess.QualityAssurance : (App.Current as App).User.AllowPermission("PRWORKFLOWMANAGER") ? PeerAccess.WorkflowManager : PeerAccess.None;
 
       _selectedClinics = new ObservableCollection<SelectedItem>();
       // The handler is attached before the items are added, so each added item is subscribed and
@@ -299,7 +298,7 @@ namespace DraneRia.ViewModels
       _selectedStatuses.CollectionChanged += ContentCollectionChanged;
       foreach (var status in ((ProcedureStatusEnum[])Enum.GetValues(typeof(ProcedureStatusEnum))))
       {
-        if (status != ProcedureStatusEnum.None)
+        if (status != ProcedureStatusEnum.Unknown)
           _selectedStatuses.Add(new SelectedItem(Convert.ToInt32(status, CultureInfo.InvariantCulture), status.GetDescription()));
       }
 
@@ -319,9 +318,9 @@ namespace DraneRia.ViewModels
       _peerFilterList = new List<SelectedItem>();
       foreach (var filter in (PeerFilterType[])Enum.GetValues(typeof(PeerFilterType)))
       {
-        // Only Dean access sees every filter; other users get just All. The first entry is then
-        // preselected, which relies on All being listed first among the enum values.
-        if ((filter == PeerFilterType.All) || AccessKind == PeerAccess.Dean)
+        // Only QualityAssurance access sees every filter; other users get just QAList. The first entry is then
+        // preselected, which is QAList for them.
+        if ((filter == PeerFilterType.QAList) || AccessKind == PeerAccess.QualityAssurance)
           _peerFilterList.Add(new SelectedItem(Convert.ToInt32(filter, CultureInfo.InvariantCulture), filter.GetDescription()) {IsSelected = false});
       }
       _peerFilterList[0].IsSelected = true;
@@ -329,7 +328,7 @@ namespace DraneRia.ViewModels
       _selectedPeerScores = new ObservableCollection<SelectedItem>();
       foreach (var score in (PeerScore[])Enum.GetValues(typeof(PeerScore)))
       {
-        if (score != PeerScore.None)
+        if (score != PeerScore.Unassigned)
           _selectedPeerScores.Add(new SelectedItem(Convert.ToInt32(score, CultureInfo.InvariantCulture), score.GetDescription() + " - " + score.ToString("G")) { IsSelected = false });
       }
 
@@ -357,8 +356,8 @@ namespace DraneRia.ViewModels
       get
       {
         var filter = _peerFilterList.FirstOrDefault(t => t.IsSelected);
-        // If nothing is selected, this falls back to All.
-        return filter != null ? (PeerFilterType)(int)filter.Id : PeerFilterType.All;
+        // If nothing is selected, this falls back to QAList.
+        return filter != null ? (PeerFilterType)(int)filter.Id : PeerFilterType.QAList;
       }
     }
 
@@ -398,7 +397,7 @@ namespace DraneRia.ViewModels
 
     public bool IsFullAccess
     {
-      get { return AccessKind == PeerAccess.Dean; }
+      get { return AccessKind == PeerAccess.QualityAssurance; }
     }
 
 #endregion Quality Assurance Search Data
@@ -426,16 +425,16 @@ namespace DraneRia.ViewModels
     {
       switch (PeerFilter)
       {
-        case PeerFilterType.All:
-          return (status == PeerStatus.Unassigned);
-        case PeerFilterType.Archived:
+        case PeerFilterType.QAList:
+          return (status == PeerStatus.NotScheduled);
+        case PeerFilterType.Archive:
           return (status == PeerStatus.Archived);
-        case PeerFilterType.Assigned:
+        case PeerFilterType.AssignForReview:
           return (status == PeerStatus.Assigned);
-        case PeerFilterType.Mine:
-          return (status == PeerStatus.Unassigned);
-        case PeerFilterType.ForCorrection:
-          return (status == PeerStatus.CorrectionRequested);
+        case PeerFilterType.MyWorklist:
+          return (status == PeerStatus.NotScheduled);
+        case PeerFilterType.PendingReview:
+          return (status == PeerStatus.Pending);
         default:
           return false;
       }
@@ -456,10 +455,10 @@ namespace DraneRia.ViewModels
           var peerListItem = result.FirstOrDefault(t => t.ProcedureId == item.Procedure.Id);
           if (peerListItem != null)
           {
-            // Users at or below Staff access see the reviewer and reviewee ids as text instead of
+            // Users with no peer access (None) see the reviewer and reviewee ids as text instead of
             // their names. A missing id shows as an empty string.
-            item.Update(peerListItem.Status, peerListItem.ReviewerId, AccessKind <= PeerAccess.Staff ? (peerListItem.ReviewerId?.ToString() ?? "") : peerListItem.ReviewerStr, peerListItem.RevieweeId,
-              AccessKind <= PeerAccess.Staff ? (peerListItem.RevieweeId?.ToString() ?? "") : peerListItem.RevieweeStr, peerListItem.Payload, peerListItem.Score, peerListItem.ScoreDate);
+            item.Update(peerListItem.Status, peerListItem.ReviewerId, AccessKind <= PeerAccess.None ? (peerListItem.ReviewerId?.ToString() ?? "") : peerListItem.ReviewerStr, peerListItem.RevieweeId,
+              AccessKind <= PeerAccess.None ? (peerListItem.RevieweeId?.ToString() ?? "") : peerListItem.RevieweeStr, peerListItem.Payload, peerListItem.Score, peerListItem.ScoreDate);
           }
         }
       }
@@ -557,14 +556,14 @@ namespace DraneRia.ViewModels
       var infos = selecteItems.Select(t => t.Parent.DownloadInfo).ToArray();
       DownloadEncounter[] historyItems = null;
 
-      if (fetchType != AutoFetchType.None)
+      if (fetchType != AutoFetchType.WorklistOnly)
       {
         // Relevant history is always queued when a fetch type is set; other history is added for
         // every type except Synopsis. The same id can appear more than once if selected studies
         // share history.
         List<int> encounters =
           selecteItems.SelectMany(t => t.Parent.Data.RelevantHistory.Select(h => h.Id)).ToList();
-        if (fetchType != AutoFetchType.Synopsis)
+        if (fetchType != AutoFetchType.WorklistRelevantHistory)
         {
           encounters.AddRange(selecteItems.SelectMany(t => t.Parent.Data.OtherHistory.Select(h => h.Id)));
         }
