@@ -36,6 +36,8 @@ namespace ObnoRa.Client.Classes
         Minute_10 = 10,
         Minute_15 = 15,
         Minute_30 = 30,
+        // No polling: the worklist is fetched only on request.
+        Manual = Unknown,
     }
 
     /// <summary>

@@ -47,19 +47,23 @@ namespace ObnoRa.Source
 
         /// <summary>
         /// Streams of 16 bytes or fewer are rejected even though every signature is shorter. The
-        /// stream is left positioned after the 16 bytes that were read.
+        /// stream is left positioned after the bytes that were read (up to 262, as the tar
+        /// signature sits at offset 257).
         /// </summary>
         public static ArchiveFormat CheckSignature(Stream stream)
         {
             if (stream.Length <= 16) return ArchiveFormat.NotSupported;
-            var signature = new byte[16];
+            var signature = new byte[262];
             stream.Seek(0, SeekOrigin.Begin);
-            if (stream.Read(signature, 0, 16) != 16) return ArchiveFormat.NotSupported;
+            var read = stream.Read(signature, 0, signature.Length);
+            if (read < 16) return ArchiveFormat.NotSupported;
 
             // The first match in dictionary order wins. No signature is a prefix of another, so
             // the order does not change the result.
             foreach (var format in Formats.InSignatureFormats.Keys)
-                if (CheckByteSignature(signature, 16, Formats.InSignatureFormats[format]))
+                if (format == ArchiveFormat.Tar
+                        ? CheckByteSignature(signature.Skip(257).ToArray(), read - 257, Formats.InSignatureFormats[format])
+                        : CheckByteSignature(signature, read, Formats.InSignatureFormats[format]))
                     return format;
             return ArchiveFormat.NotSupported;
         }

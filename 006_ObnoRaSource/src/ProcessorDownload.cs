@@ -46,10 +46,22 @@ namespace ObnoRa.Source
         private Thread _cleanerThread;
         private bool _freeSpaceLimit;
 
-        [DllImport("kernel32", EntryPoint = "GetDiskFreeSpaceEx")]
-        static extern bool GetDiskFreeSpaceEx(string lpDirectoryName,
+        /// <summary>
+        /// The free space of the drive (mount) holding the directory, as kernel32's
+        /// GetDiskFreeSpaceEx gives it, from DriveInfo so that it runs off Windows too.
+        /// </summary>
+        static bool GetDiskFreeSpaceEx(string lpDirectoryName,
             out ulong lpFreeBytesAvailable, out ulong lpTotalNumberOfBytes,
-            out ulong lpTotalNumberOfFreeBytes);
+            out ulong lpTotalNumberOfFreeBytes)
+        {
+            var path = Path.GetFullPath(lpDirectoryName);
+            var drive = DriveInfo.GetDrives().Where(d => d.IsReady && path.StartsWith(d.Name, StringComparison.OrdinalIgnoreCase))
+                .OrderByDescending(d => d.Name.Length).FirstOrDefault();
+            lpFreeBytesAvailable = drive == null ? 0 : (ulong)drive.AvailableFreeSpace;
+            lpTotalNumberOfBytes = drive == null ? 0 : (ulong)drive.TotalSize;
+            lpTotalNumberOfFreeBytes = drive == null ? 0 : (ulong)drive.TotalFreeSpace;
+            return drive != null;
+        }
 
         public ProcessorDownload()
         {
@@ -236,10 +248,10 @@ namespace ObnoRa.Source
 
         internal void Reset()
         {
-            _listLocker.EnterReadLock();
+            _listLocker.EnterWriteLock();
             _filesWorklist.Clear();
             _filesDownload.Clear();
-            _listLocker.ExitReadLock();
+            _listLocker.ExitWriteLock();
         }
 
         /// <summary>
@@ -460,7 +472,7 @@ namespace ObnoRa.Source
         {
             // The layout is <work>\<client>\<encounter>\. Documents add creation ticks, sign
             // status and status ticks to the name, so a re-signed document gets a new file.
-            var path = _workPath + "\\" + fileSpec.ClientId + "\\" + fileSpec.FileEncounterId;
+            var path = Path.Combine(_workPath, fileSpec.ClientId.ToString(), fileSpec.FileEncounterId.ToString());
             // Download threads create directories concurrently, and this lock makes the
             // exists-then-create check atomic.
             lock (_createDirLock)
@@ -478,11 +490,11 @@ namespace ObnoRa.Source
                 }
             }
 
-            return path + "\\" + fileSpec.Id + (fileSpec.IsDocument ?
+            return Path.Combine(path, fileSpec.Id + (fileSpec.IsDocument ?
                        "_" + fileSpec.CreateDate.Ticks.ToString("X2") + "_"
                        + (int) fileSpec.SignStatus + (fileSpec.StatusTime.HasValue ?
                            "_" + fileSpec.StatusTime.Value.Ticks.ToString("X2") : "")
-                       : "") + "." + fileSpec.FileExt;
+                       : "") + "." + fileSpec.FileExt);
         }
 
         private bool IsFileCompressedExt(string fileName)
@@ -849,7 +861,7 @@ namespace ObnoRa.Source
         }
 
         /// <summary>
-        /// ProcessFile checks the decrypted download. If it does not match a known signature it
+        /// ProcessFile checks the decrypted download. If it matches a known archive signature it
         /// tries to decompress it into dstName + ".unpack", still encrypted. The result, unpacked
         /// or raw, is then moved to dstName, replacing any existing file.
         /// </summary>
@@ -862,7 +874,7 @@ namespace ObnoRa.Source
                 using (var encryptInput =
                     new CryptStream(stream, CryptoStreamMode.Read, false))
                 {
-                    if (FileChecker.CheckSignature(encryptInput) != OperationResult.Success)
+                    if (FileChecker.CheckSignature(encryptInput) != ArchiveFormat.NotSupported)
                     {
                         var unpacker = new Zipper();
                         var unpackName = dstName + ".unpack";

@@ -189,7 +189,7 @@ namespace ObnoRa.Source
                                 }
 
                                 long fileId = ProviderManager.DataAccess.UploadFile(user.AccessParam,
-                                    new UploadFileTask { TaskId = task.TaskId, ProcedureIds = task.ProcedureIds, FileType = task.FileType },
+                                    new UploadFileTask { TaskId = task.TaskId, ProcedureIds = task.ProcedureIds, FileType = (FileType)task.FileType },
                                     stream, fileName);
                                 Logger.LogInfo("Upload is finished: id=" + fileId);
 
@@ -239,13 +239,13 @@ namespace ObnoRa.Source
                                 new FinishTaskRequest
                                 {
                                     TaskId = task.TaskId, ProcedureIds = task.ProcedureIds, EncounterId = task.EncounterId,
-                                    ProcedureStatus = task.ProcedureStatus, Note = task.Note,
+                                    ProcedureStatus = (ProcedureStatus)task.ProcedureStatus, Note = task.Note,
                                     SignedDocumentIds = task.SignedDocumentIds,
                                     Report = task.Document != null ? new FinishTaskReport
                                     {
                                         DocumentId = task.Document.DocumentId, FormId = task.Document.FormId,
                                         TextData = task.Document.TextData, DrawData = task.Document.DrawData,
-                                        IsAddendum = task.Document.IsAddendum, Status = task.Document.Status
+                                        IsAddendum = task.Document.IsAddendum, Status = (DocumentStatus)task.Document.Status
                                     } : null,
                                     Review = task.Review != null ? new QualityReview
                                     {
