@@ -103,14 +103,6 @@ namespace DCMTK.NET
         EWM_updateMeta = 3
     }
 
-    public enum E_FileReadMode
-    {
-        ERM_autoDetect = 0,
-        ERM_dataset = 1,
-        ERM_fileOnly = 2,
-        ERM_metaOnly = 3
-    }
-
     public enum EI_Status
     {
         EIS_Normal = 0,
@@ -134,10 +126,6 @@ namespace DCMTK.NET
     /// <summary>Flags of the DicomImage constructor (the toolkit's CIF_* constants).</summary>
     public static class _const
     {
-        public const uint CIF_AcrNemaCompatibility = 0x0000001;
-        public const uint CIF_WrongPaletteAttributeTags = 0x0000002;
-        public const uint CIF_MayDetachPixelData = 0x0000004;
-        public const uint CIF_UsePresentationState = 0x0000008;
         public const uint CIF_UsePartialAccessToPixelData = 0x0000080;
     }
 
@@ -171,6 +159,5 @@ namespace DCMTK.NET
     public static class Utility
     {
         public static void DecodersRegister() { }
-        public static void DecodersCleanup() { }
     }
 }

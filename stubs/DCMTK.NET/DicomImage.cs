@@ -43,33 +43,11 @@ namespace DCMTK.NET
             _frameCount = fcount == 0 || fcount > left ? left : fcount;
         }
 
-        public DicomImage(string fileName, uint flags = 0, uint fstart = 0, uint fcount = 0)
-        {
-            var file = new DcmFileFormat();
-            if (file.loadFile(fileName).bad())
-            {
-                _source = PixelSource.Create(null, E_TransferSyntax.EXS_Unknown);
-                _status = EI_Status.EIS_InvalidDocument;
-                return;
-            }
-            var image = new DicomImage(file, E_TransferSyntax.EXS_Unknown, flags, fstart, fcount);
-            _source = image._source;
-            _status = image._status;
-            _firstFrame = image._firstFrame;
-            _frameCount = image._frameCount;
-        }
-
         public EI_Status getStatus() { return _status; }
 
         public uint getWidth() { return _status == EI_Status.EIS_Normal ? (uint)_source.Columns : 0u; }
 
         public uint getHeight() { return _status == EI_Status.EIS_Normal ? (uint)_source.Rows : 0u; }
-
-        public uint getFrameCount() { return _frameCount; }
-
-        public uint getFirstFrame() { return _firstFrame; }
-
-        public uint getNumberOfFrames() { return _status == EI_Status.EIS_Normal ? (uint)_source.Frames : 0u; }
 
         public int isMonochrome() { return _status == EI_Status.EIS_Normal && _source.IsMonochrome ? 1 : 0; }
 
@@ -172,13 +150,6 @@ namespace DCMTK.NET
             return 1;
         }
 
-        public int setNoVoiTransformation()
-        {
-            _validWindow = false;
-            _voiLut = null;
-            return IsMono ? 1 : 0;
-        }
-
         public uint getWindowCount()
         {
             if (!IsMono || _source.Dataset == null)
@@ -278,7 +249,7 @@ namespace DCMTK.NET
         }
 
         /// <summary>Size in bytes of a DIB of this image: rows padded to 4 bytes when padding is set.</summary>
-        public uint getDIBSize(int bits, int padding = 1)
+        private uint getDIBSize(int bits, int padding = 1)
         {
             int bytesPerPixel = bits == 8 ? 1 : bits == 32 ? 4 : 3;
             int row = _source.Columns * bytesPerPixel;

@@ -21,10 +21,6 @@ namespace DCMTK.NET
         /// <summary>The object that holds this one (an item for an element, a sequence for an item).</summary>
         internal DcmObject Parent { get; set; }
 
-        public DcmTag getTag() { return Tag; }
-        public ushort getGTag() { return Tag.Group; }
-        public ushort getETag() { return Tag.Element; }
-
         /// <summary>A deep copy.</summary>
         public abstract DcmObject clone();
 
@@ -64,8 +60,6 @@ namespace DCMTK.NET
         }
 
         internal string VR { get { return Tag.VR; } }
-
-        public string getVR() { return Tag.VR; }
 
         public override DcmObject clone()
         {
@@ -314,24 +308,6 @@ namespace DCMTK.NET
             return OFCondition.EC_IllegalCall;
         }
 
-        public OFCondition getOFStringArray(ref string value, bool normalize = true)
-        {
-            string text;
-            if (!TryGetString(out text))
-                return OFCondition.EC_IllegalCall;
-            value = normalize ? text.Trim(' ') : text;
-            return OFCondition.EC_Normal;
-        }
-
-        public OFCondition getString(ref string value)
-        {
-            string text;
-            if (!TryGetString(out text))
-                return OFCondition.EC_IllegalCall;
-            value = text;
-            return OFCondition.EC_Normal;
-        }
-
         public OFCondition getFloat32(ref float value, uint pos = 0)
         {
             double d;
@@ -350,7 +326,7 @@ namespace DCMTK.NET
             return OFCondition.EC_Normal;
         }
 
-        public OFCondition getUint16(ref ushort value, uint pos = 0)
+        internal OFCondition getUint16(ref ushort value, uint pos = 0)
         {
             double d;
             if (!TryGetNumber(pos, out d) || d < 0 || d > ushort.MaxValue)
@@ -368,7 +344,7 @@ namespace DCMTK.NET
             return OFCondition.EC_Normal;
         }
 
-        public OFCondition getSint32(ref int value, uint pos = 0)
+        internal OFCondition getSint32(ref int value, uint pos = 0)
         {
             double d;
             if (!TryGetNumber(pos, out d) || d < int.MinValue || d > uint.MaxValue)
@@ -535,14 +511,5 @@ namespace DCMTK.NET
             return item;
         }
 
-        public DcmItem remove(DcmItem item)
-        {
-            return Items.Remove(item) ? item : null;
-        }
-
-        public void clear()
-        {
-            Items.Clear();
-        }
     }
 }

@@ -14,12 +14,6 @@ namespace DCMTK.NET
 
         public DcmFileFormat() : base(new DcmTag(0xFFFFFFFFu, "na")) { }
 
-        public DcmFileFormat(DcmDataset dataset) : this()
-        {
-            if (dataset != null)
-                _dataset = (DcmDataset)dataset.clone();
-        }
-
         public override DcmObject clone()
         {
             var copy = new DcmFileFormat();
@@ -52,8 +46,7 @@ namespace DCMTK.NET
         }
 
         public OFCondition loadFile(string fileName, E_TransferSyntax readXfer = E_TransferSyntax.EXS_Unknown,
-            E_GrpLenEncoding groupLength = E_GrpLenEncoding.EGL_noChange, uint maxReadLength = 4096,
-            E_FileReadMode readMode = E_FileReadMode.ERM_autoDetect)
+            E_GrpLenEncoding groupLength = E_GrpLenEncoding.EGL_noChange, uint maxReadLength = 4096)
         {
             byte[] bytes;
             try
@@ -64,33 +57,7 @@ namespace DCMTK.NET
             {
                 return OFCondition.Error(18, e.Message);
             }
-            if (readMode == E_FileReadMode.ERM_dataset)
-            {
-                _metaInfo.Elements.Clear();
-                _dataset.Elements.Clear();
-                return DcmParser.ReadDataset(new ByteSource(bytes), 0, _dataset, readXfer, false);
-            }
             return DcmParser.ReadFile(new ByteSource(bytes), _metaInfo, _dataset, readXfer, false);
-        }
-
-        public OFCondition saveFile(string fileName, E_TransferSyntax writeXfer = E_TransferSyntax.EXS_Unknown,
-            E_EncodingType encodingType = E_EncodingType.EET_ExplicitLength, E_GrpLenEncoding groupLength = E_GrpLenEncoding.EGL_recalcGL,
-            E_PaddingEncoding padEncoding = E_PaddingEncoding.EPD_noChange, uint padLength = 0, uint subPadLength = 0,
-            E_FileWriteMode writeMode = E_FileWriteMode.EWM_fileformat)
-        {
-            byte[] bytes;
-            var result = Encode(writeXfer, encodingType, groupLength, writeMode, out bytes);
-            if (result.bad())
-                return result;
-            try
-            {
-                File.WriteAllBytes(fileName, bytes);
-            }
-            catch (Exception e)
-            {
-                return OFCondition.Error(19, e.Message);
-            }
-            return OFCondition.EC_Normal;
         }
 
         /// <summary>Makes the meta header complete for writing in xfer: version, SOP class and instance

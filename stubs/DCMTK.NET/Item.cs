@@ -22,14 +22,7 @@ namespace DCMTK.NET
 
         internal virtual DcmItem CreateEmpty() { return new DcmItem(); }
 
-        public uint card() { return (uint)Elements.Count; }
-
         public bool isEmpty(bool normalize = true) { return Elements.Count == 0; }
-
-        public DcmElement getElement(uint num)
-        {
-            return num < Elements.Count ? Elements.Values[(int)num] : null;
-        }
 
         /// <summary>Inserts an element in tag order. An element with the same tag is replaced only when
         /// replaceOld is set; otherwise the insert fails with "Doubled tag".</summary>
@@ -49,21 +42,6 @@ namespace DCMTK.NET
             if (elem.Charset == null || (VRs.IsText(elem.VR) && elem.Value == null))
                 elem.Charset = GetCharset();
             return OFCondition.EC_Normal;
-        }
-
-        public DcmElement remove(DcmTagKey key)
-        {
-            DcmElement e;
-            if (!Elements.TryGetValue(key.ValueI, out e))
-                return null;
-            Elements.Remove(key.ValueI);
-            e.Parent = null;
-            return e;
-        }
-
-        public OFCondition findAndDeleteElement(DcmTagKey key, bool allOccurrences = false, bool searchIntoSub = false)
-        {
-            return remove(key) != null ? OFCondition.EC_Normal : OFCondition.EC_TagNotFound;
         }
 
         /// <summary>The element with this tag, here or (searchIntoSub) in the items of nested sequences, depth first.</summary>
@@ -90,7 +68,7 @@ namespace DCMTK.NET
             return null;
         }
 
-        public bool tagExists(DcmTagKey key, bool searchIntoSub = false)
+        internal bool tagExists(DcmTagKey key, bool searchIntoSub = false)
         {
             return Find(key.ValueI, searchIntoSub) != null;
         }
@@ -133,42 +111,12 @@ namespace DCMTK.NET
             return OFCondition.EC_Normal;
         }
 
-        public OFCondition findAndGetOFString(DcmTagKey key, ref string value, uint pos = 0, bool searchIntoSub = false)
-        {
-            var e = Find(key.ValueI, searchIntoSub);
-            if (e == null)
-            {
-                value = string.Empty;
-                return OFCondition.EC_TagNotFound;
-            }
-            return e.getOFString(ref value, pos, true);
-        }
-
-        public OFCondition findAndGetOFStringArray(DcmTagKey key, ref string value, bool searchIntoSub = false)
-        {
-            var e = Find(key.ValueI, searchIntoSub);
-            if (e == null)
-            {
-                value = string.Empty;
-                return OFCondition.EC_TagNotFound;
-            }
-            return e.getOFStringArray(ref value, true);
-        }
-
         public OFCondition findAndGetFloat64(DcmTagKey key, ref double value, uint pos = 0, bool searchIntoSub = false)
         {
             var e = Find(key.ValueI, searchIntoSub);
             if (e == null)
                 return OFCondition.EC_TagNotFound;
             return e.getFloat64(ref value, pos);
-        }
-
-        public OFCondition findAndGetFloat32(DcmTagKey key, ref float value, uint pos = 0, bool searchIntoSub = false)
-        {
-            var e = Find(key.ValueI, searchIntoSub);
-            if (e == null)
-                return OFCondition.EC_TagNotFound;
-            return e.getFloat32(ref value, pos);
         }
 
         public OFCondition findAndGetUint16(DcmTagKey key, ref ushort value, uint pos = 0, bool searchIntoSub = false)

@@ -28,8 +28,6 @@ namespace DCMTK.NET
         /// <summary>Marks the buffer as all of the input.</summary>
         public void setEos() { _eos = true; }
 
-        public bool eos() { return _eos; }
-
         internal override ByteSource GetBytes()
         {
             return new ByteSource(_buffer, _buffer == IntPtr.Zero ? 0 : _length);
@@ -42,9 +40,7 @@ namespace DCMTK.NET
         /// <summary>Appends bytes; false when they don't fit.</summary>
         internal abstract bool Write(byte[] data, int offset, int count);
 
-        public abstract uint tell();
-
-        public virtual void flush() { }
+        internal abstract uint tell();
 
         public virtual void Dispose() { }
     }
@@ -71,14 +67,8 @@ namespace DCMTK.NET
             return true;
         }
 
-        public override uint tell() { return (uint)_written; }
+        internal override uint tell() { return (uint)_written; }
 
-        /// <summary>The bytes written so far.</summary>
-        public void flushBuffer(ref IntPtr buffer, ref uint length)
-        {
-            buffer = _buffer;
-            length = (uint)_written;
-        }
     }
 
     /// <summary>Bytes in memory, read with bounds checks: unmanaged memory or a pinned array.</summary>

@@ -23,9 +23,6 @@ namespace DCMTK.NET
         public ushort Element { get; private set; }
         public uint ValueI { get { return ((uint)Group << 16) | Element; } }
 
-        public ushort getGroup() { return Group; }
-        public ushort getElement() { return Element; }
-
         public bool Equals(DcmTagKey other) { return other != null && other.ValueI == ValueI; }
         public override bool Equals(object obj) { return Equals(obj as DcmTagKey); }
         public override int GetHashCode() { return (int)ValueI; }
@@ -41,21 +38,10 @@ namespace DCMTK.NET
     {
         public DcmTag(uint tag) : base(tag) { VR = DCMTK.Tags.GetVR(tag); }
 
-        public DcmTag(ushort group, ushort element) : base(group, element) { VR = DCMTK.Tags.GetVR(ValueI); }
-
-        public DcmTag(DcmTagKey key) : base(key.ValueI) { VR = DCMTK.Tags.GetVR(ValueI); }
-
         internal DcmTag(uint tag, string vr) : base(tag) { VR = vr; }
 
         public string VR { get; private set; }
 
-        public string getVRName() { return VR; }
-
-        public string getTagName()
-        {
-            var info = DCMTK.Tags.Find(ValueI);
-            return info != null ? info.Name : "Unknown Tag & Data";
-        }
     }
 
     /// <summary>What each VR is: text, binary numbers, bytes or a sequence.</summary>
