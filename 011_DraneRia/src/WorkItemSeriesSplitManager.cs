@@ -30,12 +30,13 @@ namespace DraneRia
         }
 
         /// <summary>
-        /// Compares only the split layout, using the operator defined for Dimension.
+        /// Compares only the split layout: the columns and rows of the two Dimensions.
         /// </summary>
         public static bool SeriesSplitEquals(WorkItemSeriesSplit split1, WorkItemSeriesSplit split2)
         {
 
-            return split1.Dimension == split2.Dimension;
+            return split1.Dimension == split2.Dimension || split1.Dimension != null && split2.Dimension != null
+                && split1.Dimension.Columns == split2.Dimension.Columns && split1.Dimension.Rows == split2.Dimension.Rows;
         }
     }
 

@@ -545,15 +545,15 @@ namespace DraneRia.ViewModels
                     {
                         Storages = new List<DicomStorage>();
                     }
-                }
-                int f = Storages.FindIndex(t => t.AnnotationData.SopInstanceUid == stg.AnnotationData.SopInstanceUid);
-                if (f>=0)
-                {
-                    Storages[f] = stg;
-                }
-                else
-                {
-                    Storages.Add(stg);
+                    int f = Storages.FindIndex(t => t.AnnotationData.SopInstanceUid == stg.AnnotationData.SopInstanceUid);
+                    if (f>=0)
+                    {
+                        Storages[f] = stg;
+                    }
+                    else
+                    {
+                        Storages.Add(stg);
+                    }
                 }
             }
             catch (Exception e)
