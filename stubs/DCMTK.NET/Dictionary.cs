@@ -127,7 +127,7 @@ namespace DCMTK
         public static readonly TagInfo ImagePatientPosition;
 
         /// <summary>The entry of a tag, or null when the dictionary lacks it.</summary>
-        public static TagInfo Find(uint tag)
+        internal static TagInfo Find(uint tag)
         {
             TagInfo info;
             return _byTag.TryGetValue(tag, out info) ? info : null;
@@ -135,7 +135,7 @@ namespace DCMTK
 
         /// <summary>The VR of a tag as the dictionary gives it: group lengths UL, private creators LO,
         /// overlay data OW, unknown tags UN.</summary>
-        public static string GetVR(uint tag)
+        internal static string GetVR(uint tag)
         {
             TagInfo info = Find(tag);
             if (info != null)

@@ -52,7 +52,7 @@ namespace DCMTK.NET
         internal List<byte[]> Fragments;
         internal Encoding Charset;
 
-        public DcmElement(DcmTag tag) : this(tag, tag.VR) { }
+        internal DcmElement(DcmTag tag) : this(tag, tag.VR) { }
 
         internal DcmElement(DcmTag tag, string vr) : base(new DcmTag(tag.ValueI, vr))
         {
