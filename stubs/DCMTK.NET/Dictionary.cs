@@ -40,7 +40,7 @@ namespace DCMTK
             "00080064 CS ConversionType;00080070 LO Manufacturer;00080080 LO InstitutionName;00080090 PN ReferringPhysicianName;" +
             "00080100 SH CodeValue;00080102 SH CodingSchemeDesignator;00080103 SH CodingSchemeVersion;00080104 LO CodeMeaning;" +
             "00080105 CS MappingResource;0008010C UI CodingSchemeUID;00080110 SQ CodingSchemeIdentificationSequence;00080112 LO CodingSchemeRegistry;" +
-            "00080114 ST CodingSchemeExternalID;00080115 ST CodingSchemeName;00081010 SH StationName;00081030 LO StudyDescription;" +
+            "00080114 ST CodingSchemeExternalID;00080115 ST CodingSchemeName;00080116 ST CodingSchemeResponsibleOrganization;00081010 SH StationName;00081030 LO StudyDescription;" +
             "0008103E LO SeriesDescription;00081050 PN PerformingPhysicianName;00081060 PN NameOfPhysiciansReadingStudy;00081090 LO ManufacturerModelName;" +
             "00081111 SQ ReferencedPerformedProcedureStepSequence;00081115 SQ ReferencedSeriesSequence;00081140 SQ ReferencedImageSequence;" +
             "00081150 UI ReferencedSOPClassUID;00081155 UI ReferencedSOPInstanceUID;00081160 IS ReferencedFrameNumber;00081199 SQ ReferencedSOPSequence;" +
