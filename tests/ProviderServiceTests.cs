@@ -72,16 +72,21 @@ namespace DraneRia.Tests
                         add.SetAttributeValue("value", value);
                 config.Descendants("service").Elements("endpoint").Single().SetAttributeValue("address", address.ToString());
                 config.Save(configPath);
-                using (var probe = new TcpClient())
+                // Another run's provider may still hold the viewer's port: wait for it to go.
+                for (var i = 0; ; i++)
                 {
                     try
                     {
-                        probe.Connect(IPAddress.Loopback, address.Port);
-                        throw new InvalidOperationException("Port " + address.Port + " of the viewer's app.config is taken");
+                        using (var probe = new TcpClient())
+                            probe.Connect(IPAddress.Loopback, address.Port);
                     }
                     catch (SocketException)
                     {
+                        break;
                     }
+                    if (i == 600)
+                        throw new InvalidOperationException("Port " + address.Port + " of the viewer's app.config is taken");
+                    Thread.Sleep(200);
                 }
                 Start("mono-service", "--debug -l:\"" + Path.Combine(Root, "obnora.lock") + "\" ObnoRa.exe", ProviderDir);
                 WaitPort(address.Port);

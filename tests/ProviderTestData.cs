@@ -7,16 +7,16 @@ namespace DraneRia.Tests
 {
     /// <summary>
     /// The cloud stand-in's data for the provider tests: user rad1 (client 7, staff 11, team 1), a
-    /// worklist of encounters 201-203, 204 the history of 203, 205 an older case of 201's patient;
-    /// encounter 203 holds a DICOM image with a black border, a report PDF, a zipped text file and
-    /// a file the cloud fails to send.
+    /// worklist of encounters 201-203, 204 the history of 203, 205 a later case of 201's patient;
+    /// encounter 206 (not on the worklist) holds a DICOM image with a black border, a report PDF, a
+    /// zipped text file and a file the cloud fails to send; 207, its patient's earlier case, a report.
     /// </summary>
     public static class ProviderTestData
     {
         public const int DicomWidth = 200, DicomHeight = 160, Border = 20;
         public static readonly byte[] Dicom = MakeDicom();
-        public static readonly byte[] Pdf = Encoding.ASCII.GetBytes("%PDF-1.4\n% report of encounter 203\n%%EOF\n");
-        public static readonly byte[] Text = Encoding.ASCII.GetBytes("Text of the zipped file of encounter 203.\n");
+        public static readonly byte[] Pdf = Encoding.ASCII.GetBytes("%PDF-1.4\n% report of encounter 206\n%%EOF\n");
+        public static readonly byte[] Text = Encoding.ASCII.GetBytes("Text of the zipped file of encounter 206.\n");
         public static readonly byte[] Zip = MakeZip("note.txt", Text);
 
         public static string Json()
@@ -28,25 +28,28 @@ namespace DraneRia.Tests
   ""Data"": {
     ""Staffs"": [ { ""Id"": 11, ""FirstName"": ""Anna"", ""LastName"": ""Berg"" }, { ""Id"": 12, ""FirstName"": ""Carl"", ""LastName"": ""Dahl"" } ],
     ""Patients"": [ { ""Id"": 1, ""FirstName"": ""John"", ""LastName"": ""Smith"" }, { ""Id"": 2, ""FirstName"": ""Mary"", ""LastName"": ""Jones"" },
-                    { ""Id"": 3, ""FirstName"": ""Paul"", ""LastName"": ""Brown"" } ],
+                    { ""Id"": 3, ""FirstName"": ""Paul"", ""LastName"": ""Brown"" }, { ""Id"": 4, ""FirstName"": ""Ann"", ""LastName"": ""Lee"" } ],
     ""Encounters"": [
       { ""Id"": 201, ""Date"": ""2026-12-01T08:00:00"", ""PatientId"": 1 }, { ""Id"": 202, ""Date"": ""2026-12-01T09:00:00"", ""PatientId"": 2 },
       { ""Id"": 203, ""Date"": ""2026-12-02T10:00:00"", ""PatientId"": 3 }, { ""Id"": 204, ""Date"": ""2025-06-01T10:00:00"", ""PatientId"": 3 },
-      { ""Id"": 205, ""Date"": ""2026-12-05T10:00:00"", ""PatientId"": 1 } ],
+      { ""Id"": 205, ""Date"": ""2026-12-05T10:00:00"", ""PatientId"": 1 }, { ""Id"": 206, ""Date"": ""2026-12-03T10:00:00"", ""PatientId"": 4 },
+      { ""Id"": 207, ""Date"": ""2026-01-03T10:00:00"", ""PatientId"": 4 } ],
     ""Procedures"": [
       { ""Id"": 2001, ""EncounterId"": 201, ""ModalityId"": 1, ""Title"": ""CT Head"", ""AssignedDoctorId"": 11, ""Status"": 400 },
       { ""Id"": 2002, ""EncounterId"": 202, ""ModalityId"": 2, ""Title"": ""MR Spine"", ""AssignedDoctorId"": 11, ""Status"": 400 },
       { ""Id"": 2003, ""EncounterId"": 203, ""ModalityId"": 1, ""Title"": ""CT Chest"", ""AssignedTeamId"": 1, ""Status"": 400 },
       { ""Id"": 2004, ""EncounterId"": 204, ""ModalityId"": 1, ""Title"": ""CT Chest"", ""AssignedDoctorId"": 12, ""Status"": 700 },
-      { ""Id"": 2005, ""EncounterId"": 205, ""ModalityId"": 3, ""Title"": ""US Abdomen"", ""AssignedDoctorId"": 12, ""Status"": 700 } ]
+      { ""Id"": 2005, ""EncounterId"": 205, ""ModalityId"": 3, ""Title"": ""US Abdomen"", ""AssignedDoctorId"": 12, ""Status"": 700 },
+      { ""Id"": 2006, ""EncounterId"": 206, ""ModalityId"": 1, ""Title"": ""CT Head"", ""AssignedDoctorId"": 12, ""Status"": 700 },
+      { ""Id"": 2007, ""EncounterId"": 207, ""ModalityId"": 1, ""Title"": ""CT Head"", ""AssignedDoctorId"": 12, ""Status"": 700 } ]
   },
   ""Files"": [
-    { ""Id"": 1, ""ClientId"": 7, ""EncounterId"": 203, ""FileType"": 83, ""FileExt"": ""dcm"", ""CreateDate"": ""2026-12-02T10:05:00"", ""Content"": """ + Convert.ToBase64String(Dicom) + @""" },
-    { ""Id"": 3, ""ClientId"": 7, ""EncounterId"": 203, ""FileType"": 82, ""FileExt"": ""txt.zip"", ""CreateDate"": ""2026-12-02T10:06:00"", ""Content"": """ + Convert.ToBase64String(Zip) + @""" },
-    { ""Id"": 4, ""ClientId"": 7, ""EncounterId"": 203, ""FileType"": 82, ""FileExt"": ""txt"", ""CreateDate"": ""2026-12-02T10:07:00"", ""Content"": ""AAAA"", ""Broken"": true } ],
+    { ""Id"": 1, ""ClientId"": 7, ""EncounterId"": 206, ""FileType"": 83, ""FileExt"": ""dcm"", ""CreateDate"": ""2026-12-02T10:05:00"", ""Content"": """ + Convert.ToBase64String(Dicom) + @""" },
+    { ""Id"": 3, ""ClientId"": 7, ""EncounterId"": 206, ""FileType"": 82, ""FileExt"": ""txt.zip"", ""CreateDate"": ""2026-12-02T10:06:00"", ""Content"": """ + Convert.ToBase64String(Zip) + @""" },
+    { ""Id"": 4, ""ClientId"": 7, ""EncounterId"": 206, ""FileType"": 82, ""FileExt"": ""txt"", ""CreateDate"": ""2026-12-02T10:07:00"", ""Content"": ""AAAA"", ""Broken"": true } ],
   ""Documents"": [
-    { ""Id"": 2, ""EncounterId"": 203, ""FileType"": 70, ""CreateDate"": ""2026-12-02T11:00:00"", ""SignStatus"": 3, ""RadiologistId"": 11, ""Content"": """ + Convert.ToBase64String(Pdf) + @""" },
-    { ""Id"": 5, ""EncounterId"": 204, ""FileType"": 70, ""CreateDate"": ""2025-06-01T11:00:00"", ""SignStatus"": 3, ""RadiologistId"": 12, ""Content"": """ + Convert.ToBase64String(Pdf) + @""" } ]
+    { ""Id"": 2, ""EncounterId"": 206, ""FileType"": 70, ""CreateDate"": ""2026-12-02T11:00:00"", ""SignStatus"": 3, ""RadiologistId"": 11, ""Content"": """ + Convert.ToBase64String(Pdf) + @""" },
+    { ""Id"": 5, ""EncounterId"": 207, ""FileType"": 70, ""CreateDate"": ""2025-06-01T11:00:00"", ""SignStatus"": 3, ""RadiologistId"": 12, ""Content"": """ + Convert.ToBase64String(Pdf) + @""" } ]
 }";
         }
 

@@ -148,6 +148,8 @@ namespace ObnoRa.Source
             }
 
 
+            // The same pass over the end positions.
+            i = start + 1;
             pikStart = start;
             for (; i <= end; ++i)
             {
@@ -166,7 +168,7 @@ namespace ObnoRa.Source
                         pikStart = -1;
                     }
                 }
-                else if (pikStart >= 0 && (i - pikStart) < pikThreshold)
+                else if (pikStart >= 0 && (i - pikStart) > pikThreshold)
                 {
                     pikStart = -1;
                 }
