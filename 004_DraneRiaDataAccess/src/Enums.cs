@@ -180,7 +180,13 @@ namespace DraneRia.DataAccess
     Empty = 1 << 0,
     NotComplete = 1 << 1,
     FieldBrackets = 1 << 2,
-    Cancel = 1 << 3
+    Cancel = 1 << 3,
+    // What the viewer asks of the report page (TypingReport.GetDocumentData): the typed text, its
+    // signature, and authentication when the study is finalized.
+    None = 0,
+    Typing = 1 << 4,
+    Signed = 1 << 5,
+    Authenticated = 1 << 6
   }
 
 
