@@ -96,7 +96,7 @@ namespace DraneRia.Forms
         }
 
         public static MessageBoxResult Show(Window owner, string messageBoxText, string caption,
-            MessageBoxButton button, MessageBoxImage icon, QueryAgainData againData = null)
+            MessageBoxButton button = MessageBoxButton.OK, MessageBoxImage icon = MessageBoxImage.None, QueryAgainData againData = null)
         {
             if (againData != null)
             {

@@ -7,6 +7,7 @@ using System.Windows.Shapes;
 using Zalvovel.Theme.Controls;
 using DraneRia.DataAccess;
 using DraneRia.Layout;
+using FinishState = DraneRia.Layout.FinishState;
 using DraneRia.Utils;
 using DraneRia.ViewModels;
 

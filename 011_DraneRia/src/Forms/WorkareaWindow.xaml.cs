@@ -15,6 +15,7 @@ using DraneRia.DataAccess;
 using DraneRia.PluginInterface;
 using DraneRia.Images;
 using DraneRia.Layout;
+using FinishState = DraneRia.Layout.FinishState;
 using DraneRia.ViewModels;
 
 namespace DraneRia.Forms
@@ -193,7 +194,7 @@ namespace DraneRia.Forms
 						series.UpdateTitle();
 						// This assumes a tile is selected. A null SelectedItem throws here, and
 						// the catch only logs it.
-						AppManager.Instance.SelectedItem.TileControl.LoadSeries(series);
+						AppManager.Instance.SelectedItem.TileControl.LoadSeries(series, 0, true);
 						AppManager.Instance.InitSelectedItem(AppManager.Instance.SelectedItem, false);
 					}
 					catch (Exception ex)
@@ -475,7 +476,7 @@ namespace DraneRia.Forms
 		private void ProtocolClick(object sender, RoutedEventArgs e)
 		{
 			ProtocolContextMenu.IsOpen = false;
-			AppManager.Instance.ToolManager.HangingProtocolTool.ApplyProtocol((sender as FrameworkElement).DataContext as HangingProtocol);
+			AppManager.Instance.ToolManager.HangingProtocolTool.ApplyProtocol((sender as FrameworkElement).DataContext as HangingProtocol, null);
 		}
 		#endregion
 

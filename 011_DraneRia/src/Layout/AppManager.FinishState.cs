@@ -7,6 +7,12 @@ namespace DraneRia.Layout
     {
         Rejected = 0,
         Dictated = 1,
-        Finalized = 2
+        Finalized = 2,
+        // Names the viewer reads: signing completes (finalizes) the study; a rejection closes it
+        // unsaved.
+        Complete = Finalized,
+        Signed = Finalized,
+        Closed = Rejected,
+        Unsaved = Rejected
     }
 }

@@ -222,6 +222,12 @@ namespace DraneRia.Layout {
 
             WorkareaConfigManager.LoadConfig();
             SplitPreferencesConfigurator.Load();
+            // The user's overlay, tool, protocol, preset and grouping files, before any tile draws.
+            OverlayConfig.Load();
+            ToolManager.LoadToolSettings();
+            ToolManager.HangingProtocolTool.LoadHangingProtocols();
+            ToolManager.HangingProtocolTool.LoadToolPresets();
+            ToolManager.ImageGroupingTool.LoadRules();
 
             // One WorkareaWindow is created per usable screen. The indexes match Workspaces
             // positions, which ShowWorkList relies on when it reads the saved "WorklistArea"
@@ -261,7 +267,7 @@ namespace DraneRia.Layout {
         /// Set Topmost for some windows
         /// </summary>
         /// <param name="isDialog">Calling from active dialog window</param>
-        public void SetToolWindows(bool top, bool isDialog) {
+        public void SetToolWindows(bool top, bool isDialog = true) {
             // While a dialog is open, a non-dialog request to raise the tool windows is ignored,
             // so they don't cover the modal window.
             if (_hasDialog > 0 && top && !isDialog) {
@@ -1125,7 +1131,7 @@ namespace DraneRia.Layout {
             }
 
             _logger.Info("Encounter " + current.EncounterId + " (" + current.PatientName + ") trying switch to state " + state + ".");
-            DocumentStatus status = state == FinishState.Complete ? DocumentStatus.Signed : DocumentStatus.Dictated;
+            DocumentStatus status = state == FinishState.Complete ? DocumentStatus.Signed : DocumentStatus.Draft;
             int[] procIds = procedures.Select(t => t.Data.Id).ToArray();
             string mp3File = audioTime > 0 ? AudioViewModel.GetMp3File() : null;
             // Next is taken before FinishProcedures, while the current item is still in the lists.
@@ -1298,7 +1304,7 @@ namespace DraneRia.Layout {
             // Neighbours are searched only for a left/right align, with no maximized control, and
             // only when the screen grid is fully populated (Cols*Rows == Items.Count). Otherwise
             // the row arithmetic below would not match the on-screen layout.
-            if (align != TileImageAlign.Center && screen.MaximizedControl == null && screen.Cols * screen.Rows == screen.Items.Count) {
+            if (align != TileImageAlign.None && screen.MaximizedControl == null && screen.Cols * screen.Rows == screen.Items.Count) {
                 int moveIndex = align == TileImageAlign.Left ? -1 : 1;
                 for (int i = 0; i < screen.Items.Count; i++) {
                     TileControl set = screen.Items[i];

@@ -70,15 +70,15 @@ namespace DraneRia.Layout
         {
             // && binds tighter than ||, so the panel shows for any non-addendum document, or for a
             // non-historical annotation series whatever its status.
-            Visible = series.IsHistorical == false && series.SeriesType == ImageSeriesType.AnnotationSeries || (series.DocumentStatus != DocumentStatus.Addendum);
+            Visible = series.IsHistorical == false && series.SeriesType == ImageSeriesType.DicomPresentation || (series.AddendumRequest == null);
             // Editing needs an unlocked document, except annotation series, which stay editable
             // while locked.
-            IsEnableEdit = _visible && series.IsDocument && (series.IsLocked == false || series.SeriesType == ImageSeriesType.AnnotationSeries);
+            IsEnableEdit = _visible && series.IsDocument && (series.IsLocked == false || series.SeriesType == ImageSeriesType.DicomPresentation);
             // Only an unlocked, blank document can be signed.
-            IsEnableSign = _visible && series.IsLocked == false && (series.DocumentStatus == DocumentStatus.Blank );
+            IsEnableSign = _visible && series.IsLocked == false && (series.DocumentStatus == DocumentStatus.Draft );
             // Addenda apply only to current, non-annotation documents and only when the workarea
             // configuration shows the addendum control.
-            IsEnableAddendum = _visible && series.IsHistorical == false && series.IsDocument && series.SeriesType != ImageSeriesType.AnnotationSeries && WorkareaConfigManager.AddendumVisibility == Visibility.Visible;
+            IsEnableAddendum = _visible && series.IsHistorical == false && series.IsDocument && series.SeriesType != ImageSeriesType.DicomPresentation && WorkareaConfigManager.AddendumVisibility == Visibility.Visible;
 
             // Hidden panels show an empty description rather than the last series' status.
             Description = _visible ? series.DocumentStatusString : "";

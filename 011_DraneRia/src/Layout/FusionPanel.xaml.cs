@@ -34,8 +34,8 @@ namespace DraneRia.Layout
         {
             if (!notifyOnly)
             {
-                // A null selection is sent to the tile as FusionLut.Off.
-                _control.UpdateFusion((FusionLut)(_current != null ? (int)_current.Kind : (int)FusionLut.Off), _weight, _maxPixel);
+                // A null selection is sent to the tile as FusionLut.None.
+                _control.UpdateFusion((FusionLut)(_current != null ? (int)_current.Kind : (int)FusionLut.None), _weight, _maxPixel);
             }
             OnPropertyChanged("Current");
             OnPropertyChanged("Weight");

@@ -24,7 +24,7 @@ namespace DraneRia.Layout
 			{
 				// Dragging continues from the image's current fusion settings, or from the
 				// defaults when fusion is off.
-				if (_tileItem.Image.Fusion != FusionLut.NONE)
+				if (_tileItem.Image.Fusion != FusionLut.None)
 				{
 					_startWeight = _tileItem.Image.FusionWeight;
 					_startMax = _tileItem.Image.MaxPixelPercent;
@@ -97,7 +97,7 @@ namespace DraneRia.Layout
 			FusionLut fusion = AppManager.Instance.ToolbarViewModel.DefaultFusionLut;
 			byte weight = InitWeight;
 			short max = InitMax;
-			if (image.Fusion != FusionLut.NONE)
+			if (image.Fusion != FusionLut.None)
 			{
 				fusion = image.Fusion;
 				weight = image.FusionWeight;
@@ -136,7 +136,7 @@ namespace DraneRia.Layout
 				max = 10000;
 			}
 			FusionLut lut = this._tileItem.Image.Fusion;
-			if (lut == FusionLut.NONE)
+			if (lut == FusionLut.None)
 			{
 				lut = AppManager.Instance.ToolbarViewModel.DefaultFusionLut;
 			}

@@ -145,11 +145,11 @@ namespace DraneRia.Layout
     /// Returns NoFusionItem when fusion is off, and null if no List entry has this kind.
     /// </summary>
     [XmlIgnore]
-    public FusionItem FusionItem => _fusionLut == FusionLut.NO_FUSION_LUT ? FusionItem.NoFusionItem : 
+    public FusionItem FusionItem => _fusionLut == FusionLut.None ? FusionItem.NoFusionItem : 
       FusionItem.List.FirstOrDefault(t => t.Kind == _fusionLut);
 
     [XmlIgnore]
-    public bool FusionParamsVisible => _fusionLut != FusionLut.NO_FUSION_LUT;
+    public bool FusionParamsVisible => _fusionLut != FusionLut.None;
 
     public FusionLut FusionLut
     {
@@ -163,7 +163,7 @@ namespace DraneRia.Layout
         {
           // Turning fusion on from off resets weight to 50 and max to 0.25; switching between two
           // fusion kinds keeps the current values.
-          if (_fusionLut == FusionLut.NO_FUSION_LUT)
+          if (_fusionLut == FusionLut.None)
           {
             FusionWeight = 50;
             FusionMax = 25f;

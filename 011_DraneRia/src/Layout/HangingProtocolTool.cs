@@ -97,11 +97,11 @@ namespace DraneRia.Layout {
             }
             // Any type other than 1 to 4, including 0, is treated as a pixel series.
             var seriesType = layout.Type switch {
-                1 => ImageSeriesType.Structured,
-                2 => ImageSeriesType.Part10,
+                1 => ImageSeriesType.StructReport,
+                2 => ImageSeriesType.FinalReport,
                 3 => ImageSeriesType.Pdf,
-                4 => ImageSeriesType.Voice,
-                _ => ImageSeriesType.Pixel,
+                4 => ImageSeriesType.Document,
+                _ => ImageSeriesType.Study,
             };
             int imageNumber;
             // A missing or non-numeric image number falls back to 0, which selects the first
@@ -110,7 +110,7 @@ namespace DraneRia.Layout {
                 imageNumber = 0;
             }
             int i = 0;
-            if (seriesType == ImageSeriesType.Part10 || seriesType == ImageSeriesType.Voice || seriesType == ImageSeriesType.Structured || seriesType == ImageSeriesType.Pdf) {
+            if (seriesType == ImageSeriesType.FinalReport || seriesType == ImageSeriesType.Document || seriesType == ImageSeriesType.StructReport || seriesType == ImageSeriesType.Pdf) {
                 // An imageNumber of -1 means the last image of the last matching series of this
                 // type.
                 if (imageNumber == -1) {
@@ -124,7 +124,7 @@ namespace DraneRia.Layout {
                     // Only Part10 and Voice count images across all matching series; the other
                     // non-pixel types restart the count at each series, so imageNumber is matched
                     // within every series in turn.
-                    if (seriesType != ImageSeriesType.Part10 && seriesType != ImageSeriesType.Voice) {
+                    if (seriesType != ImageSeriesType.FinalReport && seriesType != ImageSeriesType.Document) {
                         i = 0;
                     }
                     int iTmp = i;
@@ -138,13 +138,13 @@ namespace DraneRia.Layout {
                             // carried in (iTmp). Example: imageNumber 5, first series holds 3
                             // images, second series 4: i reaches 5 on the second image of the
                             // second series, index 5 - 1 - 3 = 1.
-                            SetContent(control, s, i - 1 - (seriesType != ImageSeriesType.Part10 && seriesType != ImageSeriesType.Voice ? 0 : iTmp), layout);
+                            SetContent(control, s, i - 1 - (seriesType != ImageSeriesType.FinalReport && seriesType != ImageSeriesType.Document ? 0 : iTmp), layout);
                             return;
                         }
                     }
                 }
             }
-            else if (seriesType == ImageSeriesType.Pixel) {
+            else if (seriesType == ImageSeriesType.Study) {
                 var studyDescription = layout.StudyDescription == null ? null : layout.StudyDescription.ToUpper();
                 var seriesDescription = layout.SeriesDescription == null ? null : layout.SeriesDescription.ToUpper();
                 var Laterality = layout.Laterality == null ? null : layout.Laterality.ToUpper();
@@ -376,7 +376,7 @@ namespace DraneRia.Layout {
                 foreach (var e in _protocolEncounters) {
                     // Studies not finished or without documents are filled later by
                     // downloadChangeStatusProtocol; loaded ones are filled now.
-                    if( e.DownloadInfo.State < DownloadState.FINISHED || e.Documents == null) { 
+                    if( e.DownloadInfo.State < DownloadState.Ready || e.Documents == null) { 
                         e.ReadyAction = downloadChangeStatusProtocol;
                         queue.Add(e.DownloadInfo);
                         changed = e.Data.Id == AppManager.Instance.MainViewerModel.Current.EncounterId;
@@ -389,7 +389,7 @@ namespace DraneRia.Layout {
                 }
                 // Only studies still downloading stay pending; this keeps quadrant zoom from
                 // starting until they arrive.
-                _protocolEncounters.RemoveAll(t => t.DownloadInfo.State >= DownloadState.FINISHED);
+                _protocolEncounters.RemoveAll(t => t.DownloadInfo.State >= DownloadState.Ready);
                 if (queue.Any()) {
                     StudyProviderAsync.DownloadEncounters(queue.ToArray(), null);
                 }

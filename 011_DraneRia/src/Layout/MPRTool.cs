@@ -187,7 +187,7 @@ namespace DraneRia.Layout
         private static ImageSeriesModel InitIPSeries(MPRData data, MPRKind kind)
         {
             ImageSeriesModel parentSeries = data.Slices[0].ParentSeries.SeriesModel;
-            ImageSeriesModel series = new ImageSeriesModel(ImageSeriesType.Dicom, null, parentSeries.SeriesName, data.Slices[0].Info.Modality,
+            ImageSeriesModel series = new ImageSeriesModel(ImageSeriesType.Study, null, parentSeries.SeriesName, data.Slices[0].Info.Modality,
                 parentSeries.IsHistorical, parentSeries.ProcedureIds, false, null, parentSeries, parentSeries.Encounter);
 
             DateTime createDate = data.Slices[0].ParentSeries.SeriesModel.Images[0].CreateDate;
@@ -206,7 +206,7 @@ namespace DraneRia.Layout
             }
             for (int i = 0; i < images.Length; i++)
             {
-                series.AddImage(-1, new ImageElement(i, false, createDate, FileType.MPR, images[i]));
+                series.AddImage(-1, new ImageElement(i, false, createDate, FileType.Study, images[i]));
             }
 
             series.UpdateTitle();
@@ -216,7 +216,7 @@ namespace DraneRia.Layout
         private static ImageSeriesModel InitMPRSeries(MPRData data, MPRKind kind)
         {
             ImageSeriesModel parentSeries = data.Slices[0].ParentSeries.SeriesModel;
-            ImageSeriesModel series = new ImageSeriesModel(ImageSeriesType.Dicom, null, parentSeries.SeriesName, data.Slices[0].Info.Modality,
+            ImageSeriesModel series = new ImageSeriesModel(ImageSeriesType.Study, null, parentSeries.SeriesName, data.Slices[0].Info.Modality,
                 parentSeries.IsHistorical, parentSeries.ProcedureIds, false, null, parentSeries, parentSeries.Encounter);
 
             // Each axis pair spans the output image, and its cross product is the stepping
@@ -250,7 +250,7 @@ namespace DraneRia.Layout
             // the normal.
             for (int i = width; i > 0; i--)
             {
-                series.AddImage(-1, new ImageElement(i, false, createDate, FileType.MPR,
+                series.AddImage(-1, new ImageElement(i, false, createDate, FileType.Study,
                         new ViewerDicomMPR(data, i, startPosition - (i - 1) * step, kind, sideAxis, vertAxis)));
             }
 

@@ -113,7 +113,7 @@ namespace DraneRia.Layout
                         {
                             // The ViewerDicomSource cast is used without a null check, so an MG
                             // tile whose source is not a DICOM source would throw here.
-                            if (tile.Image.ParentSeries.SeriesType != DraneRia.DataAccess.ImageSeriesType.MG || (string.Equals((tile.Image.ImageSource as ViewerDicomSource).Info.Modality, modality, StringComparison.OrdinalIgnoreCase) && string.Equals((tile.Image.ImageSource as ViewerDicomSource).Info.ViewPosition, viewPos, StringComparison.OrdinalIgnoreCase)))
+                            if (tile.Image.ParentSeries.SeriesType != DraneRia.DataAccess.ImageSeriesType.Study || (string.Equals((tile.Image.ImageSource as ViewerDicomSource).Info.Modality, modality, StringComparison.OrdinalIgnoreCase) && string.Equals((tile.Image.ImageSource as ViewerDicomSource).Info.ViewPosition, viewPos, StringComparison.OrdinalIgnoreCase)))
                             {
                                 _stepList.Add(tile);
                             }

@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using DraneRia.Images;
 using DraneRia.ViewModels;
 
 namespace DraneRia.Layout

@@ -160,7 +160,7 @@ namespace DraneRia.Layout
         /// wraps to 6, and it clamps at 0 when there are fewer images than tiles. Returns false
         /// when the index does not change.
         /// </summary>
-        public bool ShiftStartIndex(int delta, bool canCicle)
+        public bool ShiftStartIndex(int delta, bool canCicle = false)
         {
             AppManager.Instance.ToolManager.CheckScrollActiveTool(this);
             var newValue = _imageIndex + delta;
@@ -262,27 +262,25 @@ namespace DraneRia.Layout
             // After a layout change, every image goes back to its default transform.
             Images.ForEach(t => t.DefaultTransform = true);
             var startIndex = 0;
-            // An MPR stack opens at its middle image. It is pulled back so that a full screen of
-            // tiles still fits; for example, 10 images with 4 tiles on the screen start at 5,
-            // which becomes 6 - wait, 5+4 fits, so it stays 5. With 10 images and 8 tiles the
-            // start becomes 2.
+            // An MPR stack opens at its middle image. It is pulled back so that all tiles of this
+            // control still fit; for example, 10 images with 4 tiles start at 5 (5+4 fits). With
+            // 10 images and 8 tiles the start becomes 2.
             if (Images.Any() && Images[0].ImageSource is ViewerDicomMPR) 
             {
                 startIndex = Images.Count / 2;
-                if (startIndex + TileScreen.Items.Count > Images.Count)
+                if (startIndex + cols * rows > Images.Count)
                 {
-                    startIndex = Images.Count - TileScreen.Items.Count;
+                    startIndex = Images.Count - cols * rows;
                     if (startIndex < 0)
                         startIndex = 0;
                 }
             }
+            _imageIndex = startIndex;
             for (int i = 0; i < cols * rows; i++)
             {
                 Items[i].Image = startIndex < Images.Count ? Images[startIndex] : null;
                 ++startIndex;
             }
-            // _imageIndex is reset to 0 even when the MPR start above was non-zero.
-            _imageIndex = 0;
             SplitGrid.EndInit();
             if (!isLocked)
                 TileScreen.TileLocker.ExitWriteLock();
@@ -352,9 +350,8 @@ namespace DraneRia.Layout
             (Series.ParentSeries ?? Series).AddControl(this);
             if (checkMaxIndex)
             {
-                // If startIndex is greater than the image count, it drops to the last image. A
-                // value equal to the count passes through unchanged.
-                if (startIndex > Series.Images.Count)
+                // A startIndex at or past the image count drops to the last image.
+                if (startIndex >= Series.Images.Count)
                     startIndex = Series.Images.Count - 1;
                 _imageIndex = startIndex;
             }
@@ -379,7 +376,7 @@ namespace DraneRia.Layout
 
         private void ReportEditClick(object sender, RoutedEventArgs e)
         {
-            AppManager.Instance.ShowDocumentWindow(Series.DocumentId, DocumentOpenKind.Edit, Series.SeriesType == ImageSeriesType.NewDocument);
+            AppManager.Instance.ShowDocumentWindow(Series.DocumentId, DocumentOpenKind.Edit, Series.SeriesType == ImageSeriesType.ElectronicWorksheet);
         }
 
         private void ReportAddendumClick(object sender, RoutedEventArgs e)
@@ -439,7 +436,7 @@ namespace DraneRia.Layout
             // remain, the encounter is freed and the next worklist item is opened.
             if (AppManager.Instance.MainViewerModel.Current.Kind.HasFlag(RadiologyItemKind.ToSign))
             {
-                if (!AppManager.Instance.MainViewerModel.Current.Encounter.Documents.Any(t => t.SeriesType == ImageSeriesType.Document && !t.IsLocked && t.DocumentStatus == DocumentStatus.None))
+                if (!AppManager.Instance.MainViewerModel.Current.Encounter.Documents.Any(t => t.SeriesType == ImageSeriesType.Document && !t.IsLocked && t.DocumentStatus == DocumentStatus.Draft))
                     AppManager.Instance.TryFreeCurrentEncounter(AppManager.Instance.MainViewerModel.GetNextItem(AppManager.Instance.MainViewerModel.Current));
             }
         }

@@ -470,7 +470,7 @@ namespace DraneRia.Layout
             return _brightContrastEffect;
         }
 
-        public bool SetWindowLevel(float center, float width, bool append)
+        public bool SetWindowLevel(float center, float width, bool append = false)
         {
             // Non-DICOM sources always return false.
             return ImageSource is ViewerDicomSource && (ImageSource as ViewerDicomSource).SetWindowLevel(center, width, append);

@@ -655,12 +655,12 @@ namespace DraneRia.Layout
                 }
 
                 var useGrouping = false;
-                if (Image.ImageAlign!=ImagePosition.None)
+                if (Image.ImageAlign!=TileImageAlign.None)
                 {
                     if (AppManager.Instance.OverlayConfig.Settings.AutoGroup)
                     {
                         var neighbor = AppManager.Instance.GetNeighbour(this, Image.ImageAlign);
-                        useGrouping = neighbor != null && neighbor.Image != null && neighbor.Image.ImageAlign != ImagePosition.None &&
+                        useGrouping = neighbor != null && neighbor.Image != null && neighbor.Image.ImageAlign != TileImageAlign.None &&
                                       neighbor.Image.ImageAlign != Image.ImageAlign;
                     }
                     else
@@ -674,7 +674,7 @@ namespace DraneRia.Layout
                 foreach (var row in Image.TextLines.Where(t => {
                     if (!useGrouping)
                         return !t.LateralityOnly;
-                    var imptt = t.Text.TextAlignment == TextAlignment.Left ? ImagePosition.Left : t.Text.TextAlignment == TextAlignment.Right ? ImagePosition.Right : ImagePosition.None;
+                    var imptt = t.Text.TextAlignment == TextAlignment.Left ? TileImageAlign.Left : t.Text.TextAlignment == TextAlignment.Right ? TileImageAlign.Right : TileImageAlign.None;
                     return !((imptt == Image.ImageAlign));
                 }).GroupBy(t => t.Line))
                 {
@@ -743,7 +743,7 @@ namespace DraneRia.Layout
                     label.SetForegroundBrush(overlaySettings.IColor);
                     context.DrawText(label, new Point(CanvasWidth - 2 * p_2, CanvasHeight - label.Height-2));
                 }
-                if (Image.Fusion!=FusionType.None)
+                if (Image.Fusion!=FusionLut.None)
                 {
                     var label = new FormattedText("Fusion: " + Image.FusionWeight.ToString() + "% Max:" + (Image.MaxPixelPercent / 100.0f).ToString("0.00") + "%", AppManager.Instance.Culture, FlowDirection.LeftToRight, GraphTool.DefaultTypeface, fSize*0.9, Brushes.Black)
                     {

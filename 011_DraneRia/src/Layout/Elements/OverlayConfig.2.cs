@@ -14,6 +14,14 @@ namespace DraneRia.Layout.Elements
 
         public OverlaySettings Settings;
 
+        /// <summary>
+        /// The text of one overlay line for an image, all its items read again.
+        /// </summary>
+        public string GetText(OverlayLine line, TileImage image)
+        {
+            return line.GetText(image, false);
+        }
+
         private string GetFileName()
         {
             return Path.Combine(WorkareaConfigManager.UserConfigPath(true), ConfigFileName);
@@ -65,7 +73,7 @@ namespace DraneRia.Layout.Elements
                     MaxTextHeight = 30,
                     FontName = "Verdana",
                     Color = "FF33B0DE",
-                    SplitModality = "MG",
+                    GroupModality = "MG",
                     LeftAlignLaterality = "R",
                     RightAlignLaterality = "L",
                     Left = new OverlayLine[] {

@@ -6,6 +6,7 @@ using System.Text;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Media;
+using DraneRia.ViewModels;
 
 namespace DraneRia.Layout.Elements
 {
@@ -134,7 +135,20 @@ namespace DraneRia.Layout.Elements
         public int MaxTextHeight;
         public string FontName;
         public string Color;
-        public string SplitModality;
+        /// <summary>
+        /// Colours (hex AARRGGBB like Color) of the patient position letters, the image labels
+        /// and the year of historical images; empty takes the text colour.
+        /// </summary>
+        public string PositionColor;
+        public string InfoColor;
+        public string YearColor;
+        /// <summary>
+        /// Overlay text size in percent of the standard size.
+        /// </summary>
+        public int FontSize = 100;
+        public bool AutoGroup;
+        public HistoryViewConfigType HistoryView;
+        public string GroupModality;
         public string LeftAlignLaterality;
         public string RightAlignLaterality;
         public OverlayLine[] Left;
@@ -150,6 +164,9 @@ namespace DraneRia.Layout.Elements
 
         [JsonIgnore]
         public Typeface Typeface;
+
+        [JsonIgnore]
+        public Brush TColor, PColor, IColor, YColor;
 
         /// <summary>
         /// Missing Left or Right in the JSON becomes an empty array, so callers can always iterate.
@@ -184,8 +201,23 @@ namespace DraneRia.Layout.Elements
             if (!uint.TryParse(Color, NumberStyles.HexNumber, null, out color))
                 color = 0xFF33B0DE;
             FontColor = System.Windows.Media.Color.FromArgb((byte)((color >> 24) & 255), (byte)((color >> 16) & 255), (byte)((color >> 8) & 255), (byte)((color) & 255));
+            TColor = new SolidColorBrush(FontColor);
+            TColor.Freeze();
+            PColor = ParseBrush(PositionColor) ?? TColor;
+            IColor = ParseBrush(InfoColor) ?? TColor;
+            YColor = ParseBrush(YearColor) ?? TColor;
             Typeface = new Typeface(FontName);
             Compile();
+        }
+
+        private static Brush ParseBrush(string value)
+        {
+            uint color;
+            if (string.IsNullOrEmpty(value) || !uint.TryParse(value, NumberStyles.HexNumber, null, out color))
+                return null;
+            var brush = new SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)((color >> 24) & 255), (byte)((color >> 16) & 255), (byte)((color >> 8) & 255), (byte)((color) & 255)));
+            brush.Freeze();
+            return brush;
         }
     }
     /// <summary>
@@ -303,7 +335,7 @@ namespace DraneRia.Layout.Elements
             ViewerDicomSource source = tileImage.ImageSource as ViewerDicomSource;
             if (source != null)
             {
-                text = source.GetTagValue(_tag);
+                text = Convert.ToString(source.GetTagValue(_tag), CultureInfo.InvariantCulture);
                 if (!string.IsNullOrEmpty(text))
                 {
                     if (_format == ValueItemFormat.Date)
@@ -428,7 +460,7 @@ namespace DraneRia.Layout.Elements
                 // mAs = current × time / 1000, and both tags must parse as floats. For example,
                 // 200 and 50 with "f3" gives "10.000". Otherwise the text is empty and the field
                 // hides.
-                if (float.TryParse(source.GetTagValue(0x00181150u), out time) && float.TryParse(source.GetTagValue(0x00181151u), out current))
+                if (float.TryParse(Convert.ToString(source.GetTagValue(0x00181150u), CultureInfo.InvariantCulture), out time) && float.TryParse(Convert.ToString(source.GetTagValue(0x00181151u), CultureInfo.InvariantCulture), out current))
                 {
                     text = (current * time / 1000.0f).ToString(_format);
                 }
