@@ -63,7 +63,9 @@ namespace DraneRia.DataAccess
     /// <summary>Presentation state (annotations) of a study, kept by the viewer</summary>
     DicomPresentation,
     /// <summary>DICOM structured report</summary>
-    StructReport
+    StructReport,
+    /// <summary>A picture file opened from the local disk</summary>
+    IMG
   }
 
 
@@ -91,7 +93,9 @@ namespace DraneRia.DataAccess
     Pdf = 8,
     [Description("External DICOM")]
     ExternalDicom = 9,
-    Xrd = 10
+    Xrd = 10,
+    [Description("Local DICOM")]
+    LOCAL_DICOM = 11
   }
 
   
@@ -102,6 +106,10 @@ namespace DraneRia.DataAccess
     NeedAuthCode,
     BlockedUser,
     NeedUpdate,
+    /// <summary>
+    /// The new password of a password change was refused.
+    /// </summary>
+    NewPasswordNotAccepted,
   }
 
   
@@ -209,7 +217,14 @@ namespace DraneRia.DataAccess
     [Description("QA List")]
     QAList,
     [Description("PR Archive")]
-    Archive
+    Archive,
+    // Lists of the QA user where the reviewer can still be changed.
+    [Description("Teaching")]
+    Teaching,
+    [Description("Completed")]
+    Completed,
+    [Description("Completed (not peer)")]
+    CompletedNP
   }
 
   public enum PeerScore

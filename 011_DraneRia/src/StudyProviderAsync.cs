@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using DraneRia.DataAccess;
+using DraneRia.Forms;
 using DraneRia.Layout;
 using DraneRia.ViewModels;
 using NLog;
@@ -320,12 +321,12 @@ namespace DraneRia
         /// Synchronous: finishes (dictated, signed, closed...) the procedures of the open
         /// encounter with its report, audio, note and quality review.
         /// </summary>
-        public static bool FinishProcedures(string mp3File, int audioTime, int encounterId, int[] procedureIds, int[] documentIds, DraneRia.DataAccess.FinishState state, DocumentData document,
+        public static bool FinishProcedures(string mp3File, int audioTime, int encounterId, int[] procedureIds, int[] documentIds, DraneRia.Layout.FinishState state, DocumentData document,
             DocumentStatus status, string note, QualityReviewData review)
         {
             try
             {
-                DataAccess.FinishProcedures(audioTime, mp3File, null, encounterId, procedureIds, documentIds, state, document ?? new DocumentData(), status, note, review);
+                DataAccess.FinishProcedures(audioTime, mp3File, null, encounterId, procedureIds, documentIds, (DraneRia.DataAccess.FinishState)(int)state, document ?? new DocumentData(), status, note, review);
                 return true;
             }
             catch (Exception e)

@@ -57,7 +57,7 @@ namespace DraneRia.Layout
             return GetPath(Path.Combine(ConfigData.Instance.ConfigPath, SafeName(UserName)), create);
         }
 
-        private static string DefaultConfigPath(bool create)
+        public static string DefaultConfigPath(bool create)
         {
             return GetPath(Path.Combine(ConfigData.Instance.ConfigPath, DefaultFolder), create);
         }
@@ -382,12 +382,12 @@ namespace DraneRia.Layout
         }
 
         /// <summary>
-        /// Columns and rows of the tiles of a workspace; 1 x 1 when none was saved.
+        /// The saved layout of a workspace (its tiles, panels and toolbars); null when none was
+        /// saved.
         /// </summary>
-        public static Dimension GetWorkspaceDimension(int index)
+        public static WorkspaceConfig GetWorkspaceDimension(int index)
         {
-            var config = GetWorkspace(index);
-            return config != null && config.Dim != null ? config.Dim : new Dimension(1, 1);
+            return GetWorkspace(index);
         }
 
         /// <summary>

@@ -22,7 +22,7 @@ namespace DraneRia.Images
         }
 
         public CalibrationGraphTool(ViewerDicomSource image, Point startPoint)
-            : base(image, AnnotationGroup.None, ToolType.Measurement, ToolElementKind.None, persistent: false)
+            : base(image, AnnotationGroup.None, ToolType.Measurement, ToolElementKind.None, isFinished: false)
         {
             // Points: 0 is the start, 1 the end, 2 the label anchor, which is set only in Finish.
             _points = new Point[] { startPoint, startPoint, startPoint };

@@ -102,11 +102,11 @@ namespace DraneRia.Images
             // If AlignBB is null or unrecognised, the parse fails and align keeps its default
             // value, AlignmentX.Left.
             Enum.TryParse(AlignBB, true, out align);
-            return new TextGraphTool(dicom, Text, clrf: null,
-                apf: AP != null && AP.Length > 1 ? new Point(AP[0], AP[1]) : (Point?)null,
-                visiblef: VisibleAP,
-                bbf: BB != null && BB.Length > 3? new System.Windows.Rect(BB[0],BB[1],Math.Abs(BB[2]-BB[0]), Math.Abs(BB[3]-BB[1])):(System.Windows.Rect?)null,
-                align: align);
+            return new TextGraphTool(dicom, Text, null,
+                AP != null && AP.Length > 1 ? new Point(AP[0], AP[1]) : (Point?)null,
+                VisibleAP,
+                BB != null && BB.Length > 3? new System.Windows.Rect(BB[0],BB[1],Math.Abs(BB[2]-BB[0]), Math.Abs(BB[3]-BB[1])):(System.Windows.Rect?)null,
+                align);
          }
     }
 

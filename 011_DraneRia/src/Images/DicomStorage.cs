@@ -661,10 +661,10 @@ namespace DraneRia.Images
                                 }
                             }
 
-                            // Only a storage in the New state keeps its current FileName. Every
+                            // Only a storage in the Created state keeps its current FileName. Every
                             // other state writes to the per-series temporary file, so a file that
                             // was read in is never overwritten in place.
-                            if (State != DicomStorageState.New)
+                            if (State != DicomStorageState.Created)
                             {
                                 FileName = AnnotationTmpFile(_baseDicom.Info.SeriesInstanceUid);
                             }
@@ -823,7 +823,7 @@ namespace DraneRia.Images
                 foreach (var toolItem in dicom.GraphTools.Where(t => GraphTool.MeasurementAsAnnotation || t.ToolType == ToolType.Annotations && t.IsFinished))
                 {
                     uint? groupId = null;
-                    if (toolItem.Group != AnnotationGroup.Default && toolItem.Group != AnnotationGroup.Custom)
+                    if (toolItem.Group != AnnotationGroup.None && toolItem.Group != AnnotationGroup.Custom)
                     {
                         // Group ids are 1-based and taken from the current group count. For
                         // example, with two groups present the next id is 3.

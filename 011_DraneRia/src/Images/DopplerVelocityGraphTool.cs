@@ -177,7 +177,7 @@ namespace DraneRia.Images
 			{
 				var point = elements.FirstOrDefault(t => t is DicomGraphObject) as DicomGraphObject;
 				// Stored form is one point object plus one text.
-				if (point != null && point.Type == DicomGraphObjectType.Point)
+				if (point != null && point.Type == DicomGraphType.POINT)
 				{
 					var text = elements.FirstOrDefault(t => t is DicomGraphText) as DicomGraphText;
 					if (text != null)

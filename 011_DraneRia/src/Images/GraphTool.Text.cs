@@ -29,7 +29,7 @@ namespace DraneRia.Images
             Parent = parent;
         }
 
-        public TextGraphTool(ViewerDicomSource image, string text, GraphTool parent, Point anchorPoint, Point textPoint, AlignmentX alignmentX)
+        public TextGraphTool(ViewerDicomSource image, string text, GraphTool parent, Point anchorPoint, Point textPoint, AlignmentX alignmentX = AlignmentX.Left)
             : base(image, AnnotationGroup.None, ToolType.Annotations, Layout.ToolElementKind.None, true)
         {
             Text = text;

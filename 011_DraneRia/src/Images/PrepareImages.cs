@@ -13,7 +13,7 @@ namespace DraneRia.Images
 {
     public class ImageElement
     {
-        public ImageElement(long id, bool isDocument, DateTime createDate, FileType fileType, ViewerImageSource imageSource, string trimInfo)
+        public ImageElement(long id, bool isDocument, DateTime createDate, FileType fileType, ViewerImageSource imageSource, string trimInfo = null)
         {
             Id = id;
             CreateDate = createDate;
@@ -235,7 +235,7 @@ namespace DraneRia.Images
                                 // target, keeping aspect ratio; vertical placement is always
                                 // centered, horizontal follows ImageAlign with left as default.
                                 double scale = Math.Min((double)width / copyWidth, (double)height / copyHeight);
-                                if (image.ImageAlign == TileImageAlign.Center)
+                                if (image.ImageAlign == TileImageAlign.None)
                                 {
                                     x = (int)(width - (copyWidth * scale)) / 2;
                                 }

@@ -16,7 +16,7 @@ namespace DraneRia.Images
         private DcmMetaInfo _metaInfo;
         protected IntPtr _fileData;
 
-        public static ViewerDicomFile Open(string fileName, bool decrypt)
+        public static ViewerDicomFile Open(string fileName, bool decrypt = false)
         {
             ViewerDicomFile file = null;
             OFCondition condition = null;

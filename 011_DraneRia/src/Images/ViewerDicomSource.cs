@@ -178,7 +178,7 @@ namespace DraneRia.Images
         /// and ww=256 every byte stays unchanged. exProcess, when given, runs on the table's
         /// output.
         /// </summary>
-        public unsafe static void ProcessWLPixels(MemoryImageData data, bool emulateWL, float wc, float ww, Func<byte, byte> exProcess)
+        public unsafe static void ProcessWLPixels(MemoryImageData data, bool emulateWL, float wc, float ww, Func<byte, byte> exProcess = null)
         {
             if (emulateWL)
             {

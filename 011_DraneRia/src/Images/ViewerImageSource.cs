@@ -53,7 +53,7 @@ namespace DraneRia.Images
 
         public bool Decrypt { get; private set; }
 
-        public ViewerImageSource(String fileName, bool decrypt)
+        public ViewerImageSource(String fileName, bool decrypt = false)
         {
             Decrypt = decrypt;
             FileName = fileName;
@@ -287,7 +287,7 @@ namespace DraneRia.Images
         protected String _filePath;
         protected bool _decrypt;
         protected bool _freeData;
-        public PDFData(String filePath, bool decrypt)
+        public PDFData(String filePath, bool decrypt = false)
         {
             _decrypt = decrypt;
             _data = IntPtr.Zero;

@@ -29,7 +29,7 @@ namespace DraneRia.Images
     /// </summary>
     public class DicomPixelData : IDisposable
     {
-        public DicomPixelData(int size, DcmPixelInfo levelInfo)
+        public DicomPixelData(int size, DcmPixelInfo levelInfo = null)
         {
             Size = size;
             Pixels = Marshal.AllocHGlobal(size);

@@ -18,7 +18,7 @@ namespace DraneRia.ViewModels
     /// </summary>
     public class ImageSeriesModel : INotifyPropertyChanged, IDisposable
     {
-        public ImageSeriesModel(ImageSeriesType seriesType, string seriesUid, string seriesName, string modality, bool isHistorical, int[] procedureIds, bool isDocument, AddendumRequest addendumRequest, ImageSeriesModel parent, EncounterItemModel encounter)
+        public ImageSeriesModel(ImageSeriesType seriesType, string seriesUid, string seriesName, string modality, bool isHistorical, int[] procedureIds, bool isDocument, AddendumRequest addendumRequest, ImageSeriesModel parent = null, EncounterItemModel encounter = null)
         {
             SeriesType = seriesType;
             SeriesName = seriesName;

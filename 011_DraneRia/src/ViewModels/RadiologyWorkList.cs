@@ -153,9 +153,13 @@ namespace DraneRia.ViewModels
                 StudyProviderAsync.Run(() => { StudyProviderAsync.DataAccess.SetEncounterParked(ids, park); return true; }, (ok, error) => AfterChange(error));
         }
 
-        public void AssignReading(string name, int id, bool isSharedTeam)
+        /// <summary>
+        /// Assigns the selected studies (or the one encounter given) to a radiologist or a
+        /// reading team.
+        /// </summary>
+        public void AssignReading(string name, int id, bool isSharedTeam, int? encounterId = null)
         {
-            var ids = SelectedIds();
+            var ids = encounterId.HasValue ? new[] { encounterId.Value } : SelectedIds();
             if (ids.Length == 0)
                 return;
             if (MessageDialogs.Show(((App)Application.Current).ActiveWindow, "Assign " + ids.Length + " selected studies to " + name + "?", "Confirm",
