@@ -183,6 +183,9 @@ namespace DraneRia.Forms
         public HangingProtocolsDialog()
         {
             InitializeComponent();
+            ItemsListBox.ItemsSource = AppManager.Instance.ToolManager.HangingProtocolTool.HangingProtocols;
+            StudyStepCombo.ItemsSource = ProtocolHistoryStudySteps.GetList();
+            FusionMenu.ItemsSource = ProtocolFusionList.GetList();
         }
 
         private void InitContextMenu(object sender, EventArgs e)
