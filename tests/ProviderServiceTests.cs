@@ -35,8 +35,8 @@ namespace DraneRia.Tests
         public string UploadPath => Path.Combine(DataDir, "Upload");
         public string CloudUrl { get; private set; }
 
-        /// <summary>Bytes of the files the stand-in holds, by file id.</summary>
-        public static readonly Dictionary<long, byte[]> Files = new Dictionary<long, byte[]>();
+        /// <summary>What the cloud stand-in printed (what it stored).</summary>
+        public readonly List<string> CloudOutput = new List<string>();
 
         public ProviderProcesses()
         {
@@ -135,7 +135,12 @@ namespace DraneRia.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             });
-            process.OutputDataReceived += (s, e) => { };
+            process.OutputDataReceived += (s, e) =>
+            {
+                if (e.Data != null && program == "dotnet")
+                    lock (CloudOutput)
+                        CloudOutput.Add(e.Data);
+            };
             process.ErrorDataReceived += (s, e) => { };
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
@@ -191,6 +196,22 @@ namespace DraneRia.Tests
             }
         }
 
+        /// <summary>Waits up to 20 s for the cloud stand-in to print a line holding text.</summary>
+        public string WaitCloud(string text)
+        {
+            for (var i = 0; i < 200; i++)
+            {
+                lock (CloudOutput)
+                {
+                    var line = CloudOutput.FirstOrDefault(t => t.Contains(text));
+                    if (line != null)
+                        return line;
+                }
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException("The cloud stand-in never got: " + text);
+        }
+
         public static string AuthString(string user, string password)
         {
             return Convert.ToBase64String(Encoding.ASCII.GetBytes(user + "\x10" + password));
@@ -243,7 +264,10 @@ namespace DraneRia.Tests
             ProviderProcesses.Login(access);
             var ping = access.PingProvider(0, AutoFetchType.Unknown, UpdateIntervalEnum.Unknown);
             Assert.Null(ping.ConnectError);
-            Assert.Equal(new[] { 201, 202, 203 }, ping.Worklist.Select(t => t.Encounter.Id).OrderBy(t => t).ToArray());
+            var ids = ping.Worklist.Select(t => t.Encounter.Id).ToArray();
+            Assert.Contains(201, ids);
+            Assert.Contains(203, ids);
+            Assert.DoesNotContain(205, ids);
             var item = ping.Worklist.Single(t => t.Encounter.Id == 203);
             Assert.Equal("Brown", item.Patient.LastName);
             Assert.Equal(new[] { 204 }, item.RelevantHistory.Select(t => t.Id).ToArray());

@@ -9,7 +9,8 @@ namespace DraneRia.Tests
     /// The cloud stand-in's data for the provider tests: user rad1 (client 7, staff 11, team 1), a
     /// worklist of encounters 201-203, 204 the history of 203, 205 a later case of 201's patient;
     /// encounter 206 (not on the worklist) holds a DICOM image with a black border, a report PDF, a
-    /// zipped text file and a file the cloud fails to send; 207, its patient's earlier case, a report.
+    /// zipped text file and a file the cloud fails to send; 207, its patient's earlier case, a report;
+    /// 208 and 209, on the worklist too, get finished.
     /// </summary>
     public static class ProviderTestData
     {
@@ -28,12 +29,14 @@ namespace DraneRia.Tests
   ""Data"": {
     ""Staffs"": [ { ""Id"": 11, ""FirstName"": ""Anna"", ""LastName"": ""Berg"" }, { ""Id"": 12, ""FirstName"": ""Carl"", ""LastName"": ""Dahl"" } ],
     ""Patients"": [ { ""Id"": 1, ""FirstName"": ""John"", ""LastName"": ""Smith"" }, { ""Id"": 2, ""FirstName"": ""Mary"", ""LastName"": ""Jones"" },
-                    { ""Id"": 3, ""FirstName"": ""Paul"", ""LastName"": ""Brown"" }, { ""Id"": 4, ""FirstName"": ""Ann"", ""LastName"": ""Lee"" } ],
+                    { ""Id"": 3, ""FirstName"": ""Paul"", ""LastName"": ""Brown"" }, { ""Id"": 4, ""FirstName"": ""Ann"", ""LastName"": ""Lee"" },
+                    { ""Id"": 5, ""FirstName"": ""Otto"", ""LastName"": ""Wahl"" }, { ""Id"": 6, ""FirstName"": ""Ida"", ""LastName"": ""Roth"" } ],
     ""Encounters"": [
       { ""Id"": 201, ""Date"": ""2026-12-01T08:00:00"", ""PatientId"": 1 }, { ""Id"": 202, ""Date"": ""2026-12-01T09:00:00"", ""PatientId"": 2 },
       { ""Id"": 203, ""Date"": ""2026-12-02T10:00:00"", ""PatientId"": 3 }, { ""Id"": 204, ""Date"": ""2025-06-01T10:00:00"", ""PatientId"": 3 },
       { ""Id"": 205, ""Date"": ""2026-12-05T10:00:00"", ""PatientId"": 1 }, { ""Id"": 206, ""Date"": ""2026-12-03T10:00:00"", ""PatientId"": 4 },
-      { ""Id"": 207, ""Date"": ""2026-01-03T10:00:00"", ""PatientId"": 4 } ],
+      { ""Id"": 207, ""Date"": ""2026-01-03T10:00:00"", ""PatientId"": 4 }, { ""Id"": 208, ""Date"": ""2026-12-04T10:00:00"", ""PatientId"": 5 },
+      { ""Id"": 209, ""Date"": ""2026-12-04T11:00:00"", ""PatientId"": 6 } ],
     ""Procedures"": [
       { ""Id"": 2001, ""EncounterId"": 201, ""ModalityId"": 1, ""Title"": ""CT Head"", ""AssignedDoctorId"": 11, ""Status"": 400 },
       { ""Id"": 2002, ""EncounterId"": 202, ""ModalityId"": 2, ""Title"": ""MR Spine"", ""AssignedDoctorId"": 11, ""Status"": 400 },
@@ -41,7 +44,9 @@ namespace DraneRia.Tests
       { ""Id"": 2004, ""EncounterId"": 204, ""ModalityId"": 1, ""Title"": ""CT Chest"", ""AssignedDoctorId"": 12, ""Status"": 700 },
       { ""Id"": 2005, ""EncounterId"": 205, ""ModalityId"": 3, ""Title"": ""US Abdomen"", ""AssignedDoctorId"": 12, ""Status"": 700 },
       { ""Id"": 2006, ""EncounterId"": 206, ""ModalityId"": 1, ""Title"": ""CT Head"", ""AssignedDoctorId"": 12, ""Status"": 700 },
-      { ""Id"": 2007, ""EncounterId"": 207, ""ModalityId"": 1, ""Title"": ""CT Head"", ""AssignedDoctorId"": 12, ""Status"": 700 } ]
+      { ""Id"": 2007, ""EncounterId"": 207, ""ModalityId"": 1, ""Title"": ""CT Head"", ""AssignedDoctorId"": 12, ""Status"": 700 },
+      { ""Id"": 2008, ""EncounterId"": 208, ""ModalityId"": 2, ""Title"": ""MR Knee"", ""AssignedDoctorId"": 11, ""Status"": 400 },
+      { ""Id"": 2009, ""EncounterId"": 209, ""ModalityId"": 2, ""Title"": ""MR Knee"", ""AssignedDoctorId"": 11, ""Status"": 400 } ]
   },
   ""Files"": [
     { ""Id"": 1, ""ClientId"": 7, ""EncounterId"": 206, ""FileType"": 83, ""FileExt"": ""dcm"", ""CreateDate"": ""2026-12-02T10:05:00"", ""Content"": """ + Convert.ToBase64String(Dicom) + @""" },

@@ -254,6 +254,7 @@ namespace ObnoRa.Source
                                     } : null,
                                     AudioDuration = task.Audio != null ? task.Audio.Duration : 0
                                 }, stream, task.Audio != null ? task.Audio.FilePath : null);
+                            TaskFinished(task);
                         }
                         catch (Exception ex)
                         {

@@ -133,6 +133,8 @@ namespace CloudServer
             app.MapPost(Api + "SetQualityRating", (SetQualityReviewRequest r, HttpRequest h) => As(h, u =>
             {
                 Data.Reviews.Add(r);
+                Console.WriteLine("SetQualityRating procedures " + string.Join(",", r.ProcedureIds ?? new int[0]) + ", score " + (int)r.Review.Score +
+                                  ", technician " + r.Review.TechnicianId + ", feedback " + r.Review.Feedback);
                 return Ok(true);
             }));
         }
@@ -481,6 +483,7 @@ namespace CloudServer
                 FileName = file.FileName,
             };
             Data.Files.Add(stored);
+            Console.WriteLine("UploadFile " + stored.FileName + " " + file.Length + " bytes, encounter " + encounterId + ", file " + stored.Id);
             return stored.Id;
         }
 
@@ -513,6 +516,8 @@ namespace CloudServer
                 AudioFileName = audio?.FileName,
                 AudioLength = audio?.Length ?? 0,
             });
+            Console.WriteLine("FinishProcedures encounter " + request.EncounterId + ", status " + (int)request.ProcedureStatus +
+                              (audio == null ? "" : ", audio " + audio.FileName + " " + audio.Length + " bytes, " + request.AudioDuration + " s"));
             return true;
         }
     }
