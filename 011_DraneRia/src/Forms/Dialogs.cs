@@ -4,6 +4,7 @@ namespace DraneRia.Forms
     using System.Windows;
     using System.Windows.Controls;
     using Utils;
+    using Layout;
     using Zalvovel.Theme.Controls;
     using Images;
 

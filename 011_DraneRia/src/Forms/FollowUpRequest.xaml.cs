@@ -5,6 +5,7 @@ using System.Net;
 using System.Windows;
 using System.Windows.Controls;
 using PluginInterface;
+using DraneRia.Layout;
 using DraneRia.Utils;
 using DraneRia.ViewModels;
 

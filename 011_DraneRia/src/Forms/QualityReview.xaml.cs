@@ -88,7 +88,7 @@ namespace DraneRia.Forms
       string feedback = Feedback.Text.Trim();
       bool reject = RejectProcedures.IsChecked.Value;
       // A rejection, non-blank feedback or a star rating is each enough to save.
-      if (!reject && string.IsNullOrEmpty(feedback) && _rating == ReviewScore.NotSpecified)
+      if (!reject && string.IsNullOrEmpty(feedback) && _rating == ReviewScore.None)
       {
         ErrorPanel.Visibility = Visibility.Visible;
         ErrorText.Text = "Please provide feedback or reject the study.";
@@ -105,7 +105,7 @@ namespace DraneRia.Forms
       QualityReviewData review = null;
       // A rejection with no rating sends only the bare feedback text. Otherwise the feedback moves
       // into the review and is cleared, so it is not passed twice.
-      if (_rating != ReviewScore.NotSpecified || !reject)
+      if (_rating != ReviewScore.None || !reject)
       {
         // The "Unassigned" item (-1) and null entries both map to no technician.
         review = new QualityReviewData

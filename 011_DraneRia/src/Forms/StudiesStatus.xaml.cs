@@ -43,7 +43,7 @@ namespace DraneRia.Forms
             SaveProgress.IsActive = true;
             IsEnabled = false;
 
-            StudyProviderAsync.SetProcedureStatus(procedureIds, ProcedureStatusEnum.StudyIsReportable, (success) =>
+            StudyProviderAsync.SetProcedureStatus(procedureIds, ProcedureStatusEnum.ImagesAttached, (success) =>
             {
                 SaveButton.Visibility = System.Windows.Visibility.Visible;
                 SaveProgress.IsActive = false;

@@ -405,8 +405,8 @@ namespace DraneRia.Forms
             {
                 // A peer row opens its parent encounter. ExtData carries the clicked procedure id,
                 // so the reviewed procedure is the one that gets opened. Users whose access kind
-                // is Reader never open a case from this grid.
-                if (AppManager.Instance.MainViewerModel.PeerList.AccessKind != PeerAccessKind.Reader)
+                // is None (plain readers) never open a case from this grid.
+                if (AppManager.Instance.MainViewerModel.PeerList.AccessKind != DraneRia.DataAccess.PeerAccess.None)
                 {
                     encounter = (row.Item as RadiologyPeerItemModel).Parent;
                     encounter.ExtData = (row.Item as RadiologyPeerItemModel).Procedure.Id;
@@ -637,7 +637,7 @@ namespace DraneRia.Forms
                 owner.ContentGrid.Visibility = Visibility.Hidden;
                 _lastTabIndex = -1;
                 currentPreviewEncounter = -1;
-                PeerTab.Visibility = AppManager.Instance.MainViewerModel.PeerList.AccessKind != PeerAccessKind.Reader
+                PeerTab.Visibility = AppManager.Instance.MainViewerModel.PeerList.AccessKind != DraneRia.DataAccess.PeerAccess.None
                     ? Visibility.Visible
                     : Visibility.Collapsed;
                 TabControlSelectionChanged(null, null);

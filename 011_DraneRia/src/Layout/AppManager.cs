@@ -1030,7 +1030,7 @@ namespace DraneRia.Layout {
         /// <param name="state">Unsaved, Dictated or Signed</param>
         /// <param name="checkReport">Check if have audio and no doc</param>
         /// <param name="review">Quality review</param>
-        public bool FinishCurrentEncounter(FinishState state, bool checkReport, QualityReviewData review, string note) {
+        public bool FinishCurrentEncounter(FinishState state, bool checkReport, QualityReviewData review = null, string note = null) {
             var current = MainViewerModel.Current;
             // The typing window is used here before the null check below, so TypingWindow must
             // already exist when this runs.

@@ -60,6 +60,6 @@ namespace DraneRia.Utils
         /// A single filter is shared by every element that enables the property. Static
         /// initialization finishes before any property change can reach OnIsEnabledChanged.
         /// </summary>
-        private static readonly MouseWheelMessageFilter MessageFilter = new MouseWheelMessageFilter(true);
+        private static readonly MouseWheelMessageFilter MessageFilter = new MouseWheelMessageFilter();
     }
 }
