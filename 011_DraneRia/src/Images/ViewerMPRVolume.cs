@@ -87,12 +87,12 @@ namespace DraneRia.Images
             {
                 if (RadHalfLife > 0 && PatientWeight > 0)
                 {
-                    // The prefix checks run even if DecayCorrection is null, and an empty value
-                    // matches "ADMIN"; with no match CorrectionDosage stays 0 and the division
-                    // below gives infinity.
-                    if ("ADMIN".StartsWith(DecayCorrection))
+                    // A missing DecayCorrection matches neither, and an empty value matches
+                    // "ADMIN"; with no match CorrectionDosage stays 0 and the division below
+                    // gives infinity.
+                    if (DecayCorrection != null && "ADMIN".StartsWith(DecayCorrection))
                         CorrectionDosage = RadioTotalDose;
-                    else if ("START".StartsWith(DecayCorrection))
+                    else if (DecayCorrection != null && "START".StartsWith(DecayCorrection))
                         CorrectionDosage = RadioTotalDose * Math.Pow(0.5, (SeriesTime - RadStartTime) / RadHalfLife);
 
                     // Weight in kg times 1000 gives grams. Example: 70 kg and 185e6 Bq give a
@@ -270,7 +270,7 @@ namespace DraneRia.Images
         public Vector3 ImageToPatient(float x, float y)
         {
             // Row direction is scaled by PixelSpacing.Y and column direction by PixelSpacing.X.
-            // PatientToImage divides the other way round, so both must change together.
+            // PatientToImage divides by the same axes, so both must change together.
             return new Vector3(RowIOP.X * PixelSpacing.Y * (x) + ColIOP.X * PixelSpacing.X * (y) + IPP.X,
                                RowIOP.Y * PixelSpacing.Y * (x) + ColIOP.Y * PixelSpacing.X * (y) + IPP.Y,
                                RowIOP.Z * PixelSpacing.Y * (x) + ColIOP.Z * PixelSpacing.X * (y) + IPP.Z);
@@ -290,8 +290,8 @@ namespace DraneRia.Images
             point = point - IPP;
             return new Point()
             {
-                X = (RowIOP.X * point.X + RowIOP.Y * point.Y + RowIOP.Z * point.Z) / PixelSpacing.X,
-                Y = (ColIOP.X * point.X + ColIOP.Y * point.Y + ColIOP.Z * point.Z) / PixelSpacing.Y,
+                X = (RowIOP.X * point.X + RowIOP.Y * point.Y + RowIOP.Z * point.Z) / PixelSpacing.Y,
+                Y = (ColIOP.X * point.X + ColIOP.Y * point.Y + ColIOP.Z * point.Z) / PixelSpacing.X,
             };
         }
 

@@ -14,7 +14,7 @@ namespace DraneRia.ViewModels
 {
     /// <summary>
     /// The viewer's state: the open encounter (Current) and the lists of the worklist window.
-    /// Made once after the login, when the provider's dictionaries are known.
+    /// Made once after the login (AppManager.Init), when the provider's dictionaries are known.
     /// </summary>
     public class MainViewerModel : INotifyPropertyChanged
     {
@@ -32,6 +32,11 @@ namespace DraneRia.ViewModels
                 data.Radiologists ?? new Staff[0], data.ReadingTeams ?? new ReadingTeam[0]);
             ArchiveList = new RadiologyArchiveList();
             _enable2FA = user != null && user.Enable2FA;
+
+            // The image decoders and pdfium are set up once, on the UI thread, before any study
+            // file is opened.
+            ViewerDatasetSource.Init();
+            ViewerPdfSource.Init();
         }
 
         /// <summary>
