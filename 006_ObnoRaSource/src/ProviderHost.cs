@@ -434,7 +434,10 @@ namespace ObnoRa.Source
             return Cloud.Post<bool>(User.AccessParam, "SetAddendumCancel?id=" + documentId, null);
         }
 
-        /// <summary>Fetches one encounter; taken to the worklist, it joins the provider's worklist.</summary>
+        /// <summary>
+        /// Fetches one encounter; taken to the worklist, it joins the provider's worklist, else its
+        /// fresh data updates the worklist item it is (or its patient).
+        /// </summary>
         public byte[] CheckEncounter(byte[] request)
         {
             var data = Read<CheckEncounterRequest>(request);
@@ -444,6 +447,8 @@ namespace ObnoRa.Source
             var part = DataTranslator.WebToLocal(result, user.StaffId);
             if (data.ToWorklist)
                 ProviderManager.ProcessorWorklist.UpdateWorklistPart(part, user.ClientId);
+            else
+                ProviderManager.ProcessorWorklist.UpdateEncounters(part.Worklist, part.Staffs, user.ClientId);
             var item = part.Worklist.FirstOrDefault(t => t.Current.Id == data.EncounterId);
             return Write(new CheckEncounterResponse
             {
