@@ -71,6 +71,11 @@ namespace DraneRia.Layout
          double brigtness = (position.X - _startPoint.X) / 5.0 * AppManager.Instance.ToolbarViewModel.BrightnessContrastDelta;
 
          double contrast = (_startPoint.Y - position.Y) / 5.0 * AppManager.Instance.ToolbarViewModel.BrightnessContrastDelta;
+         // Below one whole step the start is kept, so slow moves add up until they change a value.
+         if ((int)brigtness == 0 && (int)contrast == 0)
+         {
+            return;
+         }
          ApplyImage(_tileItem.Image, (int)brigtness, (int)contrast, true);
 
          if (AppManager.Instance.ToolbarViewModel.TransformSeries)
@@ -96,7 +101,6 @@ namespace DraneRia.Layout
             _tileItem.Draw(TileHostLayer.Image);
          }
 
-         // Start moves every event, so the truncated fraction is lost per step, not accumulated.
          _startPoint = position;
       }
    }

@@ -37,13 +37,13 @@ namespace DraneRia.Layout
     static public string GetSMEventStr(spmControlDeviceEvent smEvent)
     {
       if(smEvent != spmControlDeviceEvent.spmcdevNone)
-        return smEvent.ToString("G").Substring(3);
+        return smEvent.ToString("G").Substring(7);
       else
         return string.Empty;
     }
     /// <summary>
     /// Builds display text such as "Control+O" or "Shift+1"; digit keys print as the digit, and
-    /// OemPeriod and OemComma print as "&lt;" and "&gt;".
+    /// OemPeriod and OemComma print as "&gt;" and "&lt;".
     /// </summary>
     static public string GetShortCutStr(Key key, ModifierKeys modifiers)
     {
@@ -57,9 +57,9 @@ namespace DraneRia.Layout
         if(key >= Key.D0 && key <= Key.D9)
           skey = ((int)key - (int)Key.D0).ToString();
         else if(key == Key.OemPeriod)
-          skey = "<";
-        else if(key == Key.OemComma)
           skey = ">";
+        else if(key == Key.OemComma)
+          skey = "<";
 
         else
         {

@@ -68,7 +68,7 @@ namespace DraneRia.Layout
         double dirX = pt.X - _startPoint.X, dirY = pt.Y - _startPoint.Y;
         double dir = 0;
         // console workstation speed of change of frames
-        int sensitivityValue = this.sensitivityValues[this.sensitivityValues.Count - AppManager.Instance.ToolbarViewModel.StackSliderValue];
+        int sensitivityValue = this.sensitivityValues[this.sensitivityValues.Count - Math.Max(1, AppManager.Instance.ToolbarViewModel.StackSliderValue)];
         if(Math.Abs(dirY) > sensitivityValue || Math.Abs(dirX) > sensitivityValue)
         {
           if(Math.Abs(dirY) > Math.Abs(dirX))
