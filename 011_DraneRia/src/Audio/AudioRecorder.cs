@@ -273,17 +273,17 @@ namespace DraneRia.Audio
         }
 
         /// <summary>
-        /// The names of the recording device (first) and the playing device (second).
+        /// The names of the first recording device and the first playing device, in that order.
         /// </summary>
         public string[] GetDeviceInfo()
         {
             string record = "No recording device";
             string play = "No playing device";
             WaveNative.WaveInCaps inCaps;
-            if (WaveNative.waveInGetNumDevs() > 0 && WaveNative.waveInGetDevCaps(new IntPtr(WaveNative.WAVE_MAPPER), out inCaps, System.Runtime.InteropServices.Marshal.SizeOf(typeof(WaveNative.WaveInCaps))) == WaveNative.MMSYSERR_NOERROR)
+            if (WaveNative.waveInGetNumDevs() > 0 && WaveNative.waveInGetDevCaps(IntPtr.Zero, out inCaps, System.Runtime.InteropServices.Marshal.SizeOf(typeof(WaveNative.WaveInCaps))) == WaveNative.MMSYSERR_NOERROR)
                 record = "Record: " + inCaps.szPname;
             WaveNative.WaveOutCaps outCaps;
-            if (WaveNative.waveOutGetNumDevs() > 0 && WaveNative.waveOutGetDevCaps(new IntPtr(WaveNative.WAVE_MAPPER), out outCaps, System.Runtime.InteropServices.Marshal.SizeOf(typeof(WaveNative.WaveOutCaps))) == WaveNative.MMSYSERR_NOERROR)
+            if (WaveNative.waveOutGetNumDevs() > 0 && WaveNative.waveOutGetDevCaps(IntPtr.Zero, out outCaps, System.Runtime.InteropServices.Marshal.SizeOf(typeof(WaveNative.WaveOutCaps))) == WaveNative.MMSYSERR_NOERROR)
                 play = "Play: " + outCaps.szPname + ((outCaps.dwSupport & WaveOutSupport.Volume) != 0 ? " (volume)" : "");
             return new[] { record, play };
         }
