@@ -769,7 +769,9 @@ namespace DraneRia.Images
 
             var imageReference = new DicomGraphReference()
             {
-                ClassUid = "1.2.840.10008.5.1.4.1.1.11.1",
+                // The referenced image's own SOP class (the presentation state class only when the
+                // image has none).
+                ClassUid = DicomFileInfo.GetTagValue(DicomTags.SopClassUid, dicom.File.GetDataset(), null) as string ?? "1.2.840.10008.5.1.4.1.1.11.1",
                 InstanceUid = dicom.Info.SopInstanceUid,
                 Columns = dicom.Info.Columns,
                 Rows = dicom.Info.Rows,
