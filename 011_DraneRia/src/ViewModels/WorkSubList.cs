@@ -62,13 +62,9 @@ namespace DraneRia.ViewModels
         /// </summary>
         public void Fill(IEnumerable<RadiologyItemModel> items)
         {
-            var selected = List.Where(t => t.IsSelected).OfType<RadiologyItemModel>().Select(t => t.Data.Encounter.Id).ToArray();
             ListSource.Clear();
             foreach (var item in items.Where(Contains))
-            {
-                item.IsSelected = selected.Contains(item.Data.Encounter.Id);
                 ListSource.Add(item);
-            }
             FillDisplayList(null);
             OnPropertyChanged("Name");
         }
