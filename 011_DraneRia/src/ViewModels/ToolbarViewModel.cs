@@ -220,12 +220,9 @@ namespace DraneRia.ViewModels
             foreach (var element in AppManager.Instance.ToolManager.Elements.Where(t => t.Default))
             {
                 var selected = AppManager.Instance.ToolManager.GetSelectedTool(element.MouseButton);
+                // Selecting a tool takes the button from the tool that had it.
                 if (selected == null || reset && selected != element)
-                {
-                    if (selected != null)
-                        selected.Selected = false;
                     element.Selected = true;
-                }
             }
         }
 
