@@ -274,6 +274,80 @@ namespace DraneRia.ViewModels
                 ToolBarToolClick(clickTool);
                 return true;
             }
+
+            var app = AppManager.Instance;
+            var item = app.SelectedItem;
+            string name = operation.ToString();
+            int index;
+            // SplitScreen2X3 / SplitSeries2X3: columns x rows of the workspace or of the series.
+            if (name.StartsWith("SplitScreen") || name.StartsWith("SplitSeries"))
+            {
+                var size = name.Substring(11).Split('X');
+                Split(name.Substring(5, 6), int.Parse(size[0]), int.Parse(size[1]));
+                return true;
+            }
+            // Protocol0..9 and ImagePresets0..9 pick the hanging protocol or the tool preset at that place.
+            if (name.StartsWith("Protocol") && int.TryParse(name.Substring(8), out index))
+                return manager.HangingProtocolTool.SetProtocol(index);
+            if (name.StartsWith("ImagePresets") && int.TryParse(name.Substring(12), out index))
+            {
+                if (index >= manager.HangingProtocolTool.HangingProtocolPresets.Count || item == null)
+                    return false;
+                manager.HangingProtocolTool.HangingProtocolPresets[index].ApplyPreset(item);
+                return true;
+            }
+            switch (operation)
+            {
+                case ShortCutOperation.NextInSeries:
+                case ShortCutOperation.PreviousInSeries:
+                    if (item == null || item.TileControl.Items.Count < 2)
+                        return false;
+                    app.Scroll(item.TileControl, operation == ShortCutOperation.NextInSeries ? 1 : -1);
+                    return true;
+                case ShortCutOperation.Overlays:
+                    IsShowOverlayChecked = !IsShowOverlayChecked;
+                    return true;
+                case ShortCutOperation.Annotations:
+                    IsShowAnnotationsChecked = !IsShowAnnotationsChecked;
+                    return true;
+                case ShortCutOperation.ProtocolPrev:
+                    manager.HangingProtocolTool.PrevProtocol();
+                    return true;
+                case ShortCutOperation.ProtocolNext:
+                    manager.HangingProtocolTool.NextProtocol();
+                    return true;
+                case ShortCutOperation.ProtocolPrevHistory:
+                    manager.HangingProtocolTool.PrevProtocolHistory();
+                    return true;
+                case ShortCutOperation.ProtocolNextHistory:
+                    manager.HangingProtocolTool.NextProtocolHistory();
+                    return true;
+                case ShortCutOperation.SubmitForTranscription:
+                    app.FinishCurrentEncounter(FinishState.Dictated, true);
+                    return true;
+                case ShortCutOperation.SubmitSignReport:
+                    app.FinishCurrentEncounter(FinishState.Finalized, true);
+                    return true;
+                case ShortCutOperation.TechnologistQAReview:
+                    app.ShowQAReview(app.LastActiveWorkspace);
+                    return true;
+                case ShortCutOperation.SkipToNext:
+                    app.SelectNextEncounter();
+                    return true;
+                case ShortCutOperation.NewReport:
+                    app.ShowDocumentWindow(0, Forms.DocumentOpenKind.New, false);
+                    return true;
+                case ShortCutOperation.EditReport:
+                    var draft = app.MainViewerModel.DraftList != null ? app.MainViewerModel.DraftList.Select(t => t.Data as ImageSeriesModel).FirstOrDefault(t => t != null) : null;
+                    app.ShowDocumentWindow(draft != null ? draft.DocumentId : 0, draft != null ? Forms.DocumentOpenKind.Edit : Forms.DocumentOpenKind.New, false);
+                    return true;
+                case ShortCutOperation.OpenWorklist:
+                    app.ShowWorkList(app.LastActiveWorkspace);
+                    return true;
+                case ShortCutOperation.NextEncounterAfterSubmission:
+                    SelectNextAfterSubmission = !SelectNextAfterSubmission;
+                    return true;
+            }
             return false;
         }
 
