@@ -132,12 +132,14 @@ namespace DraneRia
             _pollThread.Start();
         }
 
+        /// <summary>
+        /// Ends the polling after its current round (it is not waited for: the round may be
+        /// waiting for the UI thread that calls this).
+        /// </summary>
         public static void StopWorkList()
         {
             _pollStop = true;
             _pollEvent.Set();
-            if (_pollThread != null && _pollThread != Thread.CurrentThread)
-                _pollThread.Join(PollInterval);
             _pollThread = null;
         }
 
@@ -152,7 +154,7 @@ namespace DraneRia
 
         private static void PollWorkList()
         {
-            while (!_pollStop)
+            while (!_pollStop && _pollThread == Thread.CurrentThread)
             {
                 try
                 {
