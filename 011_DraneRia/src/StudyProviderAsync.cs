@@ -127,6 +127,10 @@ namespace DraneRia
         {
             if (_pollThread != null)
                 return;
+            // A new session (start or change of user) gets the whole worklist.
+            Interlocked.Exchange(ref _lastFlag, 0);
+            lock (_downloads)
+                _downloads.Clear();
             _pollStop = false;
             _pollThread = new Thread(PollWorkList) { IsBackground = true, Name = "WorkList polling" };
             _pollThread.Start();
