@@ -19,7 +19,9 @@ namespace ObnoRa.Source
         {
             while (error != null)
             {
-                _logger.Error(string.IsNullOrEmpty(title) ? (string)null : title + Environment.NewLine, error);
+                // NLog 6 has no Error(string, Exception); the exception goes first so it is logged, not
+                // taken as a format argument.
+                _logger.Error(error, string.IsNullOrEmpty(title) ? (string)null : title + Environment.NewLine);
                 error = error.InnerException;
                 title = null;
             }
