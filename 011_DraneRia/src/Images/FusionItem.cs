@@ -65,11 +65,11 @@ namespace DraneRia.Images
         }
 
         /// <summary>
-        /// 0 below from, 255 from to on, a linear ramp between.
+        /// 0 up to from, 255 from to - 1 on, a linear ramp between.
         /// </summary>
         private static int Ramp(int i, int from, int to)
         {
-            return i <= from ? 0 : i >= to ? 255 : (i - from) * 255 / (to - from);
+            return i <= from ? 0 : i >= to - 1 ? 255 : (i - from) * 255 / (to - 1 - from);
         }
 
         /// <summary>
