@@ -66,6 +66,8 @@ namespace DraneRia.Forms
                 // restored for another try.
                 if (data != null && data.User != null && Visibility == Visibility.Visible)
                 {
+                    // The login's file key reads the local store, as after a plain login.
+                    Crypto.Instance.Init(data.Key, data.Prefix);
                     LoginResult = new LoginResult
                     {
                         UserData = data.User,
