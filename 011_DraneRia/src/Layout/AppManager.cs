@@ -242,6 +242,9 @@ namespace DraneRia.Layout {
             // This assumes the first workspace's first control has at least one tile. It selects
             // without the same-tile check, so default tools get applied.
             InitSelectedItem(Workspaces[0].TileScreen.Items[0].Items[0], false);
+            // The reference line and sync view toggles come back as they were saved.
+            ToolManager.ReferenceLineTool.IsChecked = WorkareaConfigManager.ReadBoolParam("RefLines", false);
+            ToolManager.SyncViewTool.IsChecked = WorkareaConfigManager.ReadBoolParam("SynchroView", false);
             StudyProviderAsync.StartWorkList();
             WorklistWindow = new WorkListWindow();
             FollowUpWindow = new FollowUpRequest();
