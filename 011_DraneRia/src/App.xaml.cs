@@ -68,6 +68,9 @@ namespace DraneRia
 
             AppManager.CreateInstance();
             AppManager.Instance.Init();
+            // Init makes one workspace per screen; nothing else shows them.
+            foreach (var workspace in AppManager.Instance.Workspaces)
+                workspace.Show();
             MainWindow = AppManager.Instance.LastActiveWorkspace;
             AppManager.Instance.ProcessCommands(arguments);
         }
