@@ -13,6 +13,7 @@ namespace DraneRia.Layout
     {
         private readonly Cursor _cursor;
         private AreaVolumeGraphTool _graphTool;
+        private bool _pressed;
 
         public AreaVolumeTool()
         {
@@ -27,6 +28,7 @@ namespace DraneRia.Layout
                 return;
             }
             var point = _tileItem.Image.Transformation.OriginalPoint(mouseArgs.GetPosition(tileItem));
+            _pressed = true;
             if (_graphTool == null)
             {
                 _graphTool = new AreaVolumeGraphTool(_tileItem.Image.ImageSource as ViewerDicomSource, point);
@@ -45,7 +47,8 @@ namespace DraneRia.Layout
         public override void MouseTrack(TileItem tileItem, MouseEventArgs mouseArgs)
         {
             base.MouseTrack(tileItem, mouseArgs);
-            if (!_sameTileControl || !IsValidDraw || _graphTool == null)
+            // Only drags draw: moving between the axis and the outline changes nothing.
+            if (!_sameTileControl || !IsValidDraw || _graphTool == null || !_pressed)
             {
                 return;
             }
@@ -55,6 +58,7 @@ namespace DraneRia.Layout
 
         public override void MouseButtonUp(TileItem tileItem, MouseButtonEventArgs mouseArgs)
         {
+            _pressed = false;
             if (_tileItem == null || _tileItem.Image == null || _graphTool == null)
             {
                 return;
@@ -82,6 +86,7 @@ namespace DraneRia.Layout
                 _tileItem.Draw(TileHostLayer.Tools);
             }
             _graphTool = null;
+            _pressed = false;
             base.Cancel();
         }
 
