@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Numerics;
 using System.Windows;
 using System.Windows.Input;
 using DraneRia.Images;
@@ -8,7 +9,7 @@ namespace DraneRia.Layout
 {
     /// <summary>
     /// Places a round ROI of a set diameter (Shift+wheel changes it) where the mouse is pressed and
-    /// drags it. The ROI shows the mean and maximum value under it: the fused scan's values (times
+    /// drags it; images of the same frame of reference whose plane cuts the ROI sphere show it too. The ROI shows the mean and maximum value under it: the fused scan's values (times
     /// its SUV factor) when the tile shows a fusion, else the image's own rescaled values.
     /// </summary>
     public class VolumeROITool : InputTool
@@ -29,8 +30,10 @@ namespace DraneRia.Layout
             }
             var dicom = tileItem.Image.ImageSource as ViewerDicomSource;
             var center = tileItem.Image.Transformation.OriginalPoint(point);
-            tileItem.AddGraph(new VolumeROIGraphTool(dicom, center, _radius, GetData(tileItem.Image, center)), true);
+            var roi = new VolumeROIGraphTool(dicom, center, _radius, GetData(tileItem.Image, center));
+            tileItem.AddGraph(roi, true);
             tileItem.Draw(TileHostLayer.ImageGraph);
+            ShowOnOtherTiles(tileItem, dicom, roi);
             return true;
         }
 
@@ -81,8 +84,45 @@ namespace DraneRia.Layout
                 return;
             }
             var data = recalc ? GetData(baseTile.Image, roi.Center) : roi.Data;
-            baseTile.AddGraph(new VolumeROIGraphTool(dicom, roi.Center, _radius, data), true);
+            roi = new VolumeROIGraphTool(dicom, roi.Center, _radius, data);
+            baseTile.AddGraph(roi, true);
             baseTile.Draw(TileHostLayer.ImageGraph);
+            ShowOnOtherTiles(baseTile, dicom, roi);
+        }
+
+        /// <summary>
+        /// As the 3D cursor: the shown images of the same frame of reference whose plane the ROI
+        /// sphere cuts show it too, at the point of their plane nearest its centre.
+        /// </summary>
+        private void ShowOnOtherTiles(TileItem baseTile, ViewerDicomSource dicom, VolumeROIGraphTool roi)
+        {
+            var frameOfRef = dicom.Info.FrameOfReferenceUid;
+            var hasPosition = !string.IsNullOrEmpty(frameOfRef) && dicom.Dicom3DInfo.HasPositions;
+            foreach (var workspace in AppManager.Instance.Workspaces)
+            {
+                foreach (var control in workspace.TileScreen.Items)
+                {
+                    foreach (var item in control.Items.Where(t => t != baseTile))
+                    {
+                        var removed = item.GraphTools != null && item.GraphTools.RemoveAll(t => t is VolumeROIGraphTool) > 0;
+                        var other = item.Image != null ? item.Image.ImageSource as ViewerDicomSource : null;
+                        if (hasPosition && other != null && other.Info.FrameOfReferenceUid == frameOfRef && other.Dicom3DInfo.HasPositions)
+                        {
+                            var info = other.Dicom3DInfo;
+                            if (Math.Abs(Vector3.Dot(roi.PatientPoint - info.IPP, info.NrmIOP)) <= _radius)
+                            {
+                                var center = info.PatientToImage(roi.PatientPoint);
+                                item.AddGraph(new VolumeROIGraphTool(other, center, _radius, GetData(item.Image, center)), true);
+                                removed = true;
+                            }
+                        }
+                        if (removed)
+                        {
+                            item.Draw(TileHostLayer.ImageGraph);
+                        }
+                    }
+                }
+            }
         }
 
         private ROIData GetData(TileImage image, Point center)
