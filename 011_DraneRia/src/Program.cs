@@ -80,6 +80,7 @@ namespace DraneRia
 
             // Create and load the application
             _serviceWindow.InitWindow();
+            BrowserWrapperChromium.Initialize();
             var app = new App();
             
             app.InitializeComponent();

@@ -1373,7 +1373,7 @@ namespace DraneRia.Layout {
 
         public BrowserWrapper CreateBrowser(ZalvovelWindow window, Decorator parent, global::PluginInterface.IBrowserForm form) {
             BrowserWrapper browser;
-            if (ToolbarViewModel.UseIEBrowser) {
+            if (ToolbarViewModel.UseIEBrowser || !PelroVan.CefRuntime.IsInitialized) {
                 browser = new BrowserWrapperExplorer(parent, form, ((App)Application.Current).User.GetAuthHeader());
             } else {
                 browser = new BrowserWrapperChromium(parent, window, form, ((App)Application.Current).User.GetAuthHeader());
