@@ -436,7 +436,7 @@ namespace DraneRia.Layout
             // remain, the encounter is freed and the next worklist item is opened.
             if (AppManager.Instance.MainViewerModel.Current.Kind.HasFlag(RadiologyItemKind.ToSign))
             {
-                if (!AppManager.Instance.MainViewerModel.Current.Encounter.Documents.Any(t => t.SeriesType == ImageSeriesType.Document && !t.IsLocked && t.DocumentStatus == DocumentStatus.Draft))
+                if (!AppManager.Instance.MainViewerModel.Current.Encounter.Documents.Any(t => t.SeriesType == ImageSeriesType.FinalReport && !t.IsLocked && t.DocumentStatus == DocumentStatus.Draft))
                     AppManager.Instance.TryFreeCurrentEncounter(AppManager.Instance.MainViewerModel.GetNextItem(AppManager.Instance.MainViewerModel.Current));
             }
         }

@@ -193,7 +193,7 @@ namespace DraneRia.ViewModels
                     return Images.Count + (String.IsNullOrEmpty(Modality) ? String.Empty : " " + Modality) + (String.IsNullOrEmpty(SeriesName) ? String.Empty : "\n" + SeriesName);
                 }
 
-                if (SeriesType == ImageSeriesType.Document)
+                if (SeriesType == ImageSeriesType.FinalReport)
                 {
                     var result = SeriesName + "\n";
                     switch (DocumentStatus)
