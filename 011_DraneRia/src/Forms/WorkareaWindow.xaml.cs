@@ -319,6 +319,15 @@ namespace DraneRia.Forms
 		}
 
 		#region WL context menu
+		/// <summary>
+		/// Lists the window/level values the selected image carries (WLPresetClick applies one).
+		/// </summary>
+		private void WLMenuOpened(object sender, RoutedEventArgs e)
+		{
+			var image = AppManager.Instance.SelectedItem != null ? AppManager.Instance.SelectedItem.Image : null;
+			WLContextMenu.ItemsSource = image != null && image.HasWindowLevel() ? ((ViewerDicomSource)image.ImageSource).Info.WindowLevelList : null;
+		}
+
 		private void WLPresetClick(object sender, RoutedEventArgs e)
 		{
 			WLContextMenu.IsOpen = false;
