@@ -19,7 +19,8 @@ namespace WorklistAssistant
         {
             while (error != null)
             {
-                _logger.Error(string.IsNullOrEmpty(title) ? (string)null : title + Environment.NewLine, error);
+                // The exception goes first: NLog 6 would take it as a format argument of the message.
+                _logger.Error(error, string.IsNullOrEmpty(title) ? (string)null : title + Environment.NewLine);
                 error = error.InnerException;
                 title = null;
             }
