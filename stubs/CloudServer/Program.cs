@@ -4,6 +4,7 @@
 // that store. Start: CloudServer --urls http://127.0.0.1:PORT --data cloud-data.json
 using System;
 using System.IO;
+using System.Linq;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -19,13 +20,16 @@ namespace CloudServer
             for (int i = 0; i < args.Length - 1; i++)
                 if (args[i] == "--data")
                     dataFile = args[i + 1];
-            if (dataFile == null || !File.Exists(dataFile))
+            var builder = WebApplication.CreateBuilder(args);
+            // It listens on 127.0.0.1 only: every address --urls (or ASPNETCORE_URLS) names must be that one.
+            var urls = builder.Configuration["urls"];
+            if (dataFile == null || !File.Exists(dataFile) || string.IsNullOrEmpty(urls) || urls.Split(';').Any(u =>
+                    !Uri.TryCreate(u.Trim(), UriKind.Absolute, out var uri) || uri.Host != "127.0.0.1"))
             {
                 Console.Error.WriteLine("usage: CloudServer --urls http://127.0.0.1:PORT --data FILE.json");
                 return 2;
             }
 
-            var builder = WebApplication.CreateBuilder(args);
             builder.Services.ConfigureHttpJsonOptions(o => CloudStore.SetJsonOptions(o.SerializerOptions));
             var app = builder.Build();
 
