@@ -133,6 +133,16 @@ namespace DraneRia.Tests
             Assert.Equal("rad2", added.Username);
             Assert.Contains((await Login("master", "masterpass")).Item1.Users, u => u.Id == added.Id);
 
+            // Editing keeps the account's id; credentials that are no user's are refused with the server's text.
+            AssistantRadUser edited = null;
+            string error = null;
+            await _access.SetWorklistUser(added.Id, "rad2", "wrong", (user, msg) => { edited = user; error = msg; });
+            Assert.Null(edited);
+            Assert.Equal("Wrong user name or password of the account.", error);
+            await _access.SetWorklistUser(added.Id, "secure", "securepass", (user, msg) => edited = user);
+            Assert.Equal(added.Id, edited.Id);
+            Assert.Equal("secure", edited.Username);
+
             bool deleted = false;
             await _access.DeleteWorklistUser(added.Id, (ok, msg) => deleted = ok);
             Assert.True(deleted);
@@ -141,6 +151,35 @@ namespace DraneRia.Tests
             // Deleting it again reports the server's false, so the row would stay.
             await _access.DeleteWorklistUser(added.Id, (ok, msg) => deleted = ok);
             Assert.False(deleted);
+        }
+
+        [Fact]
+        public async Task NewMasterIsAddedOnceAndLogsIn()
+        {
+            bool added = false;
+            string error = null;
+            await _access.AddMaster("newmaster", "newpass", (ok, msg) => added = ok);
+            Assert.True(added);
+            Assert.Equal("newmaster", (await Login("newmaster", "newpass")).Item1.UserName);
+
+            await _access.AddMaster("NewMaster", "other", (ok, msg) => { added = ok; error = msg; });
+            Assert.False(added);
+            Assert.Equal("A master user with this name already exists.", error);
+        }
+
+        [Fact]
+        public async Task ProfileEditRenamesTheMasterAndChangesItsPassword()
+        {
+            await _access.AddMaster("profile", "old", (ok, msg) => { });
+            string authString = null, error = null;
+            await _access.EditMaster("profile", "wrong", "renamed", "new", (a, msg) => { authString = a; error = msg; });
+            Assert.Null(authString);
+            Assert.Equal("Wrong user name or password.", error);
+
+            await _access.EditMaster("profile", "old", "renamed", "new", (a, msg) => authString = a);
+            Assert.Equal(_access.GetAuthString("renamed", "new"), authString);
+            Assert.Null((await Login("profile", "old")).Item1);
+            Assert.Equal("renamed", (await Login("renamed", "new")).Item1.UserName);
         }
 
         [Fact]
