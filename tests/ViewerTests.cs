@@ -1,11 +1,13 @@
+using System.IO;
+using DraneRia.Audio;
 using DraneRia.Utils;
 using Xunit;
 
 namespace DraneRia.Tests
 {
     /// <summary>
-    /// The part of the viewer (011) that touches no WPF type: its command line. (The formula
-    /// parser logs through AppManager, whose WPF fields Mono cannot load.)
+    /// The parts of the viewer (011) that touch no WPF type: its command line and the dictation
+    /// file. (The formula parser logs through AppManager, whose WPF fields Mono cannot load.)
     /// </summary>
     public class ViewerTests
     {
@@ -18,6 +20,27 @@ namespace DraneRia.Tests
             Assert.Equal("12", args["-shared"]);
             Assert.Equal("ACC-7", args["-accession"]);
             Assert.Equal(string.Empty, args["-patient"]);
+        }
+
+        [Fact]
+        public void UnfinishedDictationIsTakenUpAtItsEndAndErasedWithItsFile()
+        {
+            // A dictation kept from an earlier run: one second of 16 kHz 16-bit mono samples.
+            var dir = Path.Combine(Path.GetTempPath(), "h10dict" + System.Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var file = Path.Combine(dir, "3_E_7_20260101120000_audio.tvd");
+            File.WriteAllBytes(file, new byte[32000]);
+            var recorder = new AudioRecorder(dir);
+
+            Assert.True(recorder.Load(file));
+            Assert.Equal(1000, recorder.TotalMilliseconds);
+            Assert.Equal(1000, recorder.CurrentMilliseconds);
+
+            recorder.Init();
+            Assert.False(File.Exists(file));
+            Assert.Equal(0, recorder.TotalMilliseconds);
+            recorder.Dispose();
+            Directory.Delete(dir, true);
         }
     }
 }
