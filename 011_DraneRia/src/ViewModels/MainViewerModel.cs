@@ -31,6 +31,8 @@ namespace DraneRia.ViewModels
             PeerList = new RadiologyPeerList(data.Clinics ?? new Clinic[0], data.Modalities ?? new Modality[0], data.TeachingCollection ?? new TeachingCollection[0],
                 data.Radiologists ?? new Staff[0], data.ReadingTeams ?? new ReadingTeam[0]);
             ArchiveList = new RadiologyArchiveList();
+            AssignList = (data.Radiologists ?? new Staff[0]).Select(t => new ActionListItem(t.FullName, t))
+                .Concat((data.ReadingTeams ?? new ReadingTeam[0]).Select(t => new ActionListItem(t.Title, t))).ToList();
             _enable2FA = user != null && user.Enable2FA;
 
             // The image decoders and pdfium are set up once, on the UI thread, before any study
@@ -55,6 +57,11 @@ namespace DraneRia.ViewModels
         public RadiologySearchList SearchList { get; private set; }
         public RadiologyPeerList PeerList { get; private set; }
         public RadiologyArchiveList ArchiveList { get; private set; }
+
+        /// <summary>
+        /// Whom the Assign menus hand encounters to: the radiologists, then the reading teams.
+        /// </summary>
+        public List<ActionListItem> AssignList { get; private set; }
 
         /// <summary>
         /// The teaching collections an encounter can be put in (none first).
