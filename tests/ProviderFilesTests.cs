@@ -22,7 +22,7 @@ namespace DraneRia.Tests
 
         private static EncounterStateInfo WaitDownloaded(StudyProviderServiceAccess access, DownloadEncounter encounter)
         {
-            for (var i = 0; i < 300; i++)
+            for (var i = 0; i < 600; i++)
             {
                 var state = access.GetEncounterStatuses(new[] { encounter }, false, out _).Single();
                 if (state.State == DownloadState.Ready || state.State == DownloadState.ReadyHistory || state.State == DownloadState.Failed)

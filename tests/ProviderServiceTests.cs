@@ -179,9 +179,14 @@ namespace DraneRia.Tests
                     if (process.HasExited)
                         continue;
                     if (process.StartInfo.FileName == "mono-service")
+                    {
                         Process.Start("kill", "-TERM " + process.Id).WaitForExit();
-                    if (!process.WaitForExit(10000))
-                        process.Kill();
+                        if (process.WaitForExit(10000))
+                            continue;
+                    }
+                    // The cloud stand-in runs until it is stopped.
+                    process.Kill();
+                    process.WaitForExit(10000);
                 }
                 catch (InvalidOperationException)
                 {
@@ -291,6 +296,38 @@ namespace DraneRia.Tests
             var found = access.GetSearchWorkList(new int[0], new int[0], null, null, "smith", null, null, null, null, null,
                 null, null, null, 0, 10);
             Assert.Equal(new[] { 205, 201 }, found.Select(t => t.Encounter.Id).ToArray());
+        }
+
+        [Fact]
+        public void Note_AddedShowsInTheCheckedEncounter_AndDeletedLeavesIt()
+        {
+            var access = new StudyProviderServiceAccess();
+            ProviderProcesses.Login(access);
+            var note = access.AddEncounterNote(202, "Call the referrer");
+            Assert.Equal("Berg", note.Staff.LastName);
+            Assert.Equal(new[] { note.Id }, access.CheckCurrentEncounter(202, false, null).Encounter.Notes.Select(t => t.Id).ToArray());
+
+            access.DeleteEncounterNote(note.Id);
+            Assert.Empty(access.CheckCurrentEncounter(202, false, null).Encounter.Notes);
+        }
+
+        [Fact]
+        public void PeerReview_PendingListHoldsTheCase_AndTheScoreComesBack()
+        {
+            var access = new StudyProviderServiceAccess();
+            ProviderProcesses.Login(access);
+            var list = access.GetPeerWorkList(new int[0], new int[0], null, null, null, null, null, null, null, null, null, null, null,
+                PeerFilterType.PendingReview, null, 0, 10);
+            Assert.Equal(new[] { 205 }, list.Encounters.Select(t => t.Encounter.Id).ToArray());
+            var peer = list.PeerItems.Single();
+            Assert.Equal("C. Dahl", peer.RevieweeStr);
+
+            peer.Score = PeerScore.DiscrepancyUnderstandableA;
+            peer.Payload = "missed a small nodule";
+            var scored = access.SetPeerScore(new[] { peer }).Single();
+            Assert.Equal(PeerScore.DiscrepancyUnderstandableA, scored.Score);
+            Assert.Equal(PeerStatus.NewReview, scored.Status);
+            Assert.Equal("A. Berg", scored.ReviewerStr);
         }
     }
 }

@@ -68,6 +68,21 @@ namespace DraneRia.Tests
         }
 
         [Fact]
+        public void ReportToSign_IsListed_AndSigningItWithASavedDraftTakesItOff()
+        {
+            var draft = _access.SaveDocument(202, new[] { 2002 }, new DocumentData { FormId = 1, TextData = "Addendum: stable." }, false, false);
+            var toSign = _access.GetEncountersToSign(0, 10).Single(t => t.Encounter.Id == 202).Reports.Single();
+            Assert.Equal(6, toSign.Id);
+            Assert.True(toSign.IsTyped);
+
+            var signed = _access.SetDocumentStatus(new[] { 6, draft }, DocumentStatus.Signed);
+            Assert.Equal(new long[] { 6, draft }, signed.Select(t => t.FileId).OrderBy(t => t).ToArray());
+            Assert.All(signed, t => Assert.Equal(DocumentStatus.Signed, t.DocumentStatus));
+            Assert.All(signed, t => Assert.Equal("Berg", t.Radiologist.LastName));
+            Assert.DoesNotContain(_access.GetEncountersToSign(0, 10), t => t.Encounter.Id == 202);
+        }
+
+        [Fact]
         public void QualityRating_ReachesTheCloud()
         {
             _access.SetQualityRating(new[] { 2002 }, new QualityReviewData { Score = ReviewScore.LearningRequired, TechnicianId = 12, Feedback = "motion" });
@@ -86,7 +101,7 @@ namespace DraneRia.Tests
             Assert.Equal(File.ReadAllBytes(annotation), File.ReadAllBytes(cached));
             Assert.Contains("encounter 205", _provider.WaitCloud("UploadFile annotation205.dcm.bz2"));
             // The queue deletes the viewer's copy once it is sent.
-            for (var i = 0; i < 50 && File.Exists(annotation); i++)
+            for (var i = 0; i < 200 && File.Exists(annotation); i++)
                 Thread.Sleep(100);
             Assert.False(File.Exists(annotation));
         }

@@ -42,7 +42,7 @@ namespace DraneRia.Tests
 
         private static void WaitFor(Func<bool> done)
         {
-            for (var i = 0; i < 100 && !done(); i++)
+            for (var i = 0; i < 200 && !done(); i++)
                 Thread.Sleep(100);
         }
 

@@ -108,7 +108,8 @@ namespace CloudServer
                     p.AssignedDoctorId = r.BackToShared ? (int?)null : u.StaffId;
                 return Ok(ListData(r.EncounterIds));
             }));
-            app.MapPost(Api + "CheckEncounter", (int encounterId, bool toWorklist, int? releaseToSharedId, HttpRequest h) => As(h, u =>
+            // The provider sends releaseToSharedId empty when there is none (an int? would answer 400).
+            app.MapPost(Api + "CheckEncounter", (int encounterId, bool toWorklist, string releaseToSharedId, HttpRequest h) => As(h, u =>
             {
                 if (toWorklist)
                     foreach (var p in ProceduresOf(new[] { encounterId }))
