@@ -263,6 +263,28 @@ namespace DraneRia.Tests
         }
 
         [Fact]
+        public void TwoFactor_OnceSetTheLoginAsksForTheCode_AndTakesItAsTyped()
+        {
+            var access = new StudyProviderServiceAccess();
+            ProviderProcesses.Login(access);
+            var totp = new OtpNet.Totp(OtpNet.Base32Encoding.ToBytes("JBSWY3DPEHPK3PXP"));
+            Assert.True(access.Set2FA("JBSWY3DPEHPK3PXP", totp.ComputeTotp()));
+            try
+            {
+                Assert.Equal(LoginError.NeedAuthCode, ProviderProcesses.Login(access).LoginError);
+                var login = access.AuthenticateUser(false, ProviderProcesses.AuthString(ProviderProcesses.User, ProviderProcesses.Password),
+                    null, totp.ComputeTotp(), false, false, "1.0", "test");
+                Assert.Equal("rad1", login.User.UserName);
+            }
+            finally
+            {
+                // Turned off with a code of the secret in use, for the other tests' logins.
+                Assert.True(access.Set2FA(null, totp.ComputeTotp()));
+            }
+            Assert.NotNull(ProviderProcesses.Login(access).User);
+        }
+
+        [Fact]
         public void Ping_BringsTheWorklist_AndAParkedEncounterShowsInTheNextOne()
         {
             var access = new StudyProviderServiceAccess();

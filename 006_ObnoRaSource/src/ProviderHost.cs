@@ -59,7 +59,8 @@ namespace ObnoRa.Source
                 {
                     AutoLogin = data.AutoLogin,
                     AuthString = data.AuthString,
-                    TwoFACode = data.TwoFACode,
+                    // The cloud takes the code Base64-encoded (as 001 sends it); the viewer hands it on as typed.
+                    TwoFACode = string.IsNullOrEmpty(data.TwoFACode) ? data.TwoFACode : Convert.ToBase64String(Encoding.ASCII.GetBytes(data.TwoFACode)),
                     TwoFARemember = data.TwoFARemember,
                     NewAuthString = data.NewAuthString,
                     RemindTomorrow = data.RemindTomorrow,

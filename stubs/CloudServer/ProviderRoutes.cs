@@ -163,7 +163,10 @@ namespace CloudServer
                 var user = FindUser(request.AuthString);
                 if (user == null)
                     return Error(401, "Wrong user name or password.");
-                if (!new Totp(Base32Encoding.ToBytes(request.Key)).VerifyTotp(request.Code ?? "", out _, VerificationWindow.RfcSpecifiedNetworkDelay))
+                // Without a key 2FA is turned off: the code is checked against the secret in use.
+                var key = request.Key ?? user.TwoFASecret;
+                if (string.IsNullOrEmpty(key) ||
+                    !new Totp(Base32Encoding.ToBytes(key)).VerifyTotp(request.Code ?? "", out _, VerificationWindow.RfcSpecifiedNetworkDelay))
                     return Ok(false);
                 user.TwoFASecret = request.Key;
                 return Ok(true);
