@@ -285,6 +285,27 @@ namespace DraneRia.Tests
         }
 
         [Fact]
+        public void PasswordChange_TheNewPasswordLogsIn_TheOldOneNoLonger()
+        {
+            var access = new StudyProviderServiceAccess();
+            // As Change Password sends it: the current login, and the new password with its repeat.
+            var changed = access.AuthenticateUser(false, ProviderProcesses.AuthString(ProviderProcesses.User, ProviderProcesses.Password),
+                ProviderProcesses.AuthString("rad1new", "rad1new"), null, false, false, "1.0", "test");
+            try
+            {
+                Assert.Equal(ProviderProcesses.AuthString(ProviderProcesses.User, "rad1new"), changed.User.AuthString);
+                Assert.Null(ProviderProcesses.Login(access).User);
+                Assert.NotNull(ProviderProcesses.Login(access, "rad1new").User);
+            }
+            finally
+            {
+                access.AuthenticateUser(false, ProviderProcesses.AuthString(ProviderProcesses.User, "rad1new"),
+                    ProviderProcesses.AuthString(ProviderProcesses.Password, ProviderProcesses.Password), null, false, false, "1.0", "test");
+            }
+            Assert.NotNull(ProviderProcesses.Login(access).User);
+        }
+
+        [Fact]
         public void Ping_BringsTheWorklist_AndAParkedEncounterShowsInTheNextOne()
         {
             var access = new StudyProviderServiceAccess();

@@ -48,6 +48,15 @@ namespace CloudServer
                     if (!totp.VerifyTotp(code, out _, VerificationWindow.RfcSpecifiedNetworkDelay))
                         return LoginError(Radiology.Entities.LoginError.NeedAuthCode, "Wrong authentication code.");
                 }
+                // A password change (the viewer's Change Password): NewAuthString holds the new password and its repeat.
+                var authString = request.AuthString;
+                if (!string.IsNullOrEmpty(request.NewAuthString))
+                {
+                    if (!ParseAuthString(request.NewAuthString, out var newPassword, out var repeat) || string.IsNullOrEmpty(newPassword) || newPassword != repeat)
+                        return LoginError((Radiology.Entities.LoginError)5, "The new password is not accepted."); // the viewer's NewPasswordNotAccepted
+                    user.Password = newPassword;
+                    authString = MakeAuthString(user.UserName, newPassword);
+                }
                 var teams = Data.Teams.Where(t => user.TeamIds.Contains(t.Id)).ToArray();
                 return Ok(new LoginResponse
                 {
@@ -63,7 +72,7 @@ namespace CloudServer
                         Permissions = user.Permissions ?? new string[0],
                     },
                     ServerUrl = BaseUrl(http) + (user.Site == null ? "" : user.Site + "/"),
-                    AuthString = request.AuthString,
+                    AuthString = authString,
                     Key = user.Key,
                     Dictionaries = new Dictionaries
                     {
