@@ -342,6 +342,21 @@ namespace DraneRia.Tests
         }
 
         [Fact]
+        public void SharedEncounter_TakenToTheUsersWorklist_AndBackToShared()
+        {
+            var access = new StudyProviderServiceAccess();
+            ProviderProcesses.Login(access);
+            var taken = access.SetEncounterUserWorklist(new[] { 203 }, false).Single();
+            Assert.False(taken.Encounter.Procedures.Single().IsShared);
+            Assert.Equal("Berg", taken.Encounter.Procedures.Single().ReadingPhysician.LastName);
+
+            var back = access.SetEncounterUserWorklist(new[] { 203 }, true).Single();
+            Assert.True(back.Encounter.Procedures.Single().IsShared);
+            Assert.True(access.PingProvider(0, AutoFetchType.Unknown, UpdateIntervalEnum.Unknown).Worklist
+                .Single(t => t.Encounter.Id == 203).Encounter.Procedures.Single().IsShared);
+        }
+
+        [Fact]
         public void Note_AddedShowsInTheCheckedEncounter_AndDeletedLeavesIt()
         {
             var access = new StudyProviderServiceAccess();

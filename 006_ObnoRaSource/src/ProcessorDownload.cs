@@ -40,7 +40,10 @@ namespace ObnoRa.Source
         private volatile FileGroup _currentDownload;
         private bool _isThreadWorking;
         private readonly ManualResetEvent _stopEvent;
-        private readonly ManualResetEvent _startEvent;
+        // One per worker and auto-reset: a worker that comes back to its wait late still sees the
+        // start of the next pass (one shared event, reset by the first worker done, left it waiting
+        // and MainThreadProc waiting for it).
+        private readonly AutoResetEvent[] _startEvents;
         private Thread _mainThread;
         private readonly AutoResetEvent _cleanerEvent;
         private Thread _cleanerThread;
@@ -77,10 +80,11 @@ namespace ObnoRa.Source
             _queueTreads = new Thread[_downloadThreadCount];
 
             _stopEvent = new ManualResetEvent(false);
-            _startEvent = new ManualResetEvent(false);
+            _startEvents = new AutoResetEvent[_downloadThreadCount];
             for (var i = 0; i < _downloadThreadCount; i++)
             {
                 _queueFinish[i] = new ManualResetEvent(true);
+                _startEvents[i] = new AutoResetEvent(false);
             }
 
             _cleanerEvent = new AutoResetEvent(false);
@@ -438,7 +442,8 @@ namespace ObnoRa.Source
 
             _isThreadWorking = false;
             _stopEvent.Set();
-            _startEvent.Set();
+            foreach (var start in _startEvents)
+                start.Set();
 
             // Threads that do not finish in time are aborted: 5 s for the main thread, 1 s for
             // each worker and for the cleaner.
@@ -926,7 +931,7 @@ namespace ObnoRa.Source
             var index = (int) param;
             while (_isThreadWorking)
             {
-                if (_startEvent.WaitOne())
+                if (_startEvents[index].WaitOne())
                 {
                     Logger.LogInfo("Download Thread " + index + " starts");
                     while (_isThreadWorking)
@@ -1034,10 +1039,6 @@ namespace ObnoRa.Source
                     Logger.LogInfo("Download Thread " + index + " finishes");
                 }
 
-                if (_isThreadWorking)
-                {
-                    _startEvent.Reset();
-                }
                 // This is set after each drain. MainThreadProc and ClearCache wait for every
                 // entry, so skipping it for any path would hang them.
                 _queueFinish[index].Set();
@@ -1141,7 +1142,8 @@ namespace ObnoRa.Source
                                 item.Reset();
                             }
 
-                            _startEvent.Set();
+                            foreach (var start in _startEvents)
+                                start.Set();
                             WaitHandle.WaitAll(_queueFinish);
 
                             // Items a worker had not taken because of a stop are dropped here. The
