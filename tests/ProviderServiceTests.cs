@@ -65,7 +65,9 @@ namespace DraneRia.Tests
                 var config = XDocument.Load(configPath);
                 var settings = new Dictionary<string, string>
                 {
-                    { "LoginUrl", CloudUrl }, { "ProgramDataPath", DataDir }, { "AutoFetch", "Manual" }, { "MinFreeSpaceMb", "1" }
+                    { "LoginUrl", CloudUrl }, { "ProgramDataPath", DataDir }, { "AutoFetch", "Manual" }, { "MinFreeSpaceMb", "1" },
+                    // No polling: the worklist is fetched only when a call asks for it, so its tick moves only then.
+                    { "WorklistUpdateMinutes", "0" }
                 };
                 foreach (var add in config.Descendants("appSettings").Elements("add"))
                     if (settings.TryGetValue((string)add.Attribute("key"), out var value))
