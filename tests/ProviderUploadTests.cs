@@ -96,9 +96,11 @@ namespace DraneRia.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(cached));
             File.WriteAllBytes(cached, new byte[] { 1, 2, 3 });
             var annotation = WriteEncrypted("annotation205.dcm", ProviderTestData.Dicom);
+            // Read first: the queue may send and delete the viewer's copy before the call returns.
+            var sent = File.ReadAllBytes(annotation);
 
             _access.SendAnnotationFile(205, new[] { 2005 }, annotation, cached);
-            Assert.Equal(File.ReadAllBytes(annotation), File.ReadAllBytes(cached));
+            Assert.Equal(sent, File.ReadAllBytes(cached));
             Assert.Contains("encounter 205", _provider.WaitCloud("UploadFile annotation205.dcm.bz2"));
             // The queue deletes the viewer's copy once it is sent.
             for (var i = 0; i < 200 && File.Exists(annotation); i++)
