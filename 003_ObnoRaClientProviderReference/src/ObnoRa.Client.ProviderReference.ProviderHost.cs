@@ -256,7 +256,7 @@ namespace ObnoRa.Client.ProviderReference {
     }
     
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
-    [System.ServiceModel.ServiceContractAttribute(ConfigurationName="ProviderReference.ProviderHost")]
+    [System.ServiceModel.ServiceContractAttribute(ConfigurationName="ObnoRa.Client.ProviderReference.ProviderHost")]
     public interface ProviderHost {
         
         [System.ServiceModel.OperationContractAttribute(Action="http://tempuri.org/ProviderHost/AuthenticateUser", ReplyAction="http://tempuri.org/ProviderHost/AuthenticateUserResponse")]
