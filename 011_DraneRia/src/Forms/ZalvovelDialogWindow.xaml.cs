@@ -33,7 +33,7 @@ namespace DraneRia.Forms
         }
         private void ButtonClick(object sender, RoutedEventArgs e)
         {
-            Tag = (sender as FrameworkElement).Tag;
+            Tag = (e.Source as FrameworkElement).Tag;
             // Setting DialogResult closes the dialog, and Tag carries the chosen result to
             // ShowModal.
             DialogResult = true;
