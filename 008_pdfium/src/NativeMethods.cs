@@ -6,13 +6,14 @@ internal struct fpdf_page_t__ { }
 internal struct fpdf_bitmap_t__ { }
 
 /// <summary>
-/// The entry points of native PDFium (pdfium.dll on Windows, libpdfium.so elsewhere) that the
+/// The entry points of native PDFium (pdfium_native.dll on Windows, libpdfium_native.so elsewhere: the
+/// package's files renamed, as this assembly is pdfium.dll) that the
 /// wrapper calls. C's unsigned long (FPDF_GetLastError, FPDF_DWORD colours) is 32 bits on Windows
 /// and 64 bits on Linux; the values PDFium uses fit in 32 bits, so uint is used on both.
 /// </summary>
 internal static unsafe class NativeMethods
 {
-    private const string Lib = "pdfium";
+    private const string Lib = "pdfium_native";
 
     [DllImport(Lib)] public static extern void FPDF_InitLibrary();
     [DllImport(Lib)] public static extern void FPDF_DestroyLibrary();
