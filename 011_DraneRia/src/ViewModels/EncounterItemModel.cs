@@ -266,8 +266,8 @@ namespace DraneRia.ViewModels
                     return;
 
                 ImageSeriesType seriesType = GetSeriesType(file.DocType, file.IsDocument, worksheetEditing);
-                // By default the type name is the uid, so all reports share one series. Dicom and
-                // Worksheet files append FileId so that each file gets its own series.
+                // By default the type name is the uid, so all reports share one series. Worksheet
+                // files append FileId so that each file gets its own series.
                 string seriesUid = seriesType.ToString();
                 var seriesDesc = seriesType.GetDescription();
                 string modality = String.Empty;
@@ -275,10 +275,11 @@ namespace DraneRia.ViewModels
                 ViewerDicomFile df = null;
                 switch (seriesType)
                 {
-                    case ImageSeriesType.Study:
                     case ImageSeriesType.ElectronicWorksheet:
                         seriesUid += file.FileId;
                         break;
+                    // The provider's study files are the DICOM images (and saved presentation states).
+                    case ImageSeriesType.Study:
                     case ImageSeriesType.DicomPresentation:
                         seriesDesc = null;
                         try
@@ -455,6 +456,7 @@ namespace DraneRia.ViewModels
                                     ++newIndx;
                                 }
                                 break;
+                            case FileType.Study:
                             case FileType.DicomPresentation:
                                 if (df != null)
                                 {
@@ -512,7 +514,7 @@ namespace DraneRia.ViewModels
             foreach (var s in resultSeries)
             {
                 s.UpdateTitle();
-                if (s.SeriesType == ImageSeriesType.DicomPresentation)
+                if (s.SeriesType == ImageSeriesType.Study || s.SeriesType == ImageSeriesType.DicomPresentation)
                 {
                     foreach (var annPath in s.Images.Where(t => t.ImageSource is ViewerDicomSource)
                             .Select(t => (t.ImageSource as ViewerDicomSource).Info.SeriesInstanceUid).Distinct().ToArray())
