@@ -228,6 +228,8 @@ namespace DraneRia.Layout {
             ToolManager.HangingProtocolTool.LoadHangingProtocols();
             ToolManager.HangingProtocolTool.LoadToolPresets();
             ToolManager.ImageGroupingTool.LoadRules();
+            // The options (ScreenLimit among them) before the workspaces are counted and made.
+            ToolbarViewModel.LoadSettings();
 
             // One WorkareaWindow is created per usable screen. The indexes match Workspaces
             // positions, which ShowWorkList relies on when it reads the saved "WorklistArea"
@@ -238,7 +240,6 @@ namespace DraneRia.Layout {
                 Workspaces.Add(workarea);
             }
 
-            ToolbarViewModel.LoadSettings();
             // This assumes the first workspace's first control has at least one tile. It selects
             // without the same-tile check, so default tools get applied.
             InitSelectedItem(Workspaces[0].TileScreen.Items[0].Items[0], false);
