@@ -155,8 +155,14 @@ namespace DraneRia.ViewModels
 
             if (_current != null)
             {
+                // A suited hanging protocol lays out the tiles and fills them once its studies are
+                // loaded (true: it asked for the download of this one).
+                bool queued = AppManager.Instance.ToolManager.HangingProtocolTool.SetEncounterProtocol();
                 if (_current.Encounter.DownloadInfo.State < DownloadState.Ready)
-                    StudyProviderAsync.DownloadEncounters(new[] { _current.Encounter.DownloadInfo }, null);
+                {
+                    if (!queued)
+                        StudyProviderAsync.DownloadEncounters(new[] { _current.Encounter.DownloadInfo }, null);
+                }
                 else
                     StudyProviderAsync.RefreshWorkList();
                 if (notifyPlugins)
