@@ -425,11 +425,10 @@ namespace DraneRia.Forms
 		protected override void OnSourceInitialized(EventArgs e)
 		{
 			base.OnSourceInitialized(e);
-			// Panel visibility is restored only when a saved placement exists.
-			if (WorkareaConfigManager.LoadWindowPlacement(this, "MainWindow" + WorkSpaceIndex))
-			{
-				WorkareaConfigManager.GetPanelsVisibility(this);
-			}
+			WorkareaConfigManager.LoadWindowPlacement(this, "MainWindow" + WorkSpaceIndex);
+			// The panels as saved, or on a first start the WorkspaceConfig defaults (thumbnails left,
+			// 200 wide): the layout saved on exit reads their position and width back.
+			WorkareaConfigManager.GetPanelsVisibility(this);
 		}
 		#endregion
 
