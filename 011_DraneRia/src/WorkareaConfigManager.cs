@@ -78,10 +78,14 @@ namespace DraneRia.Layout
 
         #region Private profile strings (Settings.ini)
 
+        /// <summary>
+        /// As GetPrivateProfileInt, the leading whole number: a width saved as "312.5" reads 312.
+        /// </summary>
         public static int ReadPrivateInt(string section, string key, int defaultValue)
         {
             int value;
-            return int.TryParse(ReadPrivateString(section, key, null), out value) ? value : defaultValue;
+            var match = System.Text.RegularExpressions.Regex.Match(ReadPrivateString(section, key, null) ?? string.Empty, @"^\s*-?\d+");
+            return int.TryParse(match.Value, out value) ? value : defaultValue;
         }
 
         public static string ReadPrivateString(string section, string key, string defaultValue)
