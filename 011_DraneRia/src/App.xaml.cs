@@ -3,8 +3,10 @@ using System.Collections.Specialized;
 using System.Configuration;
 using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 using System.Windows;
 using System.Windows.Navigation;
+using System.Windows.Threading;
 using DraneRia.DataAccess;
 using DraneRia.Forms;
 using DraneRia.Layout;
@@ -66,6 +68,9 @@ namespace DraneRia
             if (SpeechMikeControl == null)
                 SpeechMikeControl = new SpeechMikeListener();
 
+            // The first start runs before Run starts the dispatcher, so no context is set: the
+            // dictation recorder takes this one to hand its device events to the UI thread.
+            SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext(Dispatcher));
             AppManager.CreateInstance();
             AppManager.Instance.Init();
             // Init makes one workspace per screen; nothing else shows them.
