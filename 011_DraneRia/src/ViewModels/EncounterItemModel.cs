@@ -685,7 +685,7 @@ namespace DraneRia.ViewModels
             }
             if (newFileMask>0)
             {
-                if (AppManager.Instance.MainViewerModel.Current.Encounter == this)
+                if (AppManager.Instance.MainViewerModel.Current?.Encounter == this)
                 {
                     AppManager.Instance.MainViewerModel.SetDraftList();
                     if (newFileMask == 1)
