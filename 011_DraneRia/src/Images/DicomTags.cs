@@ -26,6 +26,8 @@ namespace DraneRia.Images
         public const uint RetrieveAeTitle = 0x00080054;
         public const uint Modality = 0x00080060;
         public const uint Manufacturer = 0x00080070;
+        public const uint InstitutionName = 0x00080080;
+        public const uint InstitutionAddress = 0x00080081;
         public const uint ReferringPhysiciansName = 0x00080090;
         public const uint CodeValue = 0x00080100;
         public const uint CodingSchemeDesignator = 0x00080102;
@@ -37,8 +39,10 @@ namespace DraneRia.Images
         public const uint CodingSchemeRegistry = 0x00080112;
         public const uint CodingSchemeExternalId = 0x00080114;
         public const uint CodingSchemeName = 0x00080115;
+        public const uint StationName = 0x00081010;
         public const uint StudyDescription = 0x00081030;
         public const uint SeriesDescription = 0x0008103E;
+        public const uint OperatorsName = 0x00081070;
         public const uint ManufacturersModelName = 0x00081090;
         public const uint ReferencedSeriesSequence = 0x00081115;
         public const uint ReferencedImageSequence = 0x00081140;
@@ -54,10 +58,13 @@ namespace DraneRia.Images
         public const uint PatientId = 0x00100020;
         public const uint PatientsBirthDate = 0x00100030;
         public const uint PatientsSex = 0x00100040;
+        public const uint PatientsAge = 0x00101010;
         public const uint PatientsSize = 0x00101020;
         public const uint PatientsWeight = 0x00101030;
         public const uint ResponsibleOrganization = 0x00102299;
+        public const uint BodyPartExamined = 0x00180015;
         public const uint SliceThickness = 0x00180050;
+        public const uint Kvp = 0x00180060;
         public const uint SpacingBetweenSlices = 0x00180088;
         public const uint DeviceSerialNumber = 0x00181000;
         public const uint SoftwareVersions = 0x00181020;
@@ -67,8 +74,12 @@ namespace DraneRia.Images
         public const uint RadionuclideTotalDose = 0x00181074;
         public const uint RadionuclideHalfLife = 0x00181075;
         public const uint EstimatedRadiographicMagnificationFactor = 0x00181114;
+        public const uint ExposureTime = 0x00181150;
+        public const uint XRayTubeCurrent = 0x00181151;
         public const uint ImagerPixelSpacing = 0x00181164;
+        public const uint AnodeTargetMaterial = 0x00181191;
         public const uint AcquisitionDeviceProcessingDescription = 0x00181400;
+        public const uint PatientPosition = 0x00185100;
         public const uint ViewPosition = 0x00185101;
         public const uint SequenceOfUltrasoundRegions = 0x00186011;
         public const uint RegionSpatialFormat = 0x00186012;
@@ -83,6 +94,7 @@ namespace DraneRia.Images
         public const uint PhysicalUnitsYDirection = 0x00186026;
         public const uint PhysicalDeltaX = 0x0018602C;
         public const uint PhysicalDeltaY = 0x0018602E;
+        public const uint FilterMaterial = 0x00187050;
         public const uint StudyInstanceUid = 0x0020000D;
         public const uint SeriesInstanceUid = 0x0020000E;
         public const uint StudyId = 0x00200010;
