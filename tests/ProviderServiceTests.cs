@@ -260,6 +260,8 @@ namespace DraneRia.Tests
             Assert.Equal(ProviderProcesses.ClientId, right.User.ClientId);
             Assert.Equal(Encoding.ASCII.GetBytes(ProviderProcesses.Key), right.Key);
             Assert.Equal(Encoding.ASCII.GetBytes("ZALVOVEL"), right.Prefix);
+            // The viewer's report and follow-up pages are opened as new Uri(User.WebUrl + "/Reception/...").
+            Assert.True(Uri.IsWellFormedUriString(right.User.WebUrl + "/Reception/AddRadFollowUpRequest?pId=1&id=1", UriKind.Absolute));
             Assert.Contains(access.Radiologists, s => s.Id == 11);
             Assert.Contains(access.ReadingTeams, t => t.Name == "Neuro Team");
         }

@@ -72,6 +72,8 @@ namespace CloudServer
                         Permissions = user.Permissions ?? new string[0],
                     },
                     ServerUrl = BaseUrl(http) + (user.Site == null ? "" : user.Site + "/"),
+                    // The web site's root (no "/" at the end): the viewer's pages are WebUrl + "/zalvovel_radiology/...".
+                    WebUrl = BaseUrl(http).TrimEnd('/'),
                     AuthString = authString,
                     Key = user.Key,
                     Dictionaries = new Dictionaries
