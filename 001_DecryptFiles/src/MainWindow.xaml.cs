@@ -352,7 +352,7 @@ namespace DecryptFiles
                 if (!Crypto.Instance.CheckFile(src))
                     throw new Exception("Wrong file or key");
 
-                using (var rs = new FileStream(src, FileMode.Open))
+                using (var rs = new FileStream(src, FileMode.Open, FileAccess.Read))
                 using (var fs = new FileStream(dst, FileMode.Create))
                 using (var cs = new CryptStream(rs, CryptoStreamMode.Read))
                 {
