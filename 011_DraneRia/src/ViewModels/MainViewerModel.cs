@@ -196,7 +196,9 @@ namespace DraneRia.ViewModels
         /// <summary>
         /// Saves the changed annotations of the open encounter as presentation states (one file
         /// per series, encrypted in the temp folder) and hands them to the provider for upload.
-        /// False when saving failed and the user chose to stay.
+        /// A series with an image changed (drawings moved or deleted, or drawn and not yet saved)
+        /// is written whole: every image of it that has drawings. False when saving failed and
+        /// the user chose to stay.
         /// </summary>
         public bool SavePresentation(bool isFinishing)
         {
@@ -205,13 +207,16 @@ namespace DraneRia.ViewModels
                 return true;
             var changed = current.Encounter.Documents.Where(t => !t.IsHistorical)
                 .SelectMany(s => s.Images.Select(i => new { Series = s, Image = i.ImageSource as ViewerDicomImage }))
-                .Where(t => t.Image != null && t.Image.GraphToolNeedSave)
-                .GroupBy(t => t.Image.Info.SeriesInstanceUid);
+                .Where(t => t.Image != null)
+                .GroupBy(t => t.Image.Info.SeriesInstanceUid)
+                .Where(g => g.Any(t => t.Image.GraphToolNeedSave || t.Image.GraphTools.Any(d => !d.IsLoaded)));
             foreach (var series in changed)
             {
                 try
                 {
-                    var images = series.ToArray();
+                    foreach (var image in series)
+                        image.Image.CheckAnnotations(current.Encounter.Storages);
+                    var images = series.Where(t => t.Image.GraphToolNeedSave || t.Image.GraphTools.Any()).ToArray();
                     var storage = new DicomStorage(images[0].Image);
                     foreach (var image in images.Skip(1))
                         storage.WriteAnnotations(image.Image, false);
