@@ -413,7 +413,7 @@ namespace DraneRia.ViewModels
                             {
                                 series2.IsLocked = false;
                             }
-                            if (file.DocType == FileType.Study)
+                            if (file.IsDocument)
                             {
                                 series2.DocumentStatus = file.DocumentStatus;
                             }
@@ -432,7 +432,7 @@ namespace DraneRia.ViewModels
                         }
                         else
                         {
-                            if (file.DocType == FileType.Study)
+                            if (file.IsDocument)
                             {
                                 series2.StatusTime = file.StatusTime;
                                 series2.DocumentStatus = file.DocumentStatus;
