@@ -243,12 +243,13 @@ namespace DraneRia.Images
                 }
 
                 // The VOI LUT, or emulation, takes the place of window settings. With emulation,
-                // the window is applied to the 8-bit rendered pixels further down.
+                // the window is applied to the 8-bit rendered pixels further down; an image
+                // without a window (colour) renders as it is.
                 if (_useVoiLut)
                 {
                     _dicomImage.setVoiLut(0, EL_BitsPerTableEntry.ELM_IgnoreValue);
                 }
-                else if (!_emulateWL)
+                else if (!_emulateWL && CurrentWindowLevel != null)
                 {
                     double wc = 0, ww = 0;
 
