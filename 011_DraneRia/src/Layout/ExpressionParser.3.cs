@@ -16,7 +16,7 @@ namespace DraneRia.Layout {
             if ( _toDouble( left, out dL ) && _toDouble( right, out dR ) ) {
                 return dL != dR;
             } else {
-                return left != right;
+                return !Equals( left, right );
             }
         }
 
@@ -30,7 +30,7 @@ namespace DraneRia.Layout {
             if ( _toDouble( left, out dL ) && _toDouble( right, out dR ) ) {
                 return dL == dR;
             } else {
-                return left == right;
+                return Equals( left, right );
             }
         }
 
