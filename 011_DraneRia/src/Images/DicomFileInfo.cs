@@ -109,12 +109,9 @@ namespace DraneRia.Images
             }
 
             UsedTagList = new Dictionary<uint, object>();
+            // A tag the file lacks is kept as null, so it counts as captured.
             foreach (uint tag in GetUsedTags())
-            {
-                object value = GetTagValue(tag, dataset, metaInfo);
-                if (value != null)
-                    UsedTagList[tag] = value;
-            }
+                UsedTagList[tag] = GetTagValue(tag, dataset, metaInfo);
         }
 
         /// <summary>

@@ -394,9 +394,10 @@ namespace DraneRia.Images
         {
             object result;
 
-            // Returns null both when the tag list is absent and when the tag is not in it.
+            // A tag not captured when the file was opened (an overlay line added since) is read
+            // from the file; a reformatted image (MPR, projection) has only its own list.
             if (Info.UsedTagList == null || !Info.UsedTagList.TryGetValue(tagKey, out result))
-                result = null;
+                result = Info == _file.Info ? _file.GetFileTag(tagKey) : null;
 
             return result;
         }
