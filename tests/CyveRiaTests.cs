@@ -112,5 +112,21 @@ namespace DraneRia.Tests
             Assert.Same(side, group.Macros[0].DataSetsUsed.Single());
             Assert.True(group.Macros[1].HasGrammarError);
         }
+
+        [Fact]
+        public void NullAlternativeExpandsToNothingAndIsNoGrammarError()
+        {
+            var macro = new Macro { Grammar = "<m> = (<NULL> | please) close [the] <side>;" };
+            var group = new MacroGroup();
+            group.Macros.Add(macro);
+            var side = new DataSet { Name = "side" };
+            side.Values.Add(new DataSetValue { Value = "left" });
+
+            MacroSerialization.AddDataSetsUsedToMacros(new List<DataSet> { side }, new List<MacroGroup> { group }, new AsyncRecognizer());
+            List<string> phrases = GrammarParser.Parse(MacroSerialization.AddParametersToGrammar(macro.Grammar, macro.DataSetsUsed).ToString()).GetSequences();
+
+            Assert.False(macro.HasGrammarError);
+            Assert.Equal(new[] { "close the left", "close left", "please close the left", "please close left" }, phrases);
+        }
     }
 }

@@ -34,9 +34,8 @@ namespace CyveRia
             var allSequences = new List<string>();
             foreach (var expansionSet in Expansions)
             {
-                // Each alternative is assumed to hold at least one item, so an empty alternative
-                // throws here.
-                var sequences = expansionSet[0].GetSequences();
+                // An empty alternative (<NULL>) is the empty sequence, which null marks as below.
+                var sequences = expansionSet.Count > 0 ? expansionSet[0].GetSequences() : new List<string> { null };
 
                 for (int i = 1; i < expansionSet.Count; i++)
                 {

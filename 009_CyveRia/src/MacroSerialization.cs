@@ -92,10 +92,10 @@ namespace CyveRia
                     {
                         macro.HasGrammarError = false;
                         macro.DataSetsUsed = new List<DataSet>();
-                        // Names that the grammar defines itself as rules are not looked up as data
-                        // sets.
+                        // Names that the grammar defines itself as rules, and the JSGF special rules,
+                        // are not looked up as data sets.
                         var definedDataSetNames = Regex.Matches(macro.Grammar, "<.*>(\\s)?=").Cast<Match>()
-                            .Select(t => t.Value.Trim('=').Trim(' ').Trim('<', '>')).ToArray();
+                            .Select(t => t.Value.Trim('=').Trim(' ').Trim('<', '>')).Concat(new[] { "NULL", "VOID" }).ToArray();
                         foreach (Match rule in Regex.Matches(macro.Grammar, "=.*;(\\r\\n)?"))
                         {
                             foreach (Match variable in Regex.Matches(rule.Value.Substring(rule.Value.IndexOf('='), rule.Value.LastIndexOf(';') - rule.Value.IndexOf('=') + 1), "<.*?>"))
