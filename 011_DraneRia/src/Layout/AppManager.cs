@@ -347,7 +347,7 @@ namespace DraneRia.Layout {
                         WorklistWindow.MainTabControl.SelectedItem = WorklistWindow.WorkTab;
                         int sharedId;
                         if (int.TryParse(commandParams[key], out sharedId)) {
-                            WorkSubList list = MainViewerModel.WorkList.ListGroups.FirstOrDefault(t => t.Kind == SubListKind.Shared && t.Id == sharedId);
+                            WorkSubList list = MainViewerModel.WorkList.ListGroups.FirstOrDefault(t => t.Kind == (sharedId == 0 ? SubListKind.MyWorklist : SubListKind.Shared) && t.Id == sharedId);
                             if (list != null) {
                                 MainViewerModel.WorkList.CurrentList = list;
                             }
