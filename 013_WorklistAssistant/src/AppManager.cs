@@ -276,7 +276,7 @@ namespace WorklistAssistant
         public void ShowProfileWindow()
         {
             var window = new ProfileWindow { Owner = MainWindow };
-            window.NameNewBox.Text = MainModel.MasterUser.UserName;
+            ((EditProfileModel)window.DataContext).UserName = MainModel.MasterUser.UserName;
             window.ShowDialog();
         }
 

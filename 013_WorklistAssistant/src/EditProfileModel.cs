@@ -10,9 +10,26 @@ namespace WorklistAssistant
     public class EditProfileModel : INotifyPropertyChanged
     {
         private bool _isBusy;
+        private string _userName;
 
         public EditProfileModel()
         {
+        }
+
+        /// <summary>
+        /// The name box of the window (AppManager fills it with the master's name).
+        /// </summary>
+        public string UserName
+        {
+            get { return _userName; }
+            set
+            {
+                if (_userName != value)
+                {
+                    _userName = value;
+                    OnPropertyChanged("UserName");
+                }
+            }
         }
 
         public bool IsBusy

@@ -39,6 +39,11 @@ namespace WorklistAssistant
 
         public ObservableCollection<LoginItem> Items { get; private set; }
 
+        /// <summary>
+        /// The name box of a new master user.
+        /// </summary>
+        public string UserName { get; set; }
+
         public bool IsBusy
         {
             get { return _isBusy; }
