@@ -171,6 +171,7 @@ namespace DraneRia.Tests
         public async Task ProfileEditRenamesTheMasterAndChangesItsPassword()
         {
             await _access.AddMaster("profile", "old", (ok, msg) => { });
+            ConfigManager.AddMasterUser("profile"); // the login list, as a login fills it
             string authString = null, error = null;
             await _access.EditMaster("profile", "wrong", "renamed", "new", (a, msg) => { authString = a; error = msg; });
             Assert.Null(authString);
@@ -180,6 +181,11 @@ namespace DraneRia.Tests
             Assert.Equal(_access.GetAuthString("renamed", "new"), authString);
             Assert.Null((await Login("profile", "old")).Item1);
             Assert.Equal("renamed", (await Login("renamed", "new")).Item1.UserName);
+
+            // AppManager.EditMaster then puts the new name in the login list in place of the old one.
+            ConfigManager.AddMasterUser("renamed", "profile");
+            Assert.Contains("renamed", ConfigManager.GetMasterUsers());
+            Assert.DoesNotContain("profile", ConfigManager.GetMasterUsers());
         }
 
         [Fact]

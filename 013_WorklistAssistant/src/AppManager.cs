@@ -134,7 +134,7 @@ namespace WorklistAssistant
                     var wasAuto = !string.IsNullOrEmpty(ConfigManager.AutoLoginString);
                     MainModel.UpdateUser(newName, authString);
                     _dataAccess.SetMasterUser(MainModel.MasterUser);
-                    ConfigManager.AddMasterUser(newName);
+                    ConfigManager.AddMasterUser(newName, oldName);
                     if (wasAuto)
                         ConfigManager.AutoLoginString = authString;
                     postAction(null);

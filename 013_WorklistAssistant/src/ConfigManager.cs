@@ -64,13 +64,16 @@ namespace WorklistAssistant
         }
 
         /// <summary>
-        /// Remembers a master user name for the login list and as the last user.
+        /// Remembers a master user name for the login list and as the last user; a renamed master's
+        /// new name takes the place of its old one.
         /// </summary>
-        public static void AddMasterUser(string userName)
+        public static void AddMasterUser(string userName, string oldName = null)
         {
-            var users = GetMasterUsers();
+            var users = GetMasterUsers().Select(u => string.Equals(u, oldName, StringComparison.OrdinalIgnoreCase) ? userName : u)
+                .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             if (!users.Contains(userName, StringComparer.OrdinalIgnoreCase))
-                Set("MasterUsers", string.Join(";", users.Concat(new[] { userName })));
+                users.Add(userName);
+            Set("MasterUsers", string.Join(";", users));
             Set("LastUser", userName);
         }
 
