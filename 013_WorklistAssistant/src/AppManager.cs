@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Interop;
+using System.Windows.Threading;
 
 namespace WorklistAssistant
 {
@@ -44,7 +45,7 @@ namespace WorklistAssistant
 
         /// <summary>
         /// Shows the main window (after login) and brings it forward; before login it brings the login
-        /// window forward. The first showing reads the worklist counts.
+        /// window forward. The first showing reads the worklist counts and starts their timed refresh.
         /// </summary>
         public void ShowMainWindow(bool refresh)
         {
@@ -59,6 +60,10 @@ namespace WorklistAssistant
             {
                 MainWindow = new MainWindow { Topmost = ConfigManager.AlwaysOnTop };
                 Application.Current.MainWindow = MainWindow;
+                // From now on the counts are read again on a timer (a running timer is held by the dispatcher).
+                var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(ConfigManager.RefreshInterval) };
+                timer.Tick += (s, e) => Refresh();
+                timer.Start();
             }
             MainWindow.Show();
             if (MainWindow.WindowState == WindowState.Minimized)

@@ -50,6 +50,14 @@ namespace WorklistAssistant
         }
 
         /// <summary>
+        /// Seconds between the automatic refreshes of the worklist counts (60 when not set).
+        /// </summary>
+        public static int RefreshInterval
+        {
+            get { int seconds; return int.TryParse(Get("RefreshInterval"), out seconds) && seconds > 0 ? seconds : 60; }
+        }
+
+        /// <summary>
         /// Auth string of the master user who asked to be logged in automatically; empty when none.
         /// </summary>
         public static string AutoLoginString
