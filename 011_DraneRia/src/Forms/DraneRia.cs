@@ -185,6 +185,8 @@ namespace DraneRia.Forms
             InitializeComponent();
             ItemsListBox.ItemsSource = AppManager.Instance.ToolManager.HangingProtocolTool.HangingProtocols;
             StudyStepCombo.ItemsSource = ProtocolHistoryStudySteps.GetList();
+            // The series kinds HangingProtocolTool fills a tile with; None (-1) leaves it empty.
+            TypeCombo.ItemsSource = new Dictionary<int, string> { { -1, "None" }, { 0, "Images" }, { 1, "Structured Report" }, { 2, "Final Report" }, { 3, "PDF" }, { 4, "Document" } };
             FusionMenu.ItemsSource = ProtocolFusionList.GetList();
         }
 
