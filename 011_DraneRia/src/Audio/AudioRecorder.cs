@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 
@@ -219,7 +220,8 @@ namespace DraneRia.Audio
 
         /// <summary>
         /// Writes the dictation as an mp3 file (LAME, mono, constant bit rate) with an ID3v1 tag of
-        /// title, artist, album, year and comment. Returns the file's path; null without a path.
+        /// title, artist, album, year and comment, encrypted with the login key as the annotation files
+        /// are (the provider reads the finish audio through CryptStream). Returns the file's path; null without a path.
         /// </summary>
         public string ConvertToMp3(string path, string title, string artist, string album, int year, string comment)
         {
@@ -244,7 +246,7 @@ namespace DraneRia.Audio
                 const int samples = 1152 * 8;
                 var pcm = new byte[samples * 2];
                 var mp3 = new byte[samples * 5 / 4 + 7200];
-                using (var output = new FileStream(path, FileMode.Create, FileAccess.Write))
+                using (var output = new CryptStream(new FileStream(path, FileMode.Create, FileAccess.Write), CryptoStreamMode.Write))
                 {
                     if (_file != null)
                     {
