@@ -72,15 +72,14 @@ namespace DraneRia.Tests
             Assert.Equal(ProviderTestData.Text, Decrypt(unpacked));
             Assert.Equal(207, files.Single(f => f.FileId == 5).FileEncounterId);
 
-            // The trim rectangle of the image inside its black border (left, top, width, height), to
-            // the trimming's block of 2 pixels.
+            // The trim rectangle of the image inside its black border (left, top, width, height).
             using (var trim = new BinaryReader(File.OpenRead(dicom + ".trd")))
             {
                 var border = ProviderTestData.Border;
                 Assert.Equal(border, trim.ReadInt32());
                 Assert.Equal(border, trim.ReadInt32());
-                Assert.InRange(trim.ReadInt32(), ProviderTestData.DicomWidth - 2 * border - 2, ProviderTestData.DicomWidth - 2 * border);
-                Assert.InRange(trim.ReadInt32(), ProviderTestData.DicomHeight - 2 * border - 2, ProviderTestData.DicomHeight - 2 * border);
+                Assert.Equal(ProviderTestData.DicomWidth - 2 * border, trim.ReadInt32());
+                Assert.Equal(ProviderTestData.DicomHeight - 2 * border, trim.ReadInt32());
             }
 
             access.RemoveDownload(new[] { encounter });
@@ -89,6 +88,9 @@ namespace DraneRia.Tests
             access.ClearCache(false);
             Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(_provider.StorePath, "7")));
             Assert.Null(access.GetEncounterFiles(206, true));
+            // A user with nothing cached has no store folder yet: clearing it is no fault.
+            Directory.Delete(Path.Combine(_provider.StorePath, "7"));
+            access.ClearCache(false);
         }
     }
 }

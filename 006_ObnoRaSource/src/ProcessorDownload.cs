@@ -771,7 +771,8 @@ namespace ObnoRa.Source
             WaitHandle.WaitAll(_queueFinish);
 
             var root = new DirectoryInfo(clientId > 0 ? Path.Combine(_workPath, clientId.ToString()) : _workPath);
-            foreach (var dir in root.GetDirectories())
+            // A store folder not made yet (nothing cached) is an empty cache.
+            foreach (var dir in root.Exists ? root.GetDirectories() : new DirectoryInfo[0])
             {
                 DeleteDirectory(dir.FullName);
             }

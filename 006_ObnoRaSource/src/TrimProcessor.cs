@@ -742,7 +742,7 @@ namespace ObnoRa.Source
             boundE = 0;
             for (int j = boundT; j < boundD; ++j)
             {
-                for (int i = oldB; i < oldE; ++i)
+                for (int i = oldB; i <= oldE; ++i)
                 {
                     if (_marks[i, j] == _markNum)
                     {
