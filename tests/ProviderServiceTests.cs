@@ -340,7 +340,8 @@ namespace DraneRia.Tests
         {
             var access = new StudyProviderServiceAccess();
             ProviderProcesses.Login(access);
-            var found = access.GetSearchWorkList(new int[0], new int[0], null, null, "smith", null, null, null, null, null,
+            // No status picked: the viewer's Search tab sends an empty status list.
+            var found = access.GetSearchWorkList(new int[0], new int[0], new ProcedureStatusEnum[0], null, "smith", null, null, null, null, null,
                 null, null, null, 0, 10);
             Assert.Equal(new[] { 205, 201 }, found.Select(t => t.Encounter.Id).ToArray());
         }
@@ -378,8 +379,9 @@ namespace DraneRia.Tests
         {
             var access = new StudyProviderServiceAccess();
             ProviderProcesses.Login(access);
-            var list = access.GetPeerWorkList(new int[0], new int[0], null, null, null, null, null, null, null, null, null, null, null,
-                PeerFilterType.PendingReview, null, 0, 10);
+            // No status or score picked: the viewer's peer tab sends empty lists.
+            var list = access.GetPeerWorkList(new int[0], new int[0], new ProcedureStatusEnum[0], null, null, null, null, null, null, null, null, null, null,
+                PeerFilterType.PendingReview, new PeerScore[0], 0, 10);
             Assert.Equal(new[] { 205 }, list.Encounters.Select(t => t.Encounter.Id).ToArray());
             var peer = list.PeerItems.Single();
             Assert.Equal("C. Dahl", peer.RevieweeStr);

@@ -296,7 +296,7 @@ namespace CloudServer
             return s == null ? null : s.FirstName + " " + s.LastName;
         }
 
-        /// <summary>Encounters whose patient, procedures, dates and people match every given field.</summary>
+        /// <summary>Encounters whose patient, procedures, dates and people match every given field (an empty list is no filter).</summary>
         private int[] Find(SearchFilter f)
         {
             var d = Data.Data;
@@ -309,7 +309,7 @@ namespace CloudServer
                        (string.IsNullOrEmpty(f.RadStr) || procedures.Any(p => Has(f.RadStr, StaffName(p.AssignedDoctorId)))) &&
                        (string.IsNullOrEmpty(f.TechStr) || procedures.Any(p => Has(f.TechStr, StaffName(p.TechnicianId)))) &&
                        (string.IsNullOrEmpty(f.AccessionNumber) || procedures.Any(p => p.AccessionNumber == f.AccessionNumber)) &&
-                       (f.Statuses == null || procedures.Any(p => f.Statuses.Contains(p.Status))) &&
+                       (f.Statuses == null || f.Statuses.Length == 0 || procedures.Any(p => f.Statuses.Contains(p.Status))) &&
                        (f.ModalityIds == null || procedures.Any(p => f.ModalityIds.Contains(p.ModalityId))) &&
                        (f.ClinicIds == null || f.ClinicIds.Contains(e.ClinicId)) &&
                        (f.FromDate == null || e.Date >= f.FromDate) && (f.ToDate == null || e.Date <= f.ToDate) &&
@@ -366,7 +366,7 @@ namespace CloudServer
         {
             var found = Find(filter);
             var items = Page(Data.Peers.Where(p => found.Contains(p.EncounterId) &&
-                (filter.PeerScores == null || filter.PeerScores.Contains(p.Score)) &&
+                (filter.PeerScores == null || filter.PeerScores.Length == 0 || filter.PeerScores.Contains(p.Score)) &&
                 filter.PeerFilterType switch
                 {
                     PeerFilterType.MyWorklist => p.RevieweeId == user.StaffId,
