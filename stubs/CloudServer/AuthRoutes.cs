@@ -24,7 +24,10 @@ namespace CloudServer
             return Results.Json(new LoginErrorResponse { Code = code, Message = message }, JsonOptions, statusCode: 401);
         }
 
-        /// <summary>A user logs in; with 2FA on, a right TOTP code (Base64 in TwoFACode) is needed too.</summary>
+        /// <summary>
+        /// A user logs in; with 2FA on, a right TOTP code (Base64 in TwoFACode) is needed too, or the remember key
+        /// an earlier login with TwoFARemember handed back. An expired password must be changed (NewAuthString).
+        /// </summary>
         private IResult Login(LoginRequest request, HttpRequest http)
         {
             lock (Sync)
@@ -45,9 +48,13 @@ namespace CloudServer
                     if (string.IsNullOrEmpty(code))
                         return LoginError(Radiology.Entities.LoginError.NeedAuthCode, "Enter the code of your authenticator app.");
                     var totp = new Totp(Base32Encoding.ToBytes(user.TwoFASecret));
-                    if (!totp.VerifyTotp(code, out _, VerificationWindow.RfcSpecifiedNetworkDelay))
+                    if (code != user.RememberKey && !totp.VerifyTotp(code, out _, VerificationWindow.RfcSpecifiedNetworkDelay))
                         return LoginError(Radiology.Entities.LoginError.NeedAuthCode, "Wrong authentication code.");
+                    if (request.TwoFARemember && user.RememberKey == null)
+                        user.RememberKey = Guid.NewGuid().ToString("N");
                 }
+                if (user.PasswordExpired && string.IsNullOrEmpty(request.NewAuthString))
+                    return LoginError(Radiology.Entities.LoginError.PasswordExpired, "Your password has expired. Choose a new one.");
                 // A password change (the viewer's Change Password): NewAuthString holds the new password and its repeat.
                 var authString = request.AuthString;
                 if (!string.IsNullOrEmpty(request.NewAuthString))
@@ -55,6 +62,7 @@ namespace CloudServer
                     if (!ParseAuthString(request.NewAuthString, out var newPassword, out var repeat) || string.IsNullOrEmpty(newPassword) || newPassword != repeat)
                         return LoginError((Radiology.Entities.LoginError)5, "The new password is not accepted."); // the viewer's NewPasswordNotAccepted
                     user.Password = newPassword;
+                    user.PasswordExpired = false;
                     authString = MakeAuthString(user.UserName, newPassword);
                 }
                 var teams = Data.Teams.Where(t => user.TeamIds.Contains(t.Id)).ToArray();
@@ -76,6 +84,7 @@ namespace CloudServer
                     WebUrl = BaseUrl(http).TrimEnd('/'),
                     AuthString = authString,
                     Key = user.Key,
+                    TwoFARememberKey = request.TwoFARemember ? user.RememberKey : null,
                     Dictionaries = new Dictionaries
                     {
                         ReadingTeams = teams,

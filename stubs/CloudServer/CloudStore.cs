@@ -38,6 +38,10 @@ namespace CloudServer
         public string Key;
         /// <summary>Base32 TOTP secret; set means 2FA is on.</summary>
         public string TwoFASecret;
+        /// <summary>Handed out at a 2FA login that asks to be remembered; taken instead of the TOTP code after.</summary>
+        public string RememberKey;
+        /// <summary>The login answers PasswordExpired until the password is changed.</summary>
+        public bool PasswordExpired;
         /// <summary>Reading teams the user belongs to.</summary>
         public int[] TeamIds = new int[0];
         /// <summary>The path under which the user's server answers ("east" = /east/api/...); null = the root.</summary>
