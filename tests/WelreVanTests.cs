@@ -46,11 +46,12 @@ namespace DraneRia.Tests
                 Thread.Sleep(100);
         }
 
-        private List<PluginAction> CollectEvents(List<string> accessions)
+        private List<PluginAction> CollectEvents(List<string> accessions, int handlingMs = 0)
         {
             var kinds = new List<PluginAction>();
             _handler = (PluginAction action, KeyValuePair<string, object>[] parameters, ref bool handled) =>
             {
+                Thread.Sleep(handlingMs);
                 lock (kinds)
                 {
                     kinds.Add(action);
@@ -93,6 +94,21 @@ namespace DraneRia.Tests
             Assert.Equal(new[] { "ACC9" }, accessions);
             WaitFor(() => !File.Exists(Path.Combine(_events, "saved.xml")));
             Assert.False(File.Exists(Path.Combine(_events, "saved.xml")));
+        }
+
+        [Fact]
+        public void EventFilesWrittenTogetherAllReachTheViewer()
+        {
+            // The viewer handles an event on its UI thread, which takes a while; the bus refuses
+            // an event that comes meanwhile.
+            var accessions = new List<string>();
+            var kinds = CollectEvents(accessions, 1000);
+
+            DropEvent("saved.xml", "<Event><Name>ReportSaved</Name><AccessionNumbers><AccessionNumber>ACC4</AccessionNumber></AccessionNumbers></Event>");
+            DropEvent("closed.xml", "<Event><Name>ReportClosed</Name><AccessionNumbers><AccessionNumber>ACC4</AccessionNumber></AccessionNumbers></Event>");
+
+            WaitFor(() => !Directory.GetFiles(_events).Any());
+            Assert.Equal(new[] { PluginAction.CloseEncounter, PluginAction.SaveReport }, kinds.OrderBy(t => t).ToArray());
         }
 
         [Fact]

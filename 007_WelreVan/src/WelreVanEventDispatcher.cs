@@ -122,6 +122,7 @@ namespace WelreVan
 
         WelreVanPlugin _parent;
         FileSystemWatcher _watcher;
+        readonly object _eventLock = new object();
 
         public WelreVanEventDispatcher(WelreVanPlugin parent)
         {
@@ -334,7 +335,8 @@ namespace WelreVan
                 System.Threading.Thread.Sleep(500); // it seems file needs some time to write all
 
                 // Read and parse are retried on the pool thread: an error there is logged, and after
-                // three tries the file is left as it is.
+                // three tries the file is left as it is. One file at a time is parsed and deleted:
+                // the bus refuses an event while another is being handled.
                 System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback((e) =>
                 {
                     var retry = 0;
@@ -343,8 +345,11 @@ namespace WelreVan
                         retry++;
                         try
                         {
-                            ParseEvent(File.ReadAllText(args.FullPath));
-                            File.Delete(args.FullPath);
+                            lock (_eventLock)
+                            {
+                                ParseEvent(File.ReadAllText(args.FullPath));
+                                File.Delete(args.FullPath);
+                            }
                         }
                         catch (Exception ex)
                         {
