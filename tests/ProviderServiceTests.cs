@@ -344,6 +344,12 @@ namespace DraneRia.Tests
             var found = access.GetSearchWorkList(new int[0], new int[0], new ProcedureStatusEnum[0], null, "smith", null, null, null, null, null,
                 null, null, null, 0, 10);
             Assert.Equal(new[] { 205, 201 }, found.Select(t => t.Encounter.Id).ToArray());
+
+            // -accession=A203 at start: the Search tab's request with the accession alone; the
+            // viewer opens its single row.
+            found = access.GetSearchWorkList(new int[0], new int[0], null, null, "", "", "", "", null, null,
+                null, null, "A203", 0, 51);
+            Assert.Equal(203, Assert.Single(found).Encounter.Id);
         }
 
         [Fact]

@@ -41,7 +41,7 @@ namespace DraneRia.Tests
     ""Procedures"": [
       { ""Id"": 2001, ""EncounterId"": 201, ""ModalityId"": 1, ""Title"": ""CT Head"", ""AssignedDoctorId"": 11, ""Status"": 400 },
       { ""Id"": 2002, ""EncounterId"": 202, ""ModalityId"": 2, ""Title"": ""MR Spine"", ""AssignedDoctorId"": 11, ""Status"": 400 },
-      { ""Id"": 2003, ""EncounterId"": 203, ""ModalityId"": 1, ""Title"": ""CT Chest"", ""AssignedTeamId"": 1, ""Status"": 400 },
+      { ""Id"": 2003, ""EncounterId"": 203, ""ModalityId"": 1, ""Title"": ""CT Chest"", ""AssignedTeamId"": 1, ""Status"": 400, ""AccessionNumber"": ""A203"" },
       { ""Id"": 2004, ""EncounterId"": 204, ""ModalityId"": 1, ""Title"": ""CT Chest"", ""AssignedDoctorId"": 12, ""Status"": 700 },
       { ""Id"": 2005, ""EncounterId"": 205, ""ModalityId"": 3, ""Title"": ""US Abdomen"", ""AssignedDoctorId"": 12, ""Status"": 700 },
       { ""Id"": 2006, ""EncounterId"": 206, ""ModalityId"": 1, ""Title"": ""CT Head"", ""AssignedDoctorId"": 12, ""Status"": 700 },

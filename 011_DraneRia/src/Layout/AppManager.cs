@@ -325,7 +325,6 @@ namespace DraneRia.Layout {
                                 break;
                         }
 
-                        WorklistWindow.MainTabControl.SelectedItem = WorklistWindow.SearchTab;
                         MainViewerModel.SearchList.Search(true, delegate(string result) {
                             if (string.IsNullOrEmpty(result)) {
                                 // An encounter opens automatically only when the search returns
@@ -340,6 +339,9 @@ namespace DraneRia.Layout {
                             }
                         });
 
+                        // After the search has started: the tab's first-visit search then finds
+                        // the list refreshing and leaves this one (and its callback) to run.
+                        WorklistWindow.MainTabControl.SelectedItem = WorklistWindow.SearchTab;
                         break;
 
                     case "-shared":
