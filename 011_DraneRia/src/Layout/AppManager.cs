@@ -230,6 +230,7 @@ namespace DraneRia.Layout {
             ToolManager.ImageGroupingTool.LoadRules();
             // The options (ScreenLimit among them) before the workspaces are counted and made.
             ToolbarViewModel.LoadSettings();
+            PluginInstance.EventHandler += PluginEvent;
 
             // One WorkareaWindow is created per usable screen. The indexes match Workspaces
             // positions, which ShowWorkList relies on when it reads the saved "WorklistArea"
@@ -298,7 +299,7 @@ namespace DraneRia.Layout {
         /// Open worklist with some search and open if structure
         /// </summary>
         /// <example>Application.exe "-accession"="8829To51"</example>
-        public void ProcessCommands(NameValueCollection commandParams) {
+        public void ProcessCommands(NameValueCollection commandParams, bool notifyPlugins = true) {
             if (commandParams == null) {
                 return;
             }
@@ -332,7 +333,7 @@ namespace DraneRia.Layout {
                                 // cleanly, with audio discarded and windows saved.
                                 RadiologyItemModel encounter = MainViewerModel.SearchList.List.Count == 1 ? MainViewerModel.SearchList.List.FirstOrDefault() as RadiologyItemModel : null;
                                 if (encounter != null && IsSelectNextEncounterAvalable()) {
-                                    WorklistWindow.SetEncounter(encounter, true);
+                                    WorklistWindow.SetEncounter(encounter, notifyPlugins);
                                 }
                             } else {
                                 MessageDialogs.Show(((App)Application.Current).ActiveWindow, result, "Search worklist", MessageBoxButton.OK, MessageBoxImage.Hand, null);
@@ -358,6 +359,47 @@ namespace DraneRia.Layout {
                         break;
                 }
             }
+        }
+
+        /// <summary>
+        /// The plug-ins' events (the reporting program opened or closed a report), on the UI thread.
+        /// OpenReport opens the encounter of its accessions, searched as -accession searches; CloseEncounter
+        /// clears the open encounter when the closed report is its own. Neither is told back to the
+        /// plug-ins, and the encounter already open is not opened again. Other kinds are not handled.
+        /// </summary>
+        private void PluginEvent(PluginAction action, KeyValuePair<string, object>[] parameters, ref bool handled) {
+            bool result = handled;
+            // An error is logged here: one thrown into the bus would leave it locked for good.
+            try {
+                Application.Current.Dispatcher.Invoke(() => {
+                    string[] accessions = (parameters?.FirstOrDefault(t => t.Key == "accessions").Value as string ?? string.Empty).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                    bool isCurrent = MainViewerModel.Current != null && MainViewerModel.Current.Encounter.Procedures.Any(t => accessions.Contains(t.Data.AccessionNumber));
+                    switch (action) {
+                        case PluginAction.OpenReport:
+                            if (!isCurrent && accessions.Length > 0) {
+                                ProcessCommands(new NameValueCollection { { "-accession", accessions[0] } }, false);
+                            }
+
+                            break;
+
+                        case PluginAction.CloseEncounter:
+                            if (isCurrent) {
+                                SetCurrentEncounter(null, false);
+                            }
+
+                            break;
+
+                        default:
+                            result = false;
+                            break;
+                    }
+                });
+            } catch (Exception ex) {
+                LogError("Plug-in event " + action, ex);
+                result = false;
+            }
+
+            handled = result;
         }
 
         public bool CanExit() {
@@ -711,6 +753,7 @@ namespace DraneRia.Layout {
         }
 
         public void Shutdown() {
+            PluginInstance.EventHandler -= PluginEvent;
             PluginInstance.Clear();
             _backgroundProcessor.Stop();
             ToolManager.CineLoopTool.StopAll();
