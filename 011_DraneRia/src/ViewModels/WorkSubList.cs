@@ -14,7 +14,7 @@ namespace DraneRia.ViewModels
         {
             Kind = kind;
             Id = id;
-            Name = name;
+            _name = name;
         }
 
         public SubListKind Kind { get; private set; }
@@ -24,11 +24,19 @@ namespace DraneRia.ViewModels
         /// </summary>
         public long Id { get; private set; }
 
-        public string Name { get; private set; }
+        private readonly string _name;
+
+        /// <summary>
+        /// The navigator's text: the list's name and its count of studies ("Parked (3)"), raised by Fill.
+        /// </summary>
+        public string Name
+        {
+            get { return _name + (ListSource.Count > 0 ? " (" + ListSource.Count + ")" : ""); }
+        }
 
         public override string ToString()
         {
-            return Name + (ListSource.Count > 0 ? " (" + ListSource.Count + ")" : "");
+            return Name;
         }
 
         /// <summary>
