@@ -425,7 +425,18 @@ namespace DraneRia.Forms
 		protected override void OnSourceInitialized(EventArgs e)
 		{
 			base.OnSourceInitialized(e);
-			WorkareaConfigManager.LoadWindowPlacement(this, "MainWindow" + WorkSpaceIndex);
+			if (!WorkareaConfigManager.LoadWindowPlacement(this, "MainWindow" + WorkSpaceIndex))
+			{
+				// None saved (a first start): workspace i fills the working area of screen i (AppManager
+				// makes one per screen), in device-independent units.
+				var area = System.Windows.Forms.Screen.AllScreens[WorkSpaceIndex].WorkingArea;
+				var bounds = Rect.Transform(new Rect(area.Left, area.Top, area.Width, area.Height), PresentationSource.FromVisual(this).CompositionTarget.TransformFromDevice);
+				WindowStartupLocation = WindowStartupLocation.Manual;
+				Left = bounds.Left;
+				Top = bounds.Top;
+				Width = bounds.Width;
+				Height = bounds.Height;
+			}
 			// The panels as saved, or on a first start the WorkspaceConfig defaults (thumbnails left,
 			// 200 wide): the layout saved on exit reads their position and width back.
 			WorkareaConfigManager.GetPanelsVisibility(this);
