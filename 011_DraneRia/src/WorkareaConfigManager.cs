@@ -449,7 +449,8 @@ namespace DraneRia.Layout
         {
             try
             {
-                AppManager.Instance.SaveConfig(path == null);
+                // The open layout to the user's files, which are then copied.
+                AppManager.Instance.SaveConfig(false);
                 AppManager.Instance.ToolManager.SaveToolSettings();
                 AppManager.Instance.ShortCutConfig.Save();
                 CopyFiles(UserConfigPath(true), path ?? DefaultConfigPath(true));
@@ -474,10 +475,10 @@ namespace DraneRia.Layout
                 if (!Directory.Exists(source) || !Directory.EnumerateFiles(source).Any())
                     throw new DirectoryNotFoundException("No settings in " + source);
                 CopyFiles(source, UserConfigPath(true));
-                LoadConfig();
+                AppManager.Instance.LoadSettings();
                 AppManager.Instance.ShortCutConfig.Load();
-                AppManager.Instance.ToolManager.LoadToolSettings();
-                AppManager.Instance.ToolbarViewModel.LoadSettings();
+                foreach (var workspace in AppManager.Instance.Workspaces)
+                    workspace.LoadLayout();
                 return true;
             }
             catch (Exception ex)

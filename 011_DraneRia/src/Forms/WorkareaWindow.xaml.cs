@@ -425,6 +425,27 @@ namespace DraneRia.Forms
 		protected override void OnSourceInitialized(EventArgs e)
 		{
 			base.OnSourceInitialized(e);
+			LoadPlacement();
+		}
+
+		/// <summary>
+		/// The saved layout taken again (Load Default, Import): the tiles as TileScreen is made from
+		/// it, then placement and panels.
+		/// </summary>
+		public void LoadLayout()
+		{
+			var config = WorkareaConfigManager.GetWorkspaceDimension(WorkSpaceIndex) ?? new WorkspaceConfig();
+			SetDimension(config.Dim != null ? config.Dim.Columns : 1, config.Dim != null ? config.Dim.Rows : 1);
+			for (var i = 0; i < TileScreen.Items.Count; i++)
+			{
+				var dim = config.WorkItemConfigs != null && i < config.WorkItemConfigs.Count ? config.WorkItemConfigs[i].Dim : null;
+				TileScreen.Items[i].InitGrid(dim != null ? dim.Columns : 1, dim != null ? dim.Rows : 1);
+			}
+			LoadPlacement();
+		}
+
+		private void LoadPlacement()
+		{
 			if (!WorkareaConfigManager.LoadWindowPlacement(this, "MainWindow" + WorkSpaceIndex))
 			{
 				// None saved (a first start): workspace i fills the working area of screen i (AppManager

@@ -220,16 +220,7 @@ namespace DraneRia.Layout {
             ToolbarViewModel = new ToolbarViewModel();
             MainViewerModel = new MainViewerModel();
 
-            WorkareaConfigManager.LoadConfig();
-            SplitPreferencesConfigurator.Load();
-            // The user's overlay, tool, protocol, preset and grouping files, before any tile draws.
-            OverlayConfig.Load();
-            ToolManager.LoadToolSettings();
-            ToolManager.HangingProtocolTool.LoadHangingProtocols();
-            ToolManager.HangingProtocolTool.LoadToolPresets();
-            ToolManager.ImageGroupingTool.LoadRules();
-            // The options (ScreenLimit among them) before the workspaces are counted and made.
-            ToolbarViewModel.LoadSettings();
+            LoadSettings();
             PluginInstance.EventHandler += PluginEvent;
 
             // One WorkareaWindow is created per usable screen. The indexes match Workspaces
@@ -266,6 +257,23 @@ namespace DraneRia.Layout {
             // Culture is fixed to en-US no matter what the OS locale is.
             Culture = CultureInfo.GetCultureInfo("en-US");
             IsInitialized = true;
+        }
+
+        /// <summary>
+        /// Reads the user's settings files: at start, and again once Load Default or Import has
+        /// copied them.
+        /// </summary>
+        public void LoadSettings() {
+            WorkareaConfigManager.LoadConfig();
+            SplitPreferencesConfigurator.Load();
+            // The user's overlay, tool, protocol, preset and grouping files, before any tile draws.
+            OverlayConfig.Load();
+            ToolManager.LoadToolSettings();
+            ToolManager.HangingProtocolTool.LoadHangingProtocols();
+            ToolManager.HangingProtocolTool.LoadToolPresets();
+            ToolManager.ImageGroupingTool.LoadRules();
+            // The options (ScreenLimit among them) before the workspaces are counted and made.
+            ToolbarViewModel.LoadSettings();
         }
 
         /// <summary>

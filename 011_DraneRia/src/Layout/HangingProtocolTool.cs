@@ -590,7 +590,9 @@ namespace DraneRia.Layout {
                 }
             }
             else {
-                // Without a saved file, ten empty presets are created, named Preset 0 to Preset 9.
+                // Without a saved file, ten empty presets are created, named Preset 0 to Preset 9
+                // (in place of those of an earlier load).
+                HangingProtocolPresets.Clear();
                 for (int i = 0; i < 10; i++) {
                     HangingProtocolPresets.Add(new HangingProtocolPreset { Name = "Preset " + i });
                 }
