@@ -347,7 +347,7 @@ namespace DraneRia.Tests
 
             // -accession=A203 at start: the Search tab's request with the accession alone; the
             // viewer opens its single row.
-            found = access.GetSearchWorkList(new int[0], new int[0], null, null, "", "", "", "", null, null,
+            found = access.GetSearchWorkList(new int[0], new int[0], new ProcedureStatusEnum[0], null, "", "", "", "", null, null,
                 null, null, "A203", 0, 51);
             Assert.Equal(203, Assert.Single(found).Encounter.Id);
         }
