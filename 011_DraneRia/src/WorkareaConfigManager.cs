@@ -479,6 +479,9 @@ namespace DraneRia.Layout
                 AppManager.Instance.ShortCutConfig.Load();
                 foreach (var workspace in AppManager.Instance.Workspaces)
                     workspace.LoadLayout();
+                // The reference line and sync view toggles, as Init takes them once the workspaces exist.
+                AppManager.Instance.ToolManager.ReferenceLineTool.IsChecked = ReadBoolParam("RefLines", false);
+                AppManager.Instance.ToolManager.SyncViewTool.IsChecked = ReadBoolParam("SynchroView", false);
                 return true;
             }
             catch (Exception ex)
