@@ -252,10 +252,9 @@ namespace DraneRia.DataAccess
 
             // Text wrapped in braces after trimming counts as structured data and stays untyped;
             // anything else, such as "Normal study.", counts as typed.
-            if (!string.IsNullOrEmpty(from.TextData))
+            if (!string.IsNullOrWhiteSpace(from.TextData))
             {
-                // A text of only whitespace trims to empty, and indexing the first character then
-                // throws.
+                // A text of only whitespace is skipped above, so the trimmed text is never empty.
                 var str = from.TextData.Trim();
                 result.IsTyped = (str[0] != '{' || str[str.Length - 1] != '}');
             }
