@@ -50,8 +50,14 @@ namespace DraneRia.PluginInterface
       if (handler != null)
       {
         Lock();
-        handler(kind, parameters, ref result);
-        Unlock();
+        try
+        {
+          handler(kind, parameters, ref result);
+        }
+        finally
+        {
+          Unlock();
+        }
       }
 
       _activeAction = PluginAction.None;
