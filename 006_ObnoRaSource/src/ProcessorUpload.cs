@@ -312,6 +312,7 @@ namespace ObnoRa.Source
                     // task in progress; a save failure is only logged.
                     SaveTasks();
                     _listLocker.ExitWriteLock();
+                    _currentTask = null;
                 }
                 else {
                     // No due task: sleep up to 10 seconds or until TaskAdd or Stop signals.
