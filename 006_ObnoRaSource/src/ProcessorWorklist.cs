@@ -366,7 +366,8 @@ namespace ObnoRa.Source
         {
             lock (this._worklistLock)
             {
-                // Unlike the other members, this does not check _worklist for null.
+                if (this._worklist == null)
+                    return;
                 foreach (var request in this._worklist
                     .Where(t => t.Current.EncounterData.AddendumRequests != null)
                     .SelectMany(t => t.Current.EncounterData.AddendumRequests))
