@@ -71,12 +71,12 @@ namespace CyveRia
                                             (parts[1] == "NEXT" || parts[1] == "PREVIOUS") &&
                                             parts[3] == "TOKENS")
                                         {
-                                            // int.Parse throws if the third part is not a number,
-                                            // for example "SELECT_NEXT_X_TOKENS".
-                                            var tokenCount = int.Parse(parts[2]);
+                                            // A third part that is not a number, for example
+                                            // "SELECT_NEXT_X_TOKENS", leaves CommandId as it was.
+                                            int tokenCount;
                                             // Counts outside 1 to 10 leave CommandId as it was and
                                             // NumTokens at 0.
-                                            if (tokenCount >= 1 && tokenCount <= 10)
+                                            if (int.TryParse(parts[2], out tokenCount) && tokenCount >= 1 && tokenCount <= 10)
                                             {
                                                 CommandId = parts[0] + "_" + parts[1] + "_N_" + parts[3];
                                                 NumTokens = tokenCount;
