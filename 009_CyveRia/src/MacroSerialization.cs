@@ -28,6 +28,8 @@ namespace CyveRia
         public static StringBuilder AddParametersToGrammar(string macroGrammar, List<DataSet> dataSets)
         {
             StringBuilder sb = new StringBuilder(macroGrammar);
+            var addedSetRules = new HashSet<string>();
+            var setRules = new StringBuilder();
             // The greedy ".*" runs to the last ';' on the line, so a whole line counts as one rule
             // body.
             foreach (Match match in Regex.Matches(macroGrammar, "=.*;(\\r\\n)?"))
@@ -36,12 +38,15 @@ namespace CyveRia
                 // part of the text being replaced.
                 string equalsRule = match.Value.Substring(match.Value.IndexOf('='), match.Value.LastIndexOf(';') - match.Value.IndexOf('=') + 1); // '=' and ';' only
                 var equalsStringBuilder = new StringBuilder(equalsRule);
+                var taggedReferences = new HashSet<string>();
                 foreach (Match regex in Regex.Matches(equalsRule, "<.*?>"))
                 {
+                    if (!taggedReferences.Add(regex.Value))
+                        continue;
                     var addedRule = new StringBuilder();
                     equalsStringBuilder = equalsStringBuilder.Replace(regex.Value, regex.Value + "{this." + regex.Value.Trim('<', '>') + " = $" + regex.Value.Trim('<', '>') + ".$value;}");
                     var set = dataSets?.FirstOrDefault(t => string.Equals(t.Name, regex.Value.Trim('<', '>'), StringComparison.CurrentCultureIgnoreCase));
-                    if (set != null)
+                    if (set != null && addedSetRules.Add(regex.Value))
                     {
                         List<string> values = new List<string>();
                         foreach (var val in set.Values)
@@ -61,14 +66,14 @@ namespace CyveRia
                         addedRule.Append(string.Join(" | ", values));
                         addedRule.Append(");");
                         addedRule.Append(Environment.NewLine);
-                        equalsStringBuilder.Append(addedRule);
+                        setRules.Append(addedRule);
                     }
                 }
-                // Replace swaps every occurrence of this body text, so two identical rule bodies
-                // are expanded twice.
+                // Replace swaps every occurrence of this body text, so identical rule bodies are
+                // tagged together; each data set rule is added once, after the grammar.
                 sb = sb.Replace(equalsRule, equalsStringBuilder.ToString());
             }
-            return sb;
+            return sb.Append(setRules);
         }
 
         /// <summary>
