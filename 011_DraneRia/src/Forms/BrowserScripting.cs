@@ -53,7 +53,7 @@ namespace DraneRia.Forms
             });
         }
 
-        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.IUnknown)]
+        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.VariantBool)]
         public bool Do(string operation)
         {
             bool result = false;
