@@ -328,6 +328,8 @@ namespace DraneRia.Forms
                             FusionWeight = prevLayout.FusionWeight,
                             FusionMax = prevLayout.FusionMax,
                             SeriesDescription = prevLayout.SeriesDescription,
+                            StudyDescription = prevLayout.StudyDescription,
+                            Formula = prevLayout.Formula,
                             Laterality = prevLayout.Laterality,
                             Row = prevLayout.Row,
                             SeriesCols = prevLayout.SeriesCols,
