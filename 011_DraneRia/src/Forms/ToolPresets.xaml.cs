@@ -27,7 +27,8 @@ namespace DraneRia.Forms
             if (AppManager.Instance.SelectedItem != null)
             {
                 var preset = (sender as ListBox).SelectedItem as HangingProtocolPreset;
-                preset.ApplyPreset(AppManager.Instance.SelectedItem);
+                if (preset != null)
+                    preset.ApplyPreset(AppManager.Instance.SelectedItem);
             }
         }
     }
