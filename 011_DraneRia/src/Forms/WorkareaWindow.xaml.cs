@@ -82,7 +82,7 @@ namespace DraneRia.Forms
 
 		private void SeriesMouseUp(object sender, MouseButtonEventArgs e)
 		{
-			var item = sender as FrameworkElement;
+			var item = e.Source as FrameworkElement;
 			if (item != null && item.IsMouseCaptured)
 			{
 				item.ReleaseMouseCapture();
