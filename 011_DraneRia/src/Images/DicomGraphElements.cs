@@ -55,7 +55,7 @@ namespace DraneRia.Images
                         // d is half the distance between the first and second point pairs; for
                         // (0,0) and (6,8) the distance is 10, so d = 5.
                         double d = Math.Sqrt((Points[2] - Points[0]) * (Points[2] - Points[0]) + (Points[3] - Points[1]) * (Points[3] - Points[1])) / 2;
-                        return new EllipseGraphTool(dicom, new Point(Points[0], Points[1] + d), new Point(Points[2], Points[1] + d), new Point(Points[0] + d, Points[2]), new Point(Points[0] + d, Points[3]));
+                        return new EllipseGraphTool(dicom, new Point(Points[0], Points[1] + d), new Point(Points[2], Points[1] + d), new Point(Points[0] + d, Points[1]), new Point(Points[0] + d, Points[3]));
                     }
                     break;
                 case DicomGraphType.ELLIPSE:
