@@ -653,8 +653,18 @@ namespace DraneRia.Images
       // by the callers.
       foreach (var study in refList.StudyList)
       {
+        if (study.SeriesList == null)
+        {
+          continue;
+        }
+
         foreach (var series in study.SeriesList)
         {
+          if (series.InstanceList == null)
+          {
+            continue;
+          }
+
           foreach (var instance in series.InstanceList)
           {
             if (!string.IsNullOrEmpty(instance.InstanceUID) &&
