@@ -1,6 +1,7 @@
 using DCMTK.NET;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -448,6 +449,7 @@ namespace DraneRia.Images
             var imgSequence = new DcmSequenceOfItems(new DcmTag(TagDisplayedAreaSelectionSequence), false);
 
             var itemRef = new DcmItem(false);
+            var refImageSq = new DcmSequenceOfItems(new DcmTag(TagReferencedImageSequence), false);
             // References are collapsed by SOP instance UID. The first reference for each image
             // supplies the class UID, size and spacing written for that image.
             foreach (var key in AnnotationData.Items.SelectMany(t => t.Images).GroupBy(t => t.InstanceUid))
@@ -461,7 +463,7 @@ namespace DraneRia.Images
                 item.putAndInsertString(new DcmTag(TagReferencedSopInstanceUid), isEqual.InstanceUid);
 
                 imageSq.insert(item);
-                itemRef.insert(imageSq, false, false);
+                refImageSq.insert((DcmItem)(item as DcmObject).clone());
 
 
                 var itemImg = new DcmItem(false);
@@ -484,7 +486,7 @@ namespace DraneRia.Images
                     }
                     itemImg.putAndInsertString(
                         new DcmTag(isEqual.IsPixelAspect ? TagPresentationPixelAspectRatio : TagPresentationPixelSpacing),
-                        isEqual.PixelParams[0].ToString() + "\\" + isEqual.PixelParams[1].ToString());
+                        isEqual.PixelParams[0].ToString(CultureInfo.InvariantCulture) + "\\" + isEqual.PixelParams[1].ToString(CultureInfo.InvariantCulture));
                 }
                 else
                 {
@@ -494,6 +496,7 @@ namespace DraneRia.Images
                 }
                 imgSequence.insert(itemImg);
             }
+            itemRef.insert(refImageSq, false, false);
             copyString(src, itemRef, TagSeriesInstanceUid);
             refSequence.insert(itemRef);
 
@@ -526,13 +529,13 @@ namespace DraneRia.Images
 
                     if (text.BB != null)
                     {
-                        textItem.putAndInsertString(new DcmTag(TagBoundingBoxTopLeft), text.BB[0].ToString() + "\\" + text.BB[1].ToString());
-                        textItem.putAndInsertString(new DcmTag(TagBoundingBoxBottomRight), text.BB[2].ToString() + "\\" + text.BB[3].ToString());
+                        textItem.putAndInsertString(new DcmTag(TagBoundingBoxTopLeft), text.BB[0].ToString(CultureInfo.InvariantCulture) + "\\" + text.BB[1].ToString(CultureInfo.InvariantCulture));
+                        textItem.putAndInsertString(new DcmTag(TagBoundingBoxBottomRight), text.BB[2].ToString(CultureInfo.InvariantCulture) + "\\" + text.BB[3].ToString(CultureInfo.InvariantCulture));
                     }
                     textItem.putAndInsertString(new DcmTag(TagBoundingBoxTextJustification), text.AlignBB);
                     if (text.AP != null)
                     {
-                        textItem.putAndInsertString(new DcmTag(TagAnchorPoint), text.AP[0].ToString() + "\\" + text.AP[1].ToString());
+                        textItem.putAndInsertString(new DcmTag(TagAnchorPoint), text.AP[0].ToString(CultureInfo.InvariantCulture) + "\\" + text.AP[1].ToString(CultureInfo.InvariantCulture));
                     }
                     textItem.putAndInsertString(new DcmTag(TagAnchorPointVisibility), text.VisibleAP ? "Y" : "N");
 
@@ -564,7 +567,7 @@ namespace DraneRia.Images
                     // multiple values.
                     for (var i = 0; i < obj.Points.Length; i++)
                     {
-                        sb += (i > 0 ? '\\'.ToString() : string.Empty) + obj.Points[i].ToString();
+                        sb += (i > 0 ? '\\'.ToString() : string.Empty) + obj.Points[i].ToString(CultureInfo.InvariantCulture);
                     }
                     objItem.putAndInsertString(new DcmTag(TagGraphicData), sb);
                     objItem.putAndInsertString(new DcmTag(TagGraphicType), obj.Type.ToString("G"));
