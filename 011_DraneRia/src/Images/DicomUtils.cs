@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 
 namespace DraneRia.Images
@@ -20,13 +21,13 @@ namespace DraneRia.Images
 
         /// <summary>
         /// Parts that fail to parse become defaultValue, so the array keeps one entry per value.
-        /// Parsing uses the current culture.
+        /// Parsing uses the invariant culture.
         /// </summary>
         public static float[] GetArray(string strData, float defaultValue = 0.0F)
         {
             return string.IsNullOrEmpty(strData)
                 ? null
-                : strData.Split(TagValueSeparator).Select(t => { float o; return float.TryParse(t, out o) ? o : defaultValue; }).ToArray();
+                : strData.Split(TagValueSeparator).Select(t => { float o; return float.TryParse(t, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out o) ? o : defaultValue; }).ToArray();
         }
 
         /// <summary>
