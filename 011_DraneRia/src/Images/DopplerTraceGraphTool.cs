@@ -107,7 +107,7 @@ namespace DraneRia.Images
           x1 = _points[i].X;
         }
 
-        sm += (_points[i].X - p1.X) * (_points[i].Y + p1.Y - 2 * _points[0].Y) * _region.DeltaX * _region.DeltaY / 2;
+        sm += (_points[i].X - _points[i - 1].X) * (_points[i].Y + _points[i - 1].Y - 2 * _points[0].Y) * _region.DeltaX * _region.DeltaY / 2;
       }
 
       sm = Math.Abs(sm);
