@@ -49,7 +49,7 @@ namespace DraneRia.Images.Graph
 
             // Sphere volume 4/3·π·r³, e.g. r = 1.5 gives about 14.1.
             _volume = Math.PI * _radius * _radius * _radius * 4 / 3;
-            _area = Math.PI * 2 * _radius * _radius;
+            _area = Math.PI * _radius * _radius;
             _text = $"Diameter={(_radius * 2).ToString("0.#")}{calibration.Unit}{Environment.NewLine}" +
                     $"Area={_area.ToString("0.#")}{calibration.Unit}2{Environment.NewLine}" +
                     $"Volume={_volume.ToString("0.#")}{calibration.Unit}3";
