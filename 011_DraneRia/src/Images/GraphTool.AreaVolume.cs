@@ -52,7 +52,7 @@ namespace DraneRia.Images
                 // which stops dense duplicate points.
                 if ((_points[i - 3] - _points[i - 4]).Length > 3)
                 {
-                    _points.Insert(i - 3, point);
+                    _points.Insert(i - 2, point);
                     Console.WriteLine("Insert Point");
                 }
                 else
@@ -88,13 +88,13 @@ namespace DraneRia.Images
             double area = 0;
             if (_points.Count > 5)
             {
-                for (int i = 2; i < _points.Count - 2; ++i)
+                for (int i = 2; i < _points.Count - 1; ++i)
                 {
                     // Shoelace sum over the contour edges, scaled to calibrated units. The
-                    // statement after the loop closes the polygon from Count-3 back to point 1.
+                    // statement after the loop closes the polygon from Count-2 back to point 1.
                     area += (_points[i].X - _points[i - 1].X) * (_points[i].Y + _points[i - 1].Y) * _param.PixelSpacingX * _param.PixelSpacingY / 2;
                 }
-                area = Math.Abs(area + (_points[1].X - _points[_points.Count - 3].X) * (_points[1].Y + _points[_points.Count - 3].Y) * 
+                area = Math.Abs(area + (_points[1].X - _points[_points.Count - 2].X) * (_points[1].Y + _points[_points.Count - 2].Y) * 
                     _param.PixelSpacingX * _param.PixelSpacingY / 2);
             }
 
