@@ -109,8 +109,8 @@ namespace DraneRia.Images
 
         public override void TransferDicomObjects(DicomGraphItem container, uint? groupId)
         {
-            // r is half the bounding-box diagonal.
-            double r = (_points[1] - _points[2]).Length / 2;
+            // r is half the bounding-box width.
+            double r = (_points[2].X - _points[1].X) / 2;
             Point top = new Point(_points[1].X, _points[1].Y + r);
             Point bot = new Point(_points[2].X, _points[1].Y + r);
             Point right = new Point(_points[1].X + r, _points[1].Y);
