@@ -283,7 +283,7 @@ namespace DraneRia.Images
                                                 }
                                                 case MPRKind.Minimum:
                                                 {
-                                                    if (k == 0 || inval > val3)
+                                                    if (count == 1 || inval > val3)
                                                         inval = val3;
                                                     break;
                                                 }
@@ -369,7 +369,7 @@ namespace DraneRia.Images
                                                 }
                                                 case MPRKind.Minimum:
                                                 {
-                                                    if (k == 0 || inval > val3)
+                                                    if (count == 1 || inval > val3)
                                                         inval = val3;
                                                     break;
                                                 }
@@ -451,7 +451,7 @@ namespace DraneRia.Images
                                             }
                                             case MPRKind.Minimum:
                                             {
-                                                if (k == 0 || inval > val3)
+                                                if (count == 1 || inval > val3)
                                                     inval = val3;
                                                 break;
                                             }
