@@ -1252,7 +1252,7 @@ namespace DraneRia.Layout {
                                     current.Encounter.Documents.Remove(doc);
                                     foreach (WorkareaWindow window in Workspaces) {
                                         foreach (TileControl control in window.TileScreen.Items) {
-                                            if (control.Series != null && control.Series.SeriesUid == control.Series.SeriesType + document.DocumentId.Value.ToString()) {
+                                            if (control.Series != null && control.Series.SeriesUid == control.Series.SeriesType + doc.DocumentId.ToString()) {
                                                 control.Clear(true, true, true);
                                             }
                                         }
