@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -88,7 +89,7 @@ namespace DraneRia.Layout.Controls
         {
             base.OnMouseMove(e);
             if (e.LeftButton == MouseButtonState.Pressed)
-                Progress = (int)(e.GetPosition(this).X / RenderSize.Width * Total);
+                Progress = Math.Max(0L, Math.Min(Total, (int)(e.GetPosition(this).X / RenderSize.Width * Total)));
         }
     }
 }
