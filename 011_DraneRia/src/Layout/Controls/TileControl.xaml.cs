@@ -270,13 +270,14 @@ namespace DraneRia.Layout.Controls
                 }
             }
 
+            _imageIndex = imgIndex;
             for (int i = 0; i < cols * rows; i++)
             {
                 Items[i].Image = imgIndex < Images.Count ? Images[imgIndex] : null;
                 imgIndex++;
             }
 
-            _imageIndex = 0;
+            UpdatePosition(false);
 
             SplitGrid.EndInit();
             if (!lockHeld)
