@@ -286,7 +286,8 @@ namespace DraneRia.Layout.Controls
 								{
 									var bmp = new RenderTargetBitmap(w, h, 96, 96, PixelFormats.Pbgra32);
 									bmp.Render(TileVisualHost.VisualList[2]);
-									using (var ms = new MemoryStream())
+									// The stream is kept open, as GDI+ reads it for the lifetime of the image.
+									var ms = new MemoryStream();
 									{
 										var encoder = new PngBitmapEncoder();
 										var bitmapFrame = BitmapFrame.Create(bmp);
@@ -378,7 +379,10 @@ namespace DraneRia.Layout.Controls
 		void DrawTools(DrawingVisual visual)
 		{
 			if (!(Image.ImageSource is ViewerDicomSource dicom))
+			{
+				clearVisual(visual);
 				return;
+			}
 			DrawingContext context = visual.RenderOpen();
 			
 			if (Image.ImageSource is ViewerDicomFile file)
@@ -619,8 +623,11 @@ namespace DraneRia.Layout.Controls
 			DrawControlHost.Visibility = System.Windows.Visibility.Visible;
 			// Reset before IsPlaying turns true, so a later StopPlay waits for this play session
 			// to finish rather than an earlier one.
-			_frameEvent.Reset();
-			IsPlaying = true;
+			lock (_frameEvent)
+			{
+				_frameEvent.Reset();
+				IsPlaying = true;
+			}
 			if ((Image.ImageSource as ViewerDicomFile).Info.NumberOfFrames > 1)
 			{
 				// An idle thread still alive from an earlier play is reused.
@@ -795,8 +802,22 @@ namespace DraneRia.Layout.Controls
 					_frameEvent.Set();
                     if (isFloat)
                         Dispatcher.BeginInvoke(DispatcherPriority.DataBind, (Action)(() => { StopPlay(true); }));
+                    // After the end is reached, the thread idles until the queued StopPlay runs,
+                    // so playback does not start again from the first frame.
+                    while (isFloat && _isPlaying && _frameEvent.WaitOne(0) && !_activeEvent.WaitOne(10)) { }
+                }
+                else
+                {
+                    // While idle the event stays set, so a StopPlay that follows a StartPlay
+                    // before the playback loop is entered does not wait forever.
+                    lock (_frameEvent)
+                    {
+                        if (!_isPlaying)
+                            _frameEvent.Set();
+                    }
                 }
             }
+            _frameEvent.Set();
 		}
 
         void DrawFrame(IntPtr imgDC, int width, int height)
