@@ -48,11 +48,14 @@ namespace DraneRia.Layout
             if (mouseArgs.ClickCount == 2 && _graphTool != null)
             {
                 _graphTool.Finish();
-                // A trace that does not check out as valid after Finish is removed by Cancel
+                // A trace that does not check out as valid after Finish is removed
                 // rather than kept.
                 if (!_graphTool.IsValid)
                 {
-                    this.Cancel();
+                    (_tileItem.Image.ImageSource as ViewerDicomSource).GraphTools.Remove(_graphTool);
+                    _graphTool = null;
+                    _tileItem.Draw(TileHostLayer.Tools);
+                    base.Cancel();
                     return;
                 }
                 // The reference is dropped before base.Cancel so that Cancel cannot remove the
