@@ -56,7 +56,7 @@ namespace DraneRia.Layout
             string all = "";
             bool isAll = true;
 
-            foreach (SelectedItem item in ItemsSource)
+            foreach (SelectedItem item in ItemsSource ?? new object[0])
             {
                 if (item.IsSelected)
                 {
