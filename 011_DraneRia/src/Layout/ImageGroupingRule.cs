@@ -195,9 +195,10 @@ namespace DraneRia.Layout
                 {
                     try
                     {
-                        // Rules is replaced with a new collection, so bindings to the old
-                        // collection keep showing the old rules.
+                        // Rules is replaced with a new collection, and the change is raised so
+                        // bindings move to the new rules.
                         Rules = (ObservableCollection<ImageGroupingRule>)xSerializer.Deserialize(reader);
+                        OnPropertyChanged("Rules");
                     }
                     catch(Exception ex)
                     {
