@@ -62,6 +62,8 @@ namespace DraneRia.Layout
                 // If the path is not valid when finished, it is removed as if cancelled.
                 if (!_graphTool.IsValid)
                 {
+                    (_tileItem.Image.ImageSource as ViewerDicomSource).GraphTools.Remove(_graphTool);
+                    _tileItem.Draw(TileHostLayer.Tools);
                     Cancel();
                     return;
                 }
