@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -20,6 +21,7 @@ namespace DraneRia.Layout
 		private pdfium.PdfDocument _document;
 		private pdfium.PdfPage[] _pages;
 		private PageSize[] _sizes;
+		private GCHandle _dataHandle;
 
 		private Size _extent = new Size(0, 0);
 		private Size _viewport = new Size(0, 0);
@@ -194,6 +196,11 @@ namespace DraneRia.Layout
 			int y;
 			int numH;
 			int maxPW;
+
+			if (_document == null)
+			{
+				return;
+			}
 
 			switch (_scaleMode)
 			{
@@ -469,6 +476,10 @@ namespace DraneRia.Layout
 					}
 
 					_document.Dispose();
+					if (_dataHandle.IsAllocated)
+					{
+						_dataHandle.Free();
+					}
 				}
 				_document = null;
 			}
@@ -509,7 +520,8 @@ namespace DraneRia.Layout
 
 			_document = new pdfium.PdfDocument();
 
-			// The array stays pinned only inside this block.
+			// The array stays pinned until the document is freed.
+			_dataHandle = GCHandle.Alloc(data, GCHandleType.Pinned);
 			fixed (byte* temp = data)
 			{
 				bool result;
@@ -525,6 +537,7 @@ namespace DraneRia.Layout
 						// After a failed load, the field is cleared so rendering and size handling
 						// treat the panel as empty.
 						_document = null;
+						_dataHandle.Free();
 					}
 				}
 				Update();
