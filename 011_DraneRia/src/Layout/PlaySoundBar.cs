@@ -53,7 +53,11 @@ namespace DraneRia.Layout
         {
             PlaySoundBar bar = obj as PlaySoundBar;
             if (bar != null)
+            {
+                if (e.Property == SoundBrushProperty)
+                    bar._soundPen = null;
                 bar.Draw();
+            }
         }
 
         protected override void Draw()
@@ -99,7 +103,7 @@ namespace DraneRia.Layout
             // Seeks only while the left button is held.
             if (e.LeftButton == MouseButtonState.Pressed)
             {
-                this.Progress = (int)(e.GetPosition(this).X / this.RenderSize.Width * Total);
+                this.Progress = Math.Max(0L, Math.Min(Total, (int)(e.GetPosition(this).X / this.RenderSize.Width * Total)));
             }
         }
         #endregion
