@@ -42,13 +42,13 @@ namespace DraneRia.Layout
                 item.TileVisualHost.UpdateLayout();
                 var val = (int)item.CanvasWidth;
                 // Keeps the smallest positive canvas width across tiles, so every tile shows the
-                // same step. A zero width is skipped unless it is the first value seen.
-                if (_stepWidth < 0 || (_stepWidth > val && val > 0))
+                // same step. A zero width is kept only until a positive width is seen.
+                if (_stepWidth <= 0 || (_stepWidth > val && val > 0))
                 {
                     _stepWidth = val;
                 }
                 val = (int)item.CanvasHeight;
-                if (_stepHeight < 0 || (_stepHeight > val && val > 0))
+                if (_stepHeight <= 0 || (_stepHeight > val && val > 0))
                 {
                     _stepHeight = val;
                 }
