@@ -26,7 +26,7 @@ namespace DraneRia.Layout
 			else
 			{
 				// from context menu or openTile context menu
-				encounter = AppManager.Instance.MainViewerModel.Current.Encounter;
+				encounter = AppManager.Instance.MainViewerModel.Current != null ? AppManager.Instance.MainViewerModel.Current.Encounter : null;
 			}
 			
 			if(encounter!=null)
