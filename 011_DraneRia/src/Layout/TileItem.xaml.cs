@@ -469,7 +469,8 @@ namespace DraneRia.Layout
                                     // device-independent unit of the tile.
                                     RenderTargetBitmap source = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
                                     source.Render(TileVisualHost.VisualList[2]);
-                                    using (var memStream = new MemoryStream())
+                                    // The stream is kept open, as GDI+ reads it for the lifetime of the image.
+                                    var memStream = new MemoryStream();
                                     {
                                         PngBitmapEncoder encoder = new PngBitmapEncoder();
                                         BitmapFrame bFrame = BitmapFrame.Create(source);
