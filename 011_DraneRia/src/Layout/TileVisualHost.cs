@@ -53,6 +53,7 @@ namespace DraneRia.Layout
 
         protected override void OnRenderSizeChanged(SizeChangedInfo sizeInfo)
         {
+            base.OnRenderSizeChanged(sizeInfo);
             // Resizing redraws only when a tile with an image is attached and the host is not
             // locked.
             if (!IsLocked && ParentTile != null && ParentTile.Image != null)
