@@ -77,8 +77,9 @@ namespace DraneRia.Layout.ToolManagment.Tools
       else
         _tileItem.Draw(TileHostLayer.Image);
 
-      // Moving the start point makes each move apply only the change since the previous move.
-      _startPoint = point;
+      // The start point moves only on an axis whose change was applied, so slow moves add up until
+      // they reach a whole step.
+      _startPoint = new Point((int)bdelta != 0 ? point.X : _startPoint.X, (int)cdelta != 0 ? point.Y : _startPoint.Y);
     }
 
     public override void Cancel()
