@@ -345,6 +345,14 @@ namespace DraneRia.Layout.ToolManagment.Tools
                 encs.Insert(0, AppManager.Instance.MainViewerModel.Current.Encounter);
 
                 int index = 0;
+
+                // Encounters still pending from the previous protocol must not fill its tiles later.
+                if (_protocolEncounters != null)
+                {
+                    foreach (EncounterItemModel old in _protocolEncounters)
+                        old.HangingProtocolParams = new List<HangingProtocolParam>();
+                }
+
                 _protocolEncounters = new List<EncounterItemModel>();
 
                 foreach (WorkareaWindow wnd in AppManager.Instance.Workspaces)
@@ -404,7 +412,7 @@ namespace DraneRia.Layout.ToolManagment.Tools
                     {
                         eim.ReadyAction = downloadChangeStatusProtocol;
                         downloadList.Add(eim.DownloadInfo);
-                        downloadCurrent = eim.Data.Id == AppManager.Instance.MainViewerModel.Current.EncounterId;
+                        downloadCurrent = downloadCurrent || eim.Data.Id == AppManager.Instance.MainViewerModel.Current.EncounterId;
                     }
                     else
                     {
