@@ -38,7 +38,7 @@ namespace DraneRia.Utils
 			});
 		}
 
-		[return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.IUnknown)]
+		[return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.VariantBool)]
 		public bool Do(string operation)
 		{
 			bool isDone = false;
