@@ -14,6 +14,7 @@ namespace DraneRia.Utils
 	{
 		private CefWebBrowser _browser;
 		private bool _isOpened;
+		private bool _loadScheduled;
 
 		private static bool _isInitialized;
 
@@ -126,17 +127,22 @@ namespace DraneRia.Utils
 		{
 			// Only the first LoadEnd after OpenPage schedules LoadComplete. _isOpened is set
 			// before it runs, so script calls made from LoadComplete go through.
-			if (!_isOpened) System.Threading.Tasks.Task.Run(() => {
-				System.Threading.Thread.Sleep(100);
-				_isOpened = true;
-				System.Windows.Application.Current.Dispatcher.Invoke(LoadComplete, System.Windows.Threading.DispatcherPriority.Background);
-			});
+			if (!_isOpened && !_loadScheduled)
+			{
+				_loadScheduled = true;
+				System.Threading.Tasks.Task.Run(() => {
+					System.Threading.Thread.Sleep(100);
+					_isOpened = true;
+					System.Windows.Application.Current.Dispatcher.Invoke(LoadComplete, System.Windows.Threading.DispatcherPriority.Background);
+				});
+			}
 		}
 
 		public override void OpenPage(string url)
 		{
 			// Script calls are dropped until the new page has finished loading.
 			_isOpened = false;
+			_loadScheduled = false;
 			using (var frame = _browser.Browser.GetMainFrame())
 			{
 				frame.LoadUrl(url);
