@@ -151,7 +151,8 @@ namespace DraneRia.ViewModels
             }
             set
             {
-                if (TeachingCollectionId != value)
+                // A change made while an earlier save is still pending is dropped.
+                if (_isEnabledChangeAttributes && TeachingCollectionId != value)
                 {
                     // Edits stay disabled until the save callback runs. The local value changes
                     // only when the save succeeds.
