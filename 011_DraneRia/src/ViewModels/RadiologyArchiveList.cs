@@ -31,11 +31,12 @@ namespace DraneRia.ViewModels
             }
 
             IsRefreshing = true;
-            _pageNumber = (isNewSearch ? 0 : _pageNumber + 1);
-            StudyProviderAsync.GetRadiologyEncounterArchive(_pageNumber * RequestedRecordCount, RequestedRecordCount + 1, (list, error) => Application.Current.Dispatcher.Invoke(new Action(() =>
+            var pageNumber = (isNewSearch ? 0 : _pageNumber + 1);
+            StudyProviderAsync.GetRadiologyEncounterArchive(pageNumber * RequestedRecordCount, RequestedRecordCount + 1, (list, error) => Application.Current.Dispatcher.Invoke(new Action(() =>
             {
                 if (String.IsNullOrEmpty(error))
                 {
+                    _pageNumber = pageNumber;
                     HaveMoreRecords = list.Count() > RequestedRecordCount;
                     OnPropertyChanged("HaveMoreRecords");
 
