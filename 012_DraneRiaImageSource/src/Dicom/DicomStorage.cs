@@ -92,14 +92,16 @@ namespace DraneRia.ImageSource.Dicom
             try
             {
                 DcmDataset dataset = dcmFileformat.getDataset();
-                // If SeriesInstanceUid is set, the condition from write is overwritten by the
-                // insert's result, so a write failure can go unnoticed.
+                // The series UID is inserted only when the state was written successfully.
                 condition = _state.write(dataset, false);
 
-                if (!String.IsNullOrEmpty(SeriesInstanceUid))
+                if (condition.good() && !String.IsNullOrEmpty(SeriesInstanceUid))
                     condition = dataset.putAndInsertString(new DcmTag(DICOMTAGS.SERIES_INSTANCE_UID), SeriesInstanceUid);
 
-                // When either step fails, nothing is saved and no exception is thrown.
+                // When either step fails, nothing is saved and an exception is thrown.
+                if (condition.bad())
+                    throw new InvalidDataException(string.Format("Can't create file {0}. Error: {1}", fileName, condition.text()));
+
                 if (condition.good())
                 {
                     condition = dcmFileformat.saveFile(fileName, _fileXfer, E_EncodingType.EET_UndefinedLength, E_GrpLenEncoding.EGL_recalcGL,
@@ -187,10 +189,15 @@ namespace DraneRia.ImageSource.Dicom
         {
             var graphicObject = _state.addGraphicObject((nuint)layerIndex, ObjApp);
             graphicObject.setGraphicType(DVPSGraphicType.DVPST_ellipse);
-            // Two points are stored here, the corners of the ellipse's box. ReadGraphObjects also
-            // accepts four points.
-            graphicObject.setData(2,
-                                    new[] { (float)annotationEllipse.TopLeft.X, (float)annotationEllipse.TopLeft.Y, (float)annotationEllipse.BottomRight.X, (float)annotationEllipse.BottomRight.Y },
+            // Four points are stored here, the endpoints of the major axis followed by those of the
+            // minor axis. ReadGraphObjects also accepts two points.
+            Point tl = annotationEllipse.TopLeft, br = annotationEllipse.BottomRight;
+            float cx = (float)((tl.X + br.X) / 2), cy = (float)((tl.Y + br.Y) / 2);
+            float[] horz = { (float)tl.X, cy, (float)br.X, cy };
+            float[] vert = { cx, (float)tl.Y, cx, (float)br.Y };
+            bool horzMajor = Math.Abs(br.X - tl.X) >= Math.Abs(br.Y - tl.Y);
+            graphicObject.setData(4,
+                                    horzMajor ? horz.Concat(vert).ToArray() : vert.Concat(horz).ToArray(),
                                     DVPSannotationUnit.DVPSA_pixels);
         }
 
