@@ -229,7 +229,7 @@ namespace DraneRia.ImageSource
                 // Fewer than two values leaves PixelSpacing at (0, 0).
                 if (doubleArray.Length > 1)
                 {
-                    PixelSpacing = new Vector(doubleArray[0], doubleArray[1]);
+                    PixelSpacing = new Vector(doubleArray[1], doubleArray[0]);
                 }
             }
             status = dataset.findAndGetString(Dcm.ImageOrientationPatient, ref valueStr);
