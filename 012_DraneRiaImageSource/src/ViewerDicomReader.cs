@@ -373,7 +373,7 @@ namespace DraneRia.ImageSource
 
                 try
                 {
-                    if (dicomImage.getWindowCount() == 0 || dicomImage.setWindow(0) > 0)
+                    if (dicomImage.getWindowCount() == 0 || dicomImage.setWindow(0) != 1)
                     {
                         dicomImage.setMinMaxWindow();
                     }
@@ -478,7 +478,7 @@ namespace DraneRia.ImageSource
 
                     // If the requested window could not be set, the last current window is
                     // reapplied so the output matches CurrentWindowLevel.
-                    if (!wlWasSet)
+                    if (!wlWasSet && this.CurrentWindowLevel != null)
                     {   
                         this._dicomImage.setWindow(
                             this.CurrentWindowLevel.Center,
@@ -490,6 +490,13 @@ namespace DraneRia.ImageSource
 
                 if (dicomImageData == null)
                 {
+                    // A DicomImage of a frame other than the cached one is not kept after a
+                    // failed render.
+                    if (this._dicomImageIndex != index)
+                    {
+                        this._dicomImage.Dispose();
+                        this._dicomImage = null;
+                    }
                     HandleException(this, new Exception("Can't get pixel data"));
                     return FakeBitmap;
                 }
