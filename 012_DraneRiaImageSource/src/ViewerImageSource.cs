@@ -59,8 +59,10 @@ namespace DraneRia.ImageSource {
 		}
 
 		public void CheckImage() {
-			if (Width == 0 && _image != null)
-				Width = -1;
+			if (Width == 0 && _image != null) {
+				Width = (int)_image.Width;
+				Height = (int)_image.Height;
+			}
 
 			// The image is built on first access, and its size is taken from it, truncated (511.9
 			// becomes 511).
