@@ -98,10 +98,10 @@ namespace WorklistAssistant
             {
                 if (_current != value)
                 {
-                    _current = value;
                     // Only the add entry turns on new-user mode. Selecting any other item, or
                     // null, turns it off.
-                    IsNewUser = _current != null && _current.IsAddItem;
+                    IsNewUser = value != null && value.IsAddItem;
+                    _current = value;
                     OnPropertyChanged("Current");
                 }
             }
