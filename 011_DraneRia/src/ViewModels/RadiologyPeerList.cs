@@ -477,7 +477,7 @@ namespace DraneRia.ViewModels
       IsRefreshing = true;
 
       // Include next Page search setting
-      _pageNumber = isNewSearch ? 0 : _pageNumber + 1;
+      var pageNumber = isNewSearch ? 0 : _pageNumber + 1;
 
       // The status picker is preselected from the current peer filter, so each search marks the
       // status that fits the active filter view.
@@ -501,7 +501,7 @@ namespace DraneRia.ViewModels
       // Requests one row beyond the page size so the extra row can signal that another page
       // exists. Example: page 2 asks for offset 100 and count 51; 51 rows back means more pages,
       // 50 or fewer means this is the last.
-      StudyProviderAsync.SearchPeers(ids1, ids2, ids3, emergency, accessionNumber, mrn, lastName, firstName, teachCollection, sharedList, _serviceDateTimeFrom, _serviceDateTimeUntil, _accessionNumber, PeerFilter, ids4, _pageNumber*RequestedRecordCount, RequestedRecordCount + 1,
+      StudyProviderAsync.SearchPeers(ids1, ids2, ids3, emergency, accessionNumber, mrn, lastName, firstName, teachCollection, sharedList, _serviceDateTimeFrom, _serviceDateTimeUntil, _accessionNumber, PeerFilter, ids4, pageNumber*RequestedRecordCount, RequestedRecordCount + 1,
           (data, error) =>
           {
             // The provider callback may arrive off the UI thread; list changes and property
@@ -511,6 +511,7 @@ namespace DraneRia.ViewModels
             {
               if (string.IsNullOrEmpty(error))
               {
+                _pageNumber = pageNumber;
                 // Note: api returns 51 values at request.
                 var items = data.Encounters.Select(t => new RadiologyItemModel(t, false, RadiologyItemKind.Peer, DownloadState.None)).ToArray();
 

@@ -303,7 +303,7 @@ namespace DraneRia.ViewModels
             if (_isRefreshing)
                 return;
             IsRefreshing = true;
-            _pageNumber = isNewSearch ? 0 : _pageNumber + 1;
+            var pageNumber = isNewSearch ? 0 : _pageNumber + 1;
 
             var ids1 = _selectedClinics.Where(t => t.IsSelected).Select(t => (int)t.Id).ToArray();
             var ids2 = _selectedModalities.Where(t => t.IsSelected).Select(t => (int)t.Id).ToArray();
@@ -313,11 +313,12 @@ namespace DraneRia.ViewModels
             int? sharedList = _selectedTeamId >= 0 ? (int?)_selectedTeamId : null;
 
             StudyProviderAsync.SearchWorkList(ids1, ids2, ids3, emergency, _searchStrings[0], _searchStrings[1], _searchStrings[2], _searchStrings[3],
-                teachCollection, sharedList, _serviceDateTimeFrom, _serviceDateTimeUntil, _accessionNumber, _pageNumber * RequestedRecordCount, RequestedRecordCount + 1,
+                teachCollection, sharedList, _serviceDateTimeFrom, _serviceDateTimeUntil, _accessionNumber, pageNumber * RequestedRecordCount, RequestedRecordCount + 1,
                 (data, error) =>
                 {
                     if (string.IsNullOrEmpty(error))
                     {
+                        _pageNumber = pageNumber;
                         HaveMoreRecords = data.Length > RequestedRecordCount;
                         OnPropertyChanged("HaveMoreRecords");
                         if (isNewSearch)

@@ -39,11 +39,12 @@ namespace DraneRia.ViewModels
             if (_isRefreshing)
                 return;
             IsRefreshing = true;
-            _pageNumber = isNewSearch ? 0 : _pageNumber + 1;
-            StudyProviderAsync.GetEncountersToSign(_pageNumber * RequestedRecordCount, RequestedRecordCount + 1, (list, error) =>
+            var pageNumber = isNewSearch ? 0 : _pageNumber + 1;
+            StudyProviderAsync.GetEncountersToSign(pageNumber * RequestedRecordCount, RequestedRecordCount + 1, (list, error) =>
             {
                 if (string.IsNullOrEmpty(error))
                 {
+                    _pageNumber = pageNumber;
                     HaveMoreRecords = list.Length > RequestedRecordCount;
                     OnPropertyChanged("HaveMoreRecords");
                     if (isNewSearch)
