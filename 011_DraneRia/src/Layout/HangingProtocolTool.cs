@@ -306,7 +306,7 @@ namespace DraneRia.Layout {
         }
 
         /// <summary>
-        /// Returns true only when the last queued study needing download is the current one.
+        /// Returns true when the current study is among those queued for download.
         /// priorDelta shifts the prior studies shown and is clamped at 0; null resets the shift.
         /// </summary>
         public bool ApplyProtocol(HangingProtocol protocol, int? priorDelta) {
@@ -333,6 +333,11 @@ namespace DraneRia.Layout {
 
                 List<EncounterItemModel> protocolEncounters = GetProtocolEncounters(_currentProtocol);
                 int i = 0;
+                // Studies still pending from the previous apply must not fill its tiles later.
+                if (_protocolEncounters != null) {
+                    foreach (var old in _protocolEncounters)
+                        old.HangingProtocolParams = new List<HangingProtocolParam>();
+                }
                 _protocolEncounters = new List<EncounterItemModel>();
 
                 foreach (var ws in AppManager.Instance.Workspaces) {
@@ -379,7 +384,7 @@ namespace DraneRia.Layout {
                     if( e.DownloadInfo.State < DownloadState.Ready || e.Documents == null) { 
                         e.ReadyAction = downloadChangeStatusProtocol;
                         queue.Add(e.DownloadInfo);
-                        changed = e.Data.Id == AppManager.Instance.MainViewerModel.Current.EncounterId;
+                        changed = changed || e.Data.Id == AppManager.Instance.MainViewerModel.Current.EncounterId;
                     }
                     else {
                         foreach (var hpp in e.HangingProtocolParams) {
@@ -582,6 +587,7 @@ namespace DraneRia.Layout {
                         // A broken presets file is logged and rethrown, while a broken protocol
                         // file below is only logged.
                         HangingProtocolPresets = (ObservableCollection<HangingProtocolPreset>)serializer.Deserialize(reader);
+                        OnPropertyChanged("HangingProtocolPresets");
                     }
                     catch (Exception ex) {
                         AppManager.LogError("ToolPresets Xml deserialization exception", ex);
@@ -621,6 +627,7 @@ namespace DraneRia.Layout {
                 using (FileStream reader = new FileStream(fname, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
                     try {
                         HangingProtocols = (ObservableCollection<HangingProtocol>)serializer.Deserialize(reader);
+                        OnPropertyChanged("HangingProtocols");
                         foreach (var p in HangingProtocols) {
                             p.CheckSpaces();
                         }
