@@ -319,8 +319,13 @@ namespace DraneRia.Layout
                     _frameEvent.Set();
                     if (repeatFinish)
                         Dispatcher.BeginInvoke(DispatcherPriority.DataBind, new Action(() => StopPlay(true)));
+                    // After the end the thread idles until the queued StopPlay, or a new StartPlay,
+                    // runs, so playback does not start again from the first frame.
+                    while (repeatFinish && _isPlaying && _frameEvent.WaitOne(0) && !_activeEvent.WaitOne(10)) { }
                 }
             }
+            // A StopPlay from Dispose that follows a StartPlay not yet taken up does not wait forever.
+            _frameEvent.Set();
         }
 
         public TileControl TileControl
