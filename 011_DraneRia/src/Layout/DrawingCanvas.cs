@@ -42,6 +42,7 @@ namespace DraneRia.Layout
 
         protected override void OnRenderSizeChanged(SizeChangedInfo sizeInfo)
         {
+            base.OnRenderSizeChanged(sizeInfo);
             this.Draw();
         }
 
