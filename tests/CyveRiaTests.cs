@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using CyveRia;
 using DesktopDictation.DataAccess.Model;
 using Interop.AnyModalCaptureCLR;
@@ -80,6 +81,21 @@ namespace DraneRia.Tests
                 "show the left lung", "show the right lung", "show left lung", "show right lung",
                 "hide the left lung", "hide the right lung", "hide left lung", "hide right lung",
             }, phrases);
+        }
+
+        [Theory]
+        [InlineData("<m> = compare <side> with <side>;")]
+        [InlineData("<a> = open <side>;\r\n<b> = close <side>;")]
+        [InlineData("<a> = <side>;\r\n<b> = <side>;")]
+        public void DataSetUsedTwiceIsDefinedOnceAndEachUseTaggedOnce(string macroGrammar)
+        {
+            var side = new DataSet { Name = "side" };
+            side.Values.Add(new DataSetValue { Value = "left" });
+
+            string grammar = MacroSerialization.AddParametersToGrammar(macroGrammar, new List<DataSet> { side }).ToString();
+
+            Assert.Single(Regex.Matches(grammar, @"<side> = \("));
+            Assert.Equal(2, Regex.Matches(grammar, @"<side>\{this\.side = \$side\.\$value;\}[^{]").Count);
         }
 
         [Fact]
