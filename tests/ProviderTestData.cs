@@ -11,7 +11,7 @@ namespace DraneRia.Tests
     /// encounter 206 (not on the worklist) holds a DICOM image with a black border, a report PDF, a
     /// zipped text file and a file the cloud fails to send; 207, its patient's earlier case, a report;
     /// 208 and 209, on the worklist too, get finished; 202 has a typed report waiting for rad1's
-    /// signature; rad1 reviews Carl Dahl's reading of 205.
+    /// signature, 203 one of blank text; rad1 reviews Carl Dahl's reading of 205.
     /// </summary>
     public static class ProviderTestData
     {
@@ -56,6 +56,7 @@ namespace DraneRia.Tests
   ""Documents"": [
     { ""Id"": 2, ""EncounterId"": 206, ""FileType"": 70, ""CreateDate"": ""2026-12-02T11:00:00"", ""SignStatus"": 3, ""RadiologistId"": 11, ""Content"": """ + Convert.ToBase64String(Pdf) + @""" },
     { ""Id"": 5, ""EncounterId"": 207, ""FileType"": 70, ""CreateDate"": ""2025-06-01T11:00:00"", ""SignStatus"": 3, ""RadiologistId"": 12, ""Content"": """ + Convert.ToBase64String(Pdf) + @""" },
+    { ""Id"": 7, ""EncounterId"": 203, ""FileType"": 70, ""CreateDate"": ""2026-12-02T12:00:00"", ""SignStatus"": 0, ""RadiologistId"": 11, ""FormId"": 1, ""TextData"": "" \n "" },
     { ""Id"": 6, ""EncounterId"": 202, ""FileType"": 70, ""CreateDate"": ""2026-12-01T12:00:00"", ""SignStatus"": 0, ""RadiologistId"": 11, ""FormId"": 1, ""TextData"": ""MR spine: no disc herniation."", ""Content"": """ + Convert.ToBase64String(Pdf) + @""" } ],
   ""Peers"": [ { ""ProcedureId"": 2005, ""EncounterId"": 205, ""Status"": 20, ""ReviewerId"": 11, ""RevieweeId"": 12 } ]
 }";

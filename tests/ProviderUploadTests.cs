@@ -74,6 +74,7 @@ namespace DraneRia.Tests
             var toSign = _access.GetEncountersToSign(0, 10).Single(t => t.Encounter.Id == 202).Reports.Single();
             Assert.Equal(6, toSign.Id);
             Assert.True(toSign.IsTyped);
+            Assert.False(_access.GetEncountersToSign(0, 10).Single(t => t.Encounter.Id == 203).Reports.Single().IsTyped);
 
             var signed = _access.SetDocumentStatus(new[] { 6, draft }, DocumentStatus.Signed);
             Assert.Equal(new long[] { 6, draft }, signed.Select(t => t.FileId).OrderBy(t => t).ToArray());
