@@ -1,6 +1,0 @@
-namespace DraneRia.Layout
-{
-    public partial class ExpressionParser
-    {
-    }
-}
