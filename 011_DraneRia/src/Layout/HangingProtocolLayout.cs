@@ -161,7 +161,7 @@ namespace DraneRia.Layout
       {
         if (_fusionLut != value)
         {
-          // Turning fusion on from off resets weight to 50 and max to 0.25; switching between two
+          // Turning fusion on from off resets weight to 50 and max to 25 (per cent); switching between two
           // fusion kinds keeps the current values.
           if (_fusionLut == FusionLut.None)
           {
