@@ -86,16 +86,16 @@ namespace DraneRia.Images
         unitsX = sep > 0 ? unitsY.Substring(0, sep) : unitsY + "s";
       }
 
-      double mv = 0, sm = 0;
+      double maxV = 0, sm = 0;
       Point p1 = _points[1];
       var x1 = p1.X;
       var x2 = x1;
       for (int i = 2; i < _points.Count - 1; i++)
       {
         var v = Math.Abs(_points[i].Y - _points[0].Y) * _region.DeltaY;
-        if (mv < v)
+        if (maxV < v)
         {
-          mv = v;
+          maxV = v;
         }
 
         if (_points[i].X > x2)
@@ -112,16 +112,16 @@ namespace DraneRia.Images
 
       sm = Math.Abs(sm);
       var sec = Math.Abs(x2 - x1) * _region.DeltaX;
-      var mdmv = sm / sec / resY;
-      mv /= resY;
-      var mdmhg = 4 * mv * mv;
-      var tdmhg = 4 * mdmv * mdmv;
+      var meanV = sm / sec / resY;
+      maxV /= resY;
+      var maxGradient = 4 * maxV * maxV;
+      var meanGradient = 4 * meanV * meanV;
       MeasureEvent(MeasureId, 0, Math.Round(sm / resY, 3), unitsX);
-      MeasureEvent(MeasureId, 1, Math.Round(mv, 3), unitsY);
-      MeasureEvent(MeasureId, 2, Math.Round(mdmv, 3), unitsY);
-      MeasureEvent(MeasureId, 3, Math.Round(mdmhg, 3), "mmHg");
-      MeasureEvent(MeasureId, 4, Math.Round(tdmhg, 3), "mmHg");
-      _text.Text = $"S: {sm / resY:F3} {unitsX}2\nV max: {mv:F3} {unitsY}\nV avg: {mdmv:F3} {unitsY}\nP max {mdmhg:F3} mmHg\nP avg {tdmhg:F3} mmHg";
+      MeasureEvent(MeasureId, 1, Math.Round(maxV, 3), unitsY);
+      MeasureEvent(MeasureId, 2, Math.Round(meanV, 3), unitsY);
+      MeasureEvent(MeasureId, 3, Math.Round(maxGradient, 3), "mmHg");
+      MeasureEvent(MeasureId, 4, Math.Round(meanGradient, 3), "mmHg");
+      _text.Text = $"S: {sm / resY:F3} {unitsX}2\nV max: {maxV:F3} {unitsY}\nV avg: {meanV:F3} {unitsY}\nP max {maxGradient:F3} mmHg\nP avg {meanGradient:F3} mmHg";
     }
 
     /// <summary>
