@@ -106,12 +106,12 @@ namespace DraneRia.Images
       }
 
       double sec = Math.Abs(p5.X - p1.X) * _region.DeltaX;
-      double hpg = (int)(10000 * sec) != 0 ? vmax / sec : double.NaN;
+      double slope = (int)(10000 * sec) != 0 ? vmax / sec : double.NaN;
       MeasureEvent(MeasureId, 0, Math.Round(vmax, 3), unitsY);
       MeasureEvent(MeasureId, 1, Math.Round(sec, 3), "sec");
-      MeasureEvent(MeasureId, 2, Math.Round(hpg, 3), unitsY);
+      MeasureEvent(MeasureId, 2, Math.Round(slope, 3), unitsY);
       MeasureEvent(MeasureId, 3, Math.Round(sec * 0.29, 3), "sec");
-      _text.Text = $"V: {vmax:F3} {unitsY}\nMV dec time: {sec:F3} sec\nMV dec slope: {hpg:F3} {unitsY}2\nPHT: {sec * 0.29:F3} sec";
+      _text.Text = $"V: {vmax:F3} {unitsY}\nMV dec time: {sec:F3} sec\nMV dec slope: {slope:F3} {unitsY}2\nPHT: {sec * 0.29:F3} sec";
     }
 
     /// <summary>
