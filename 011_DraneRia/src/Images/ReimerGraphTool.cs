@@ -72,16 +72,16 @@ namespace DraneRia.Images {
         /// must be non-zero when clamping, else x becomes infinite.
         /// </summary>
         private Point GetEndPoint(double x, double k, double b) { // k is tan, b = y0 - k * x0
-            var momp = k * x + b;
-            if (momp < _drawRect.Top) {
-                momp = _drawRect.Top;
-                x = (momp - b) / k;
+            var y = k * x + b;
+            if (y < _drawRect.Top) {
+                y = _drawRect.Top;
+                x = (y - b) / k;
             }
-            else if (momp > _drawRect.Bottom) {
-                momp = _drawRect.Bottom;
-                x = (momp - b) / k;
+            else if (y > _drawRect.Bottom) {
+                y = _drawRect.Bottom;
+                x = (y - b) / k;
             }
-            return new Point(x, momp);
+            return new Point(x, y);
         }
 
         public void Calculate() {
@@ -150,8 +150,8 @@ namespace DraneRia.Images {
                 }
                 // Foot from point 4 itself, using b2 from the last loop pass; its distance from
                 // point 9 is the covered length.
-                var lfrp = new Point((b2 - b1) / (k1 - k2), k2 * (b2 - b1) / (k1 - k2) + b2);
-                clh = Math.Sqrt((lfrp.X - _points[9].X) * (lfrp.X - _points[9].X) + (lfrp.Y - _points[9].Y) * (lfrp.Y - _points[9].Y));
+                var foot = new Point((b2 - b1) / (k1 - k2), k2 * (b2 - b1) / (k1 - k2) + b2);
+                clh = Math.Sqrt((foot.X - _points[9].X) * (foot.X - _points[9].X) + (foot.Y - _points[9].Y) * (foot.Y - _points[9].Y));
                 tlh = Math.Sqrt((_points[8].X - _points[7].X) * (_points[8].X - _points[7].X) + (_points[8].Y - _points[7].Y) * (_points[8].Y - _points[7].Y));
             }
             // Percentage of 7–8 covered, measured from the side chosen by IsLeft; e.g. clh 30 of
