@@ -220,7 +220,7 @@ namespace DraneRia.Layout
                     _frameStart = _frameIndex;
                     // Seconds counter for the FPS figure. lfps holds the number of frames drawn in
                     // the previous whole second.
-                    uint fcnt = _frameBegin / 1000;
+                    uint lastSecond = _frameBegin / 1000;
                     int fcc = 0, lfps = 0;
                     // One cache slot per frame for GetPlayerFrame. Every non-null slot is disposed
                     // after the inner loop ends.
@@ -237,13 +237,13 @@ namespace DraneRia.Layout
                         // keeps the loop alive.
                         if (width > 0 && height > 0) {
                             uint nowTicks = Win32.GetTickCount();
-                            uint fps_ = nowTicks / 1000;
+                            uint second = nowTicks / 1000;
                             // A new second has begun. The count from the second just ended becomes
                             // the displayed FPS.
-                            if (fps_ != fcnt) {
+                            if (second != lastSecond) {
                                 lfps = fcc;
                                 fcc = 0;
-                                fcnt = fps_;
+                                lastSecond = second;
                             }
                             fi = (fi + 1) % frameCount;
                             if (!_isPause) {
@@ -680,8 +680,8 @@ namespace DraneRia.Layout
                 foreach (var row in Image.TextLines.Where(t => {
                     if (!useGrouping)
                         return !t.LateralityOnly;
-                    var imptt = t.Text.TextAlignment == TextAlignment.Left ? TileImageAlign.Left : t.Text.TextAlignment == TextAlignment.Right ? TileImageAlign.Right : TileImageAlign.None;
-                    return !((imptt == Image.ImageAlign));
+                    var align = t.Text.TextAlignment == TextAlignment.Left ? TileImageAlign.Left : t.Text.TextAlignment == TextAlignment.Right ? TileImageAlign.Right : TileImageAlign.None;
+                    return !((align == Image.ImageAlign));
                 }).GroupBy(t => t.Line))
                 {
                     var left = row.Sum(t => t.Lock ? 0 : t.Text.Width);
