@@ -594,10 +594,10 @@ namespace ObnoRa.Source
             int threshold = (int)(0.4 * (boundE - boundB));
             double weightThr = 0.4;
             int minHeight = (int)(0.1 * (boundD - boundT));
-            int suche = 0;
+            int skipped = 0;
             int sumGl = 0;
             // Walks upward from the core, taking in neighbouring sectors that are wide, tall or
-            // dense enough; suche counts the trailing small sectors that are skipped again when
+            // dense enough; skipped counts the trailing small sectors that are skipped again when
             // the top bound is set.
             while (z > 0)
             {
@@ -607,7 +607,7 @@ namespace ObnoRa.Source
                     if (rows[z - 1].WeightRatio(boundE - boundB) > weightThr ||
                         hor[rows[z - 1].End].Size > (int)(0.4 * (boundE - boundB)))
                     {
-                        suche = 0;
+                        skipped = 0;
                         sumGl = 0;
                         --z;
                         continue;
@@ -616,7 +616,7 @@ namespace ObnoRa.Source
                 if (rows[z - 1].Max != rows[z - 1].Min &&
                     rows[z - 1].Max - rows[z - 1].Min < threshold && rows[z - 1].WeightRatio(boundE - boundB) > 0.2)
                 {
-                    suche = 0;
+                    skipped = 0;
                     sumGl = 0;
                     --z;
                     continue;
@@ -625,13 +625,13 @@ namespace ObnoRa.Source
                 {
                     break;
                 }
-                ++suche;
+                ++skipped;
                 sumGl += height;
                 --z;
             }
 
             weightThr = 0.6;
-            boundT = rows[z + suche].Begin;
+            boundT = rows[z + skipped].Begin;
 
             z = maxIndex;
             // Walks downward with a stricter density of 0.6 and stops at the first sector that is
