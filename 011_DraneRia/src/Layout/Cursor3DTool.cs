@@ -101,14 +101,14 @@ namespace DraneRia.Layout
 							var idx = -1;
 							foreach (var image in tile.Images)
 							{
-								if (image.ImageSource is ViewerDicomSource bag && bag.Info.FrameOfReferenceUid == frameOfRef)
+								if (image.ImageSource is ViewerDicomSource source && source.Info.FrameOfReferenceUid == frameOfRef)
 								{
-									if (bag.Dicom3DInfo.HasPositions)
+									if (source.Dicom3DInfo.HasPositions)
 									{
 										// Distance from the cursor to this image's plane along its
 										// normal; the image with the smallest one is the nearest
 										// slice.
-										var dist = System.Math.Abs(Vector3.Dot(cursor.PatientPoint - bag.Dicom3DInfo.IPP, bag.Dicom3DInfo.NrmIOP));
+										var dist = System.Math.Abs(Vector3.Dot(cursor.PatientPoint - source.Dicom3DInfo.IPP, source.Dicom3DInfo.NrmIOP));
 										if (dist < minDist)
 										{
 											minDist = dist;
