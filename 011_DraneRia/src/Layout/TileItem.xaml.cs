@@ -445,12 +445,12 @@ namespace DraneRia.Layout
                     Image.SetDefaultTransformation(CanvasWidth, CanvasHeight);
                 }
 
-                if (((TileHostLayer)layers).HasFlag(TileHostLayer.Image))
+                if (layers.HasFlag(TileHostLayer.Image))
                     DrawImage((DrawingVisual)TileVisualHost.VisualList[0]);
-                if (((TileHostLayer) layers).HasFlag(TileHostLayer.Tools) ||
-                    (((TileHostLayer) layers).HasFlag(TileHostLayer.Overlay) && Image.Positions != null))
+                if (layers.HasFlag(TileHostLayer.Tools) ||
+                    (layers.HasFlag(TileHostLayer.Overlay) && Image.Positions != null))
                     DrawTools((DrawingVisual)TileVisualHost.VisualList[1]);
-                if (((TileHostLayer) layers).HasFlag(TileHostLayer.Overlay))
+                if (layers.HasFlag(TileHostLayer.Overlay))
                 {
                     DrawOverlay((DrawingVisual)TileVisualHost.VisualList[2]);
                     // For multi-frame images the overlay layer is also rendered to a bitmap. The
@@ -494,8 +494,8 @@ namespace DraneRia.Layout
                     }
                 }
 
-                if (((TileHostLayer)layers).HasFlag(TileHostLayer.Image) ||
-                    ((TileHostLayer)layers).HasFlag(TileHostLayer.ImageGraph))
+                if (layers.HasFlag(TileHostLayer.Image) ||
+                    layers.HasFlag(TileHostLayer.ImageGraph))
                     DrawImageGraphs((DrawingVisual)TileVisualHost.VisualList[3]);
             }
         }
