@@ -76,7 +76,7 @@ namespace DraneRia.Layout {
             control.LoadSeries(series, startIndex, true, true, true);
             // Fusion is applied only to the first item of the tile.
             if(layout.IsDicom && layout.FusionLut != 0) {
-                ((AppManager.Instance.ToolManager.FusionTool.Tool as FusionTool) as FusionTool).Apply(control.Items[0], layout.FusionLut, layout.FusionWeight, (short)(layout.FusionMax * 100));
+                (AppManager.Instance.ToolManager.FusionTool.Tool as FusionTool).Apply(control.Items[0], layout.FusionLut, layout.FusionWeight, (short)(layout.FusionMax * 100));
             }
             if (layout.EnablePresets) {
                 foreach (var ti in control.Items) {
