@@ -130,7 +130,7 @@ namespace DraneRia.Images
             }
             else
             {
-                FileName = (string)fileName;
+                FileName = fileName;
                 State = DicomStorageState.Readed;
             }
         }

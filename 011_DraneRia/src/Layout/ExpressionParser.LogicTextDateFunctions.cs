@@ -56,14 +56,14 @@ namespace DraneRia.Layout
     private object _Upper(ExpressionRecord record)
     {
       var r = record.Arguments[0].Operation(record.Arguments[0]);
-      var s = (string)(r != null ? r.ToString() : string.Empty);
+      var s = r != null ? r.ToString() : string.Empty;
       return string.IsNullOrEmpty(s) ? null : s.ToUpperInvariant();
     }
 
     private object _Lower(ExpressionRecord record)
     {
       var r = record.Arguments[0].Operation(record.Arguments[0]);
-      var s = (string)(r != null ? r.ToString() : string.Empty);
+      var s = r != null ? r.ToString() : string.Empty;
       return string.IsNullOrEmpty(s) ? null : s.ToLowerInvariant();
     }
 
