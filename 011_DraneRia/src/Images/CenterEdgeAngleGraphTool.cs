@@ -48,7 +48,7 @@ namespace DraneRia.Images
             this.Step = 1;
 
             DicomRegion r = Image.RegionList!=null ? Image.RegionList.GetPointRegion(_points[0].X, _points[0].Y) : null;
-            _dsize = (int)Image.Height / 150;
+            _dsize = Image.Height / 150;
             _drawRect = r != null ?
                 new Rect(r.Rect.X +_dsize, r.Rect.Y +_dsize, r.Rect.Width - 2*_dsize, r.Rect.Height - 2 * _dsize): new Rect(_dsize, _dsize, Image.Width - 2 * _dsize, Image.Height - 2 * _dsize) ;
         }

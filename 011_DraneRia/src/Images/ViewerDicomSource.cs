@@ -375,8 +375,8 @@ namespace DraneRia.Images
         /// </summary>
         protected override void InitBounds()
         {
-            Width = (int)Info.Columns;
-            Height = (int)Info.Rows;
+            Width = Info.Columns;
+            Height = Info.Rows;
             _boundsInit = true;
         }
 
