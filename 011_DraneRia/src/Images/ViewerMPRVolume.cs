@@ -305,14 +305,14 @@ namespace DraneRia.Images
             // a is clamped to [-1,1] because rounding can push the dot product just past it and
             // Acos would return NaN. The angle is truncated to whole degrees.
             var d = (int)(180f * Math.Abs((float)Math.Acos(a < -1 ? -1 : (a > 1 ? 1 : a))) / Math.PI);
-            return Math.Abs(0 - d) < AngleToleranceRadians || Math.Abs(180 - d) < AngleToleranceRadians;
+            return Math.Abs(0 - d) < AngleToleranceDegrees || Math.Abs(180 - d) < AngleToleranceDegrees;
         }
 
         /// <summary>
         /// The value is compared with degrees, not radians: planes within 15 degrees of parallel or
         /// antiparallel count as parallel.
         /// </summary>
-        private const float AngleToleranceRadians = 15.0f;
+        private const float AngleToleranceDegrees = 15.0f;
     }
 
     public class DicomCalibration
