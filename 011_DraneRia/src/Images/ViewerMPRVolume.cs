@@ -448,16 +448,16 @@ namespace DraneRia.Images
                                 for (int j = 0; j < levelSize; j++)
                                 {
                                     int start = sliceBefore + 1;
-                                    var cfg = ((sbyte*)(ptr + sliceBefore * levelSize))[j];
+                                    var value = ((sbyte*)(ptr + sliceBefore * levelSize))[j];
                                     // The per-step increment is truncated to an integer. Example:
                                     // 10 to 17 over 3 steps gives 2 per step, so the values are
                                     // 12, 14 and then 16 at the after slice, overwriting its 17.
-                                    var cft = (sbyte)((((sbyte*)(ptr + sliceAfter * levelSize))[j] -
+                                    var step = (sbyte)((((sbyte*)(ptr + sliceAfter * levelSize))[j] -
                                         ((sbyte*)(ptr + sliceBefore * levelSize))[j]) / (sliceAfter - sliceBefore));
                                     for (; start < sliceAfter; start++)
                                     {
-                                        cfg += cft;
-                                        ((sbyte*)(ptr + start * levelSize))[j] = cfg;
+                                        value += step;
+                                        ((sbyte*)(ptr + start * levelSize))[j] = value;
                                     }
                                 }
                             }
@@ -466,13 +466,13 @@ namespace DraneRia.Images
                                 for (int j = 0; j < levelSize; j++)
                                 {
                                     int start = sliceBefore + 1;
-                                    var cfg = ((byte*)(ptr + sliceBefore * levelSize))[j];
-                                    var cft = (byte)((((byte*)(ptr + sliceAfter * levelSize))[j] -
+                                    var value = ((byte*)(ptr + sliceBefore * levelSize))[j];
+                                    var step = (byte)((((byte*)(ptr + sliceAfter * levelSize))[j] -
                                         ((byte*)(ptr + sliceBefore * levelSize))[j]) / (sliceAfter - sliceBefore));
                                     for (; start < sliceAfter; start++)
                                     {
-                                        cfg += cft;
-                                        ((byte*)(ptr + start * levelSize))[j] = cfg;
+                                        value += step;
+                                        ((byte*)(ptr + start * levelSize))[j] = value;
                                     }
                                 }
                             }
@@ -486,13 +486,13 @@ namespace DraneRia.Images
                                 for (int j = 0; j < levelSize / 2; j++)
                                 {
                                     int start = sliceBefore + 1;
-                                    var cfg = ((short*)(ptr + sliceBefore * levelSize))[j];
-                                    var cft = (short)((((short*)(ptr + sliceAfter * levelSize))[j] -
+                                    var value = ((short*)(ptr + sliceBefore * levelSize))[j];
+                                    var step = (short)((((short*)(ptr + sliceAfter * levelSize))[j] -
                                         ((short*)(ptr + sliceBefore * levelSize))[j]) / (sliceAfter - sliceBefore));
                                     for (; start < sliceAfter; start++)
                                     {
-                                        cfg += cft;
-                                        ((short*)(ptr + start * levelSize))[j] = cfg;
+                                        value += step;
+                                        ((short*)(ptr + start * levelSize))[j] = value;
                                     }
                                 }
                             }
@@ -501,13 +501,13 @@ namespace DraneRia.Images
                                 for (int j = 0; j < levelSize / 2; j++)
                                 {
                                     int start = sliceBefore + 1;
-                                    var cfg = ((ushort*)(ptr + sliceBefore * levelSize))[j];
-                                    var cft = (ushort)((((ushort*)(ptr + sliceAfter * levelSize))[j] -
+                                    var value = ((ushort*)(ptr + sliceBefore * levelSize))[j];
+                                    var step = (ushort)((((ushort*)(ptr + sliceAfter * levelSize))[j] -
                                         ((ushort*)(ptr + sliceBefore * levelSize))[j]) / (sliceAfter - sliceBefore));
                                     for (; start < sliceAfter; start++)
                                     {
-                                        cfg += cft;
-                                        ((ushort*)(ptr + start * levelSize))[j] = cfg;
+                                        value += step;
+                                        ((ushort*)(ptr + start * levelSize))[j] = value;
                                     }
                                 }
                             }
