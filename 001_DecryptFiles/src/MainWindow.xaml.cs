@@ -158,8 +158,8 @@ namespace DecryptFiles
         public LoginResponse Authenticate(string login, string pwd, string code, string version)
         {
             var cts = new CancellationTokenSource(MainWindow.HttpTimeout);
-            using (var heepClient = CreateClient())
-            using (var response = heepClient.PostAsJsonAsync("api/auth/login", new LoginRequest
+            using (var httpClient = CreateClient())
+            using (var response = httpClient.PostAsJsonAsync("api/auth/login", new LoginRequest
                                                              {
                                                                  AuthString = Convert.ToBase64String(Encoding.ASCII.GetBytes(login + "\x10" + pwd)),
                                                                  TwoFACode = Convert.ToBase64String(Encoding.ASCII.GetBytes(code ?? string.Empty)),
