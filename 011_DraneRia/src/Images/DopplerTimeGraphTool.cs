@@ -25,7 +25,7 @@ namespace DraneRia.Images
 			_region = region;
 			// Leg base is the region's baseline row, RefPixelY0 plus LocMinY0, so both outer
 			// points sit on the Doppler zero line.
-			var y = new Point(0, _region.RefPixelY0 + _region.LocMinY0).Y;
+			var y = _region.RefPixelY0 + _region.LocMinY0;
 			// Order matters: 0 and 3 are the leg feet, 1 and 2 the bar ends; UpdatePositions and
 			// Parse rely on it.
 			_points = new Point[] { new Point(startPoint.X, y), startPoint, startPoint, new Point(startPoint.X, y) };
