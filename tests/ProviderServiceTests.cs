@@ -57,7 +57,7 @@ namespace DraneRia.Tests
 
                 // The provider, at the address of the viewer's client endpoint.
                 var address = new Uri(((ClientSection)ConfigurationManager.GetSection("system.serviceModel/client")).Endpoints[0].Address.ToString());
-                var exe = Newest(Path.Combine(root, "006_ObnoRaSource", "bin"), "ObnoRa.exe");
+                var exe = Newest(Path.Combine(root, "ObnoRa", "bin"), "ObnoRa.exe");
                 Directory.CreateDirectory(ProviderDir);
                 foreach (var file in Directory.GetFiles(Path.GetDirectoryName(exe)))
                     File.Copy(file, Path.Combine(ProviderDir, Path.GetFileName(file)));
