@@ -998,8 +998,9 @@ namespace ObnoRa.Source
                                     if (success)
                                     {
                                         // ProcessFile disposes the raw stream and renames the temp
-                                        // file. Documents are never unpacked.
-                                        ProcessFile(!item.IsDocument, stream, filePath);
+                                        // file. Documents are never unpacked. A failed rename
+                                        // leaves no file under the final name.
+                                        fail = !ProcessFile(!item.IsDocument, stream, filePath);
                                     }
                                     else
                                     {
