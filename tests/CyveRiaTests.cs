@@ -81,6 +81,9 @@ namespace DraneRia.Tests
                 "show the left lung", "show the right lung", "show left lung", "show right lung",
                 "hide the left lung", "hide the right lung", "hide left lung", "hide right lung",
             }, phrases);
+            // Two optional groups in a row, both left out, leave the words after them.
+            Assert.Equal(new[] { "no acute finding", "no finding", "acute finding", "finding" },
+                GrammarParser.Parse("<m> = [no] [acute] finding;").GetSequences());
         }
 
         [Theory]

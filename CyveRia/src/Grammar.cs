@@ -64,8 +64,8 @@ namespace CyveRia
             {
                 foreach (var sequence2 in sequences2)
                 {
-                    // A pair where both sides are null adds nothing, so two empty choices in a row
-                    // disappear rather than adding a null or an empty string.
+                    // A pair where both sides are null stays null, so two empty choices in a row
+                    // give the empty choice rather than an empty string.
                     if ((sequence1 != null) && (sequence2 != null))
                     {
                         newSequences.Add(sequence1 + " " + sequence2);
@@ -74,7 +74,7 @@ namespace CyveRia
                     {
                         newSequences.Add(sequence1);
                     }
-                    else if (sequence2 != null)
+                    else
                     {
                         newSequences.Add(sequence2);
                     }
