@@ -237,15 +237,15 @@ namespace DraneRia.Images
             if (_selectedPoint > 0)
             {
                 _points[_selectedPoint - 1] += shift;
+                // The baseline is rebuilt after every move, before the angles are measured
+                // against its ends, so slots 4 and 5 never need dragging themselves.
+                UpdateBaseLine();
                 // Point 4 (slot 3) only affects angle 1, and point 3 (slot 2) only affects angle
                 // 0. Any other point recalculates both.
                 if (_selectedPoint != 4)
                     Calculate(0);
                 if (_selectedPoint != 3)
                     Calculate(1);
-                // The baseline is rebuilt after every move, so slots 4 and 5 never need dragging
-                // themselves.
-                UpdateBaseLine();
             }
             else if (_selectedBody)
             {

@@ -338,6 +338,10 @@ namespace DraneRia.Images
             if (_selectedPoint > 0)
             {
                 this._points[_selectedPoint - 1] += shift;
+                // The base line and the perpendiculars are rebuilt before the angles, so a moved
+                // center's angles are measured against the guides that follow it.
+                UpdateBaseLine();
+                SetPerpendiculars();
                 // Moving edge point 3 (point 4) leaves angle 0 unchanged, and moving edge point 2
                 // (point 3) leaves angle 1 unchanged; a moved center affects both.
                 if (_selectedPoint != 4)
@@ -348,10 +352,6 @@ namespace DraneRia.Images
                 {
                     Calculate(1);
                 }
-                // The base line and the perpendiculars are rebuilt after the angles, so a moved
-                // center updates the angle before the guides follow it.
-                UpdateBaseLine();
-                SetPerpendiculars();
             }
             else if (_selectedBody)
             {
