@@ -226,6 +226,7 @@ namespace DraneRia.Images
                         _dicomImage = null;
                         return null;
                     }
+                    DicomImageIndex = frameIndex;
                     // The pixel range is taken from the first frame only and reused for every
                     // later frame.
                     if (_pixelMin == float.MinValue)
