@@ -1026,11 +1026,10 @@ namespace DraneRia.Forms
 
         public void FinishGroupSigning(IEnumerable<FileSpec> result, object exData)
         {
-            // IsSigning is reset only when a result arrives, so after a failed group sign the list
-            // stays in its signing state.
+            // IsSigning is reset whether or not a result arrives; only a result reloads the list.
+            AppManager.Instance.MainViewerModel.ToSignList.IsSigning = false;
             if (result != null)
             {
-                AppManager.Instance.MainViewerModel.ToSignList.IsSigning = false;
                 if (AppManager.Instance.MainViewerModel.Current != null &&
                     AppManager.Instance.MainViewerModel.ToSignList.List.FirstOrDefault(e =>
                         (e as RadiologyItemModel).Data.Encounter.Id == AppManager.Instance.MainViewerModel.Current.EncounterId) !=
