@@ -424,7 +424,7 @@ namespace DraneRia.ViewModels
                             foreach (var xs in resultSeries)
                             {
                                 if ((int)xs.SeriesType > (int)series2.SeriesType ||
-                                    (xs.SeriesType == series2.SeriesType && xs.Images[0].CreateDate > file.CreateDate))
+                                    (xs.SeriesType == series2.SeriesType && xs.Images.Count > 0 && xs.Images[0].CreateDate > file.CreateDate))
                                     break;
                                 ++insertIndx;
                             }
