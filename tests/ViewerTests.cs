@@ -1,13 +1,16 @@
 using System.IO;
+using System.Linq;
+using DCMTK.NET;
 using DraneRia.Audio;
+using DraneRia.Images;
 using DraneRia.Utils;
 using Xunit;
 
 namespace DraneRia.Tests
 {
     /// <summary>
-    /// The parts of the viewer (011) that touch no WPF type: its command line and the dictation
-    /// file. (The formula parser logs through AppManager, whose WPF fields Mono cannot load.)
+    /// The parts of the viewer (011) that touch no WPF type: its command line, the dictation
+    /// file and the pixel calibration. (The formula parser logs through AppManager, whose WPF fields Mono cannot load.)
     /// </summary>
     public class ViewerTests
     {
@@ -41,6 +44,21 @@ namespace DraneRia.Tests
             Assert.Equal(0, recorder.TotalMilliseconds);
             recorder.Dispose();
             Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void PixelSpacingGivesRowSpacingAsTheVerticalDelta()
+        {
+            // Pixel Spacing lists the spacing between rows first, then between columns.
+            var dataset = new DcmDataset();
+            dataset.putAndInsertString(new DcmTagKey(0x280030), "0.5\\0.25");
+            dataset.putAndInsertUint16(new DcmTagKey(0x280011), 40);
+            dataset.putAndInsertUint16(new DcmTagKey(0x280010), 20);
+
+            var region = DicomRegionList.CreateDicomRegionList(dataset).Single();
+
+            Assert.Equal(0.25, region.DeltaX);
+            Assert.Equal(0.5, region.DeltaY);
         }
     }
 }

@@ -75,8 +75,9 @@ namespace DraneRia.Images
                 dcmDataset.findAndGetString(new DcmTagKey(0x181164), ref tagValue).good())
             {
                 // If the spacing string does not parse into two numbers, the method returns null
-                // even though a spacing tag was present.
-                if (DicomUtils.GetDoublePair(tagValue, out physicalDeltaX, out physicalDeltaY))
+                // even though a spacing tag was present. The row spacing (vertical) comes first,
+                // then the column spacing (horizontal).
+                if (DicomUtils.GetDoublePair(tagValue, out physicalDeltaY, out physicalDeltaX))
                 {
                     ushort columns = 0, rows = 0;
                     // A missing size tag leaves 0, which gives an empty rectangle that contains no
