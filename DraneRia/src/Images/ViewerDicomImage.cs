@@ -12,6 +12,11 @@ namespace DraneRia.Images
     {
         private DicomImage _dicomImage;
         /// <summary>
+        /// The frame _dicomImage was decoded from. DicomImageIndex is the frame of the cached
+        /// bitmap, which a fusion rendering of frame 0 leaves as it is.
+        /// </summary>
+        private int _dicomImageFrame;
+        /// <summary>
         /// 0 means not checked yet, 1 means no stored annotation for this image, and 2 means at
         /// least one stored annotation has elements.
         /// </summary>
@@ -198,7 +203,7 @@ namespace DraneRia.Images
             lock (_syncLock)
             {
                 // Only one decoded frame is cached; asking for a different frame rebuilds it.
-                if (DicomImageIndex != frameIndex && _dicomImage != null)
+                if (_dicomImageFrame != frameIndex && _dicomImage != null)
                 {
                     _dicomImage.Dispose();
                     _dicomImage = null;
@@ -226,7 +231,7 @@ namespace DraneRia.Images
                         _dicomImage = null;
                         return null;
                     }
-                    DicomImageIndex = frameIndex;
+                    _dicomImageFrame = frameIndex;
                     // The pixel range is taken from the first frame only and reused for every
                     // later frame.
                     if (_pixelMin == float.MinValue)
